@@ -1,0 +1,18 @@
+using System.Windows;
+using System.Windows.Controls;
+
+namespace ZalveLix.Views.CloudPhone
+{
+    /// <summary>
+    /// FileUploadView.xaml 的交互逻辑
+    /// </summary>
+    public partial class FileUploadView : UserControl
+    {
+        public FileUploadView(ViewModels.CloudPhone.FileUploadViewModel vm)
+        {
+            vm.View = this;
+            this.DataContext = vm;
+            this.InitializeComponent();
+        }
+    }
+}

@@ -1,0 +1,21 @@
+using System.Windows.Controls;
+
+using ZalveLix.ViewModels.CloudPhone;
+
+namespace ZalveLix.Views.CloudPhone;
+
+/// <summary>
+/// PhoneParameterDetailView.xaml 的交互逻辑
+/// </summary>
+public partial class PhoneParameterDetailView : UserControl
+{
+    public PhoneParameterDetailViewModel ViewModel { get; set; }
+
+    public PhoneParameterDetailView(PhoneParameterDetailViewModel vm)
+    {
+        ViewModel = vm;
+        DataContext = ViewModel;
+        vm.View = this;
+        this.InitializeComponent();
+    }
+}
