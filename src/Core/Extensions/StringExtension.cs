@@ -243,7 +243,7 @@ public static class StringExtension
     /// <summary>
     /// 16进制颜色转换为笔刷
     /// </summary>
-    public static T Brush<T>(this string hex) where T : Brush
+    public static T Brush<T>(this string hex) where T : class
     {
         var bc = new BrushConverter();
         if (!string.IsNullOrWhiteSpace(hex))

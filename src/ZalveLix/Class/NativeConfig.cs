@@ -11,8 +11,8 @@ namespace ZalveLix
     {
         private static readonly string jsonPath = $"NativeConfig.json";
         private static readonly string appData = Path.Combine(V.AppDataDir, jsonPath);
-        private static readonly string Key = $"AES_KEY_BASE64_PLACEHOLDER";
-        private static readonly string Iv = $"AES_IV_BASE64_PLACEHOLDER";
+        private static readonly string Key = $"ewetHDZRMKFVKn8BsAS3EquZPy9jqGwWFroHdzqEfKw=";
+        private static readonly string Iv = $"bKZWAFCkwI6r03S44QwHZg==";
         private static NativeConfigJson Native = new NativeConfigJson();
 
         #region [ 外部公开 ]
