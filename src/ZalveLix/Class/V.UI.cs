@@ -1,0 +1,73 @@
+using System.Reflection;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Media;
+
+namespace ZalveLix
+{
+    public static partial class V
+    {
+        private static readonly Lazy<VUserSettings> userSettings = new(VUserSettings.Load);
+
+        /// <summary>
+        /// 用户设置
+        /// </summary>
+        public static VUserSettings UserSettings => userSettings.Value;
+
+        /// <summary>
+        /// 自然排序比较器
+        /// </summary>
+        public static VNaturalSortComparer NaturalSortComparer => VNaturalSortComparer.Instance;
+
+        /// <summary>
+        /// 连接日志上报开关
+        /// </summary>
+        public static bool CardLinkRodeSwitch { get; set; } = true;
+
+        /// <summary>
+        /// 当前 UTC 毫秒时间戳（自 1970-01-01）
+        /// </summary>
+        public static long MillisecondTimestampUTC1970 => DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+
+        /// <summary>
+        /// 把 source 的同名可写属性值复制到 target（null 值不覆盖）
+        /// </summary>
+        public static void ObjectByCopy(object target, object source)
+        {
+            var targetType = target.GetType();
+            foreach (var p in source.GetType().GetProperties(BindingFlags.Public | BindingFlags.Instance))
+            {
+                if (!p.CanRead || p.GetIndexParameters().Length > 0) continue;
+                var value = p.GetValue(source);
+                if (value == null) continue;
+                var tp = targetType.GetProperty(p.Name, BindingFlags.Public | BindingFlags.Instance);
+                if (tp is { CanWrite: true } && tp.GetIndexParameters().Length == 0 && tp.PropertyType.IsInstanceOfType(value))
+                {
+                    tp.SetValue(target, value);
+                }
+            }
+        }
+
+        /// <summary>
+        /// 在可视树中查找第一个 T 类型的子元素（深度优先，含自身）
+        /// </summary>
+        public static T? FindVisualChild<T>(DependencyObject? element) where T : class
+        {
+            if (element == null) return null;
+            if (element is T found) return found;
+            for (int i = 0; i < VisualTreeHelper.GetChildrenCount(element); i++)
+            {
+                if (FindVisualChild<T>(VisualTreeHelper.GetChild(element, i)) is { } child) return child;
+            }
+            return null;
+        }
+
+        /// <summary>
+        /// 滚动条是否已到底部（内容可滚动时）
+        /// </summary>
+        public static bool IsBootomScrollView(ScrollViewer sv)
+        {
+            return sv.ScrollableHeight > 0 && sv.VerticalOffset >= sv.ScrollableHeight - 1;
+        }
+    }
+}
