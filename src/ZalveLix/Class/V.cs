@@ -12,7 +12,12 @@ namespace ZalveLix
         /// <summary>
         /// 主窗口
         /// </summary>
-        public static MainWindow MainWindow { get; set; } = null!;
+        public static MainWindow MainWindow { get => (MainWindow)mainWindow!; set => mainWindow = value; }
+
+        /// <summary>
+        /// 以 object 保存主窗口，使 V 不依赖 WPF 类型即可加载
+        /// </summary>
+        private static object? mainWindow;
 
         /// <summary>
         /// 应用数据目录（不存在则创建）
