@@ -31,5 +31,24 @@ namespace ZalveLix
                 return default;
             }
         }
+
+        /// <summary>
+        /// 取 JSON 对象文本中 key 的值
+        /// </summary>
+        public static T? As<T>(this string? text, string key)
+        {
+            if (string.IsNullOrWhiteSpace(text)) return default;
+            try
+            {
+                using var doc = JsonDocument.Parse(text);
+                return doc.RootElement.ValueKind == JsonValueKind.Object && doc.RootElement.TryGetProperty(key, out var value)
+                    ? value.Deserialize<T>(Options)
+                    : default;
+            }
+            catch (JsonException)
+            {
+                return default;
+            }
+        }
     }
 }
