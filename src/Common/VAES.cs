@@ -8,7 +8,7 @@ namespace ZalveLix.Common;
 /// </summary>
 public static class VAES
 {
-    public static string AesEncrypt(string text, byte[] key, byte[] iv, CipherMode mode, PaddingMode padding)
+    public static string AesEncrypt(string text, byte[] key, byte[]? iv, CipherMode mode, PaddingMode padding)
     {
         using var aes = Create(key, iv, mode, padding);
         byte[] data = Encoding.UTF8.GetBytes(text);
@@ -24,11 +24,11 @@ public static class VAES
         return Encoding.UTF8.GetString(decryptor.TransformFinalBlock(data, 0, data.Length));
     }
 
-    private static Aes Create(byte[] key, byte[] iv, CipherMode mode, PaddingMode padding)
+    private static Aes Create(byte[] key, byte[]? iv, CipherMode mode, PaddingMode padding)
     {
         var aes = Aes.Create();
         aes.Key = key;
-        aes.IV = iv;
+        if (iv != null) aes.IV = iv; // ECB 不用 IV
         aes.Mode = mode;
         aes.Padding = padding;
         return aes;

@@ -12,7 +12,7 @@ namespace ZalveLix
         /// <summary>
         /// 主窗口
         /// </summary>
-        public static MainWindow MainWindow { get; set; } = null!;
+        public static MainWindow MainWindow { get; set; } // 不设初值：静态构造不碰 WPF 类型，测试才能加载 V
 
         /// <summary>
         /// 应用数据目录（不存在则创建）
