@@ -1,4 +1,6 @@
 using CommunityToolkit.Mvvm.ComponentModel;
+using ZalveLix.ViewModels.CloudPhone;
+using ZalveLix.Views.CloudPhone;
 
 namespace ZalveLix.ViewModels;
 
@@ -12,4 +14,12 @@ public partial class MainWindowViewModel : ViewModelBase
     /// </summary>
     [ObservableProperty]
     private object? contentView;
+
+    /// <summary>
+    /// 打开购买页（BuyViewModel.ToPage 决定默认标签）
+    /// </summary>
+    public void ToBuy()
+    {
+        ContentView = new BuyView(new BuyViewModel());
+    }
 }

@@ -1,4 +1,5 @@
 using System.Windows;
+using CommunityToolkit.Mvvm.Input;
 using ZalveLix.Models;
 using ZalveLix.Views;
 using System;

@@ -1,6 +1,7 @@
 using System.Net.Http.Headers;
 using ZalveLix.Business;
 using ZalveLix.Models;
+using ZalveLix.ViewModels.CloudPhone;
 
 namespace ZalveLix
 {
@@ -44,7 +45,7 @@ namespace ZalveLix
         /// <summary>
         /// 去重后的套餐类型（每个套餐类型取第一项）
         /// </summary>
-        public static List<MealIconModel> MealIconListDistinct { get; private set; } = [];
+        public static List<MealIconInfoViewModel> MealIconListDistinct { get; private set; } = [];
 
         /// <summary>
         /// 加载套餐类型列表
@@ -56,7 +57,7 @@ namespace ZalveLix
             if (list == null) return;
             MealIconList = list;
             MealIconDictionary = list.GroupBy(x => x.phoneType).ToDictionary(x => x.Key, x => x.ToList());
-            MealIconListDistinct = list.DistinctBy(x => x.phoneType).ToList();
+            MealIconListDistinct = list.DistinctBy(x => x.phoneType).Select(x => new MealIconInfoViewModel(x)).ToList();
         }
     }
 }
