@@ -351,7 +351,7 @@ namespace ZalveLix.Foundation.External
                 CurrentRoundTripTime = latency,
                 FrameWidth = videoWidth,
                 FrameHeight = videoHeight,
-                FramesPerSecond = packetLoss,
+                FramesPerSecond = frameRate,
                 PreReceive = bitrate
             });
         }

@@ -1,0 +1,93 @@
+// 替身：厂商云手机串流 SDK（PaaSSdk）的 ClientManager；替身里的云机实例（CloudPhoneDevice）也记在这里。
+using System.Collections.Concurrent;
+using System.Text;
+
+namespace PaaSSdk;
+
+/// <summary>
+/// SDK 全局管理：已创建的客户端与各云机实例
+/// </summary>
+public static class ClientManager
+{
+    private static readonly ConcurrentDictionary<string, CloudPhoneDevice> devices = new();
+
+    internal static readonly ConcurrentDictionary<PaaSClient, byte> Clients = new();
+
+    /// <summary>
+    /// 按实例 ID 取云机（没有则按默认屏幕新建）
+    /// </summary>
+    public static CloudPhoneDevice Device(string instanceId) => devices.GetOrAdd(instanceId, id => new CloudPhoneDevice(id));
+
+    /// <summary>
+    /// 按云机上的路径找文件
+    /// </summary>
+    internal static byte[]? FindFile(string remotePath)
+    {
+        foreach (var device in devices.Values)
+        {
+            lock (device)
+            {
+                if (device.Files.TryGetValue(remotePath, out var data))
+                {
+                    return data;
+                }
+            }
+        }
+        return null;
+    }
+
+    /// <summary>
+    /// 关闭全部客户端的串流与预览
+    /// </summary>
+    public static void Shutdown()
+    {
+        foreach (var client in Clients.Keys.ToList())
+        {
+            client.Dispose();
+        }
+    }
+}
+
+/// <summary>
+/// 一台云机实例的状态：屏幕、已装应用、输入、剪贴板、存储
+/// </summary>
+public sealed class CloudPhoneDevice(string instanceId)
+{
+    public string InstanceId { get; } = instanceId;
+
+    public int Width { get; set; } = 720;
+
+    public int Height { get; set; } = 1280;
+
+    public int Density { get; set; } = 320;
+
+    /// <summary>
+    /// 已安装的应用：包名 → 应用名
+    /// </summary>
+    public Dictionary<string, string> Apps { get; } = new();
+
+    public HashSet<string> Running { get; } = new();
+
+    public string? Foreground { get; set; }
+
+    public string Clipboard { get; set; } = "";
+
+    /// <summary>
+    /// 输入框收到的文字
+    /// </summary>
+    public StringBuilder Text { get; } = new();
+
+    /// <summary>
+    /// 收到的按键、触控等输入（如 "key 3"）
+    /// </summary>
+    public List<string> Input { get; } = new();
+
+    public bool KeyboardPassthrough { get; set; }
+
+    public HashSet<string> Topics { get; } = new();
+
+    /// <summary>
+    /// 云机存储：路径 → 内容
+    /// </summary>
+    public Dictionary<string, byte[]> Files { get; } = new();
+}
