@@ -363,7 +363,7 @@ public class PaaSClient : IDisposable
         string json;
         lock (device)
         {
-            json = JsonSerializer.Serialize(device.Apps.Select(x => new { packageName = x.Key, label = x.Value }));
+            json = JsonSerializer.Serialize(device.Apps.Select(x => new { packageName2 = x.Key, label = x.Value }));
         }
         Fire(() => OnGetAllAppListResponse(instanceId, 0, "", json));
     }
