@@ -1,19 +1,33 @@
 using System.Net;
 using System.Net.Sockets;
+using System.Net.WebSockets;
+using System.Text;
+using Microsoft.AspNetCore.Builder;
 using PaaSSdk;
+using WatsonWebsocket;
+using ZalveLix.Business;
 using ZalveLix.Foundation.External;
 using ZalveLix.Models;
+using ZalveLix.Stubs.CloudServer;
 using static ZalveLix.Models.PaasConnectInfoModel;
 
 namespace ZalveLix.Tests;
 
-public class StreamTests
+/// <summary>
+/// 串流层：PaaSMediaStream 经 SDK 替身，NetworkSpeed，WatsonWsClient 连服务替身的业务通道
+/// </summary>
+public class StreamTests : IAsyncLifetime
 {
+    private WebApplication server = null!;
+
+    public async Task InitializeAsync() => (server, ApiUri.Base) = await CloudServer.StartAsync();
+
+    public async Task DisposeAsync() => await server.DisposeAsync();
+
     private static int ClosedPort()
     {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        var listener = Listen();
+        var port = Port(listener);
         listener.Stop();
         return port;
     }
@@ -25,17 +39,17 @@ public class StreamTests
         return listener;
     }
 
+    private static int Port(TcpListener listener) => ((IPEndPoint)listener.LocalEndpoint).Port;
+
     [Fact]
     public async Task FastestConnectionIsTheOpenPortOrNone()
     {
         var open = Listen();
         try
         {
-            var port = ((IPEndPoint)open.LocalEndpoint).Port;
             var closed = $"127.0.0.1:{ClosedPort()}";
-
-            var fastest = await NetworkSpeed.GetFastestConnectionAsync([closed, $"127.0.0.1:{port}"], 1000);
-            Assert.Equal($"127.0.0.1:{port}", fastest?.Endpoint);
+            var fastest = await NetworkSpeed.GetFastestConnectionAsync([closed, $"127.0.0.1:{Port(open)}"], 1000);
+            Assert.Equal($"127.0.0.1:{Port(open)}", fastest?.Endpoint);
 
             Assert.Null(await NetworkSpeed.GetFastestConnectionAsync([closed, ""], 1000));
         }
@@ -45,40 +59,21 @@ public class StreamTests
         }
     }
 
-    private static CloudPhoneModel PaaSPhone(string instanceId, params int[] forwardPorts) => new()
-    {
-        id = 1,
-        paasConnectInfo = new PaasConnectInfoModel
-        {
-            instanceInfo = new PaasInstanceInfo
-            {
-                forwardServer = forwardPorts.Select(x => new PaasForwardServer { publicIp = $"127.0.0.1:{x}" }).ToList(),
-            },
-            vclustersPaasStreamToken = new PaasStreamToken
-            {
-                instanceId = instanceId,
-                ip = "127.0.0.1",
-                token = "stream",
-                signalInfo = new PaasSignalInfo { signalTcp = "127.0.0.1:1" },
-            },
-            vclustersPaasControlToken = new PaasControlToken { token = "control" },
-        },
-    };
-
     [Fact]
     public async Task PaaSStreamConnectsThroughTheReachableForwardServer()
     {
-        ApiUri.Base = $"http://127.0.0.1:{ClosedPort()}/";
+        var phone = (await VLogic.GetRbd2(1002))!.As()!;
+        var instanceId = phone.paasConnectInfo!.vclustersPaasStreamToken!.instanceId!;
+        var device = ClientManager.Device(instanceId);
         var open = Listen();
         var stream = new PaaSMediaStream();
         try
         {
-            var instanceId = Guid.NewGuid().ToString("N");
-            var device = ClientManager.Device(instanceId);
-            var phone = PaaSPhone(instanceId, ClosedPort(), ((IPEndPoint)open.LocalEndpoint).Port);
+            phone.paasConnectInfo.instanceInfo!.forwardServer =
+                [new PaasForwardServer { publicIp = $"127.0.0.1:{ClosedPort()}" }, new PaasForwardServer { publicIp = $"127.0.0.1:{Port(open)}" }];
 
             // 连接信息不全：不设置，Start 返回 -2 且状态为失败
-            var control = phone.paasConnectInfo!.vclustersPaasControlToken;
+            var control = phone.paasConnectInfo.vclustersPaasControlToken;
             phone.paasConnectInfo.vclustersPaasControlToken = null;
             await stream.SetWebRtcInfo(phone);
             Assert.Equal(-2, stream.Start(0));
@@ -88,12 +83,12 @@ public class StreamTests
             await stream.SetWebRtcInfo(phone);
 
             var states = new List<PaaSMediaStreamState>();
-            var connected = new TaskCompletionSource();
+            var settled = new TaskCompletionSource();
             var stats = new TaskCompletionSource<WebRtcParams>();
             stream.ConnectStatus = x =>
             {
                 lock (states) states.Add(x);
-                if (x != PaaSMediaStreamState.Connecting) connected.TrySetResult();
+                if (x != PaaSMediaStreamState.Connecting) settled.TrySetResult();
             };
             stream.StreamStatus = x => stats.TrySetResult(x);
 
@@ -101,8 +96,9 @@ public class StreamTests
             stream.Home();
             stream.GetStreamStatus();
 
+            // 控制服务器取的是连得上的转发服务器，否则连不上而失败
             Assert.Equal(0, stream.Start(0));
-            await connected.Task.WaitAsync(TimeSpan.FromSeconds(10));
+            await settled.Task.WaitAsync(TimeSpan.FromSeconds(10));
             lock (states) Assert.Equal([PaaSMediaStreamState.Connecting, PaaSMediaStreamState.Connected], states);
             Assert.False(stats.Task.IsCompleted);
             lock (device) Assert.Empty(device.Input);
@@ -121,5 +117,32 @@ public class StreamTests
             stream.Dispose();
             open.Stop();
         }
+    }
+
+    [Fact]
+    public async Task WatsonClientTalksToTheBusinessChannel()
+    {
+        var phone = (await VLogic.GetRbd2(1001))!.As()!;
+        using var client = new WatsonWsClient(new Uri($"ws://{phone.internetHttp}/businessChannel?cardIp={phone.localIp}&token={phone.cardToken}&type=business"));
+        var reply = new TaskCompletionSource<MessageReceivedEventArgs>();
+        client.MessageReceived += (_, e) => reply.TrySetResult(e);
+        client.ConfigureOptions(options => options.KeepAliveInterval = TimeSpan.FromSeconds(2));
+
+        await client.StartAsync();
+        Assert.True(client.Connected);
+        Assert.True(await client.SendAsync("""{"taskId":"t1","type":"huntAppList"}"""));
+
+        var e = await reply.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        Assert.Equal(WebSocketMessageType.Text, e.MessageType);
+        var apps = Encoding.UTF8.GetString(e.Data).As<List<AppPackageModel>>("data")!;
+        Assert.Equal("com.zl.browser", Assert.Single(apps).PackageName);
+
+        client.Stop();
+        Assert.False(client.Connected);
+        Assert.False(await client.SendAsync("{}"));
+
+        using var refused = new WatsonWsClient(new Uri($"ws://{phone.internetHttp}/businessChannel?cardIp={phone.localIp}&token=wrong"));
+        await refused.StartAsync();
+        Assert.False(refused.Connected);
     }
 }

@@ -1,6 +1,6 @@
 // 替身：厂商云手机串流 SDK（PaaSSdk）的 PaaSClient，只含本项目重写的回调和调用的方法。
-// 它是渲染器与设备：串流连接到控制服务器（TCP），连上即报已连接和首帧，对端断开报断开；
-// 不解码也不画视频。截图、预览回所要尺寸的空白图；应用、输入、剪贴板作用于 ClientManager 里的云机实例。
+// 它是渲染器与设备：开始串流时以 TCP 连信令服务器和控制服务器（控制服务器地址不带端口时只连信令服务器），
+// 都连上即报已连接和首帧，连不上报失败；不解码也不画视频。截图、预览回所要尺寸的空白图；应用、输入、剪贴板作用于 ClientManager 里的云机实例。
 using System.Net.Sockets;
 using System.Text.Json;
 
@@ -17,7 +17,6 @@ public class PaaSClient : IDisposable
     private sealed class Session
     {
         public required CloudPhoneDevice Device { get; init; }
-        public readonly TcpClient Tcp = new();
         public readonly CancellationTokenSource Cts = new();
         public bool Connected;
         public int Width, Height, Fps, Orientation;
@@ -70,19 +69,25 @@ public class PaaSClient : IDisposable
     #region 串流
 
     /// <summary>
-    /// 开始串流：异步连接控制服务器，结果经 OnConnectionStatusChanged 回报。返回 0 表示已发起。
+    /// 开始串流：异步连接信令服务器（及带端口的控制服务器），结果经 OnConnectionStatusChanged 回报。返回 0 表示已发起。
     /// </summary>
     public int StartStream(string signalServer, IceAddressInfo ice, string instanceId, StreamFormat format,
         int width, int height, int fps, int videoQuality, int audio, int microphone, int camera,
         string videoToken, nint hwnd, string controlServer, string internalIp, string controlToken)
     {
-        if (string.IsNullOrWhiteSpace(instanceId) || width <= 0 || height <= 0 || fps <= 0)
+        if (string.IsNullOrWhiteSpace(instanceId) || string.IsNullOrWhiteSpace(controlServer) || width <= 0 || height <= 0 || fps <= 0)
         {
             return -2;
         }
-        if (!TryEndpoint(controlServer, out var host, out var port))
+        var endpoints = new List<(string host, int port)>();
+        if (!TryEndpoint(signalServer, out var host, out var port))
         {
             return -2;
+        }
+        endpoints.Add((host, port));
+        if (TryEndpoint(controlServer, out host, out port))
+        {
+            endpoints.Add((host, port));
         }
 
         var s = new Session { Device = ClientManager.Device(instanceId), Width = width, Height = height, Fps = fps };
@@ -99,19 +104,21 @@ public class PaaSClient : IDisposable
             session = s;
         }
 
-        _ = Task.Run(() => ConnectAsync(s, host, port));
+        _ = Task.Run(() => ConnectAsync(s, endpoints));
         return 0;
     }
 
-    private async Task ConnectAsync(Session s, string host, int port)
+    private async Task ConnectAsync(Session s, List<(string host, int port)> endpoints)
     {
         var watch = System.Diagnostics.Stopwatch.StartNew();
         try
         {
-            using (var timeout = CancellationTokenSource.CreateLinkedTokenSource(s.Cts.Token))
+            using var timeout = CancellationTokenSource.CreateLinkedTokenSource(s.Cts.Token);
+            timeout.CancelAfter(TimeSpan.FromSeconds(3));
+            foreach (var (host, port) in endpoints)
             {
-                timeout.CancelAfter(TimeSpan.FromSeconds(3));
-                await s.Tcp.ConnectAsync(host, port, timeout.Token);
+                using var tcp = new TcpClient();
+                await tcp.ConnectAsync(host, port, timeout.Token);
             }
         }
         catch (Exception ex)
@@ -130,26 +137,10 @@ public class PaaSClient : IDisposable
                 return;
             }
             s.Connected = true;
-            s.LatencyMs = watch.ElapsedMilliseconds;
+            s.LatencyMs = watch.ElapsedMilliseconds / endpoints.Count;
         }
         OnConnectionStatusChanged(CloudPhoneConnectState.kConnectionConnected, "");
         OnFirstFrameRendered();
-
-        var buffer = new byte[4096];
-        try
-        {
-            var stream = s.Tcp.GetStream();
-            while (await stream.ReadAsync(buffer, s.Cts.Token) > 0)
-            {
-            }
-        }
-        catch
-        {
-        }
-        if (Detach(s))
-        {
-            OnConnectionStatusChanged(CloudPhoneConnectState.kConnectionDisconnected, "");
-        }
     }
 
     /// <summary>
@@ -166,7 +157,6 @@ public class PaaSClient : IDisposable
             session = null;
         }
         s.Cts.Cancel();
-        s.Tcp.Dispose();
         return true;
     }
 
