@@ -10,6 +10,14 @@ namespace ZalveLix.ViewModels;
 public partial class MainWindowViewModel : ViewModelBase
 {
     /// <summary>
+    /// 打开文件页（上传文件）
+    /// </summary>
+    public void ToUpload()
+    {
+        ContentView = new Views.CloudPhone.FileView();
+    }
+
+    /// <summary>
     /// 当前内容页
     /// </summary>
     [ObservableProperty]

@@ -2,6 +2,7 @@
 // It answers every endpoint VLogic calls from in-memory state seeded from seed.json, doing the plain work
 // each one names, and hosts the websocket channels whose links it hands out (business channel, group control).
 // It is not a rebuild of the service: billing is not here and nothing in it decides that a purchase is paid.
+// It also stands in for the file server that uploads go to (ZALVELIX_FILE_SERVER points at it: /file/upload).
 using System.Net.WebSockets;
 using System.Security.Cryptography;
 using System.Text;
@@ -9,6 +10,7 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using Microsoft.AspNetCore.Hosting.Server;
 using Microsoft.AspNetCore.Hosting.Server.Features;
+using Microsoft.AspNetCore.Mvc;
 
 namespace ZalveLix.Stubs.CloudServer;
 
@@ -220,6 +222,20 @@ public static class CloudServer
         app.MapGet("/file/list", (int fileType, int page, int limit) =>
         {
             lock (s) return Page(s.files.Where(f => fileType == 0 || f.fileType == fileType), page, limit);
+        });
+        // The file server (ZALVELIX_FILE_SERVER points here): an upload joins the file list.
+        app.MapPost("/file/upload", [DisableRequestSizeLimit, RequestFormLimits(MultipartBodyLengthLimit = long.MaxValue)] async (HttpRequest req) =>
+        {
+            if (string.IsNullOrEmpty(req.Headers["AccessKey"])) return Results.Unauthorized();
+            var file = req.HasFormContentType ? (await req.ReadFormAsync()).Files.GetFile("file") : null;
+            if (file == null || file.Length == 0) return Fail(1, "文件为空");
+            var suffix = Path.GetExtension(file.FileName).ToLowerInvariant();
+            lock (s)
+            {
+                var item = new FileItem { id = s.files.Select(f => f.id).DefaultIfEmpty().Max() + 1, fileName = file.FileName, suffix = suffix, fileType = suffix == ".apk" ? 1 : 2 };
+                s.files.Add(item);
+                return Ok(item);
+            }
         });
         app.MapPost("/file/push", (PushBody b) =>
         {

@@ -117,7 +117,7 @@ public class BusinessTests : IAsyncLifetime
     public async Task ChangesADeviceOnlyWhenNothingIsLeftToPay()
     {
         await V.LoadMealIcon();
-        Assert.Equal(["A1", "B2"], V.MealIconListDistinct.Select(x => x.phoneType));
+        Assert.Equal(["A1", "B2"], V.MealIconListDistinct.Select(x => x.Info.phoneType));
         Assert.Equal(2, V.MealIconDictionary["A1"].Count);
         var products = (await VLogic.GetChangePackageList([1001]))!.SelectMany(x => x.mealUpgradeProductVOList!).ToList();
 

@@ -102,7 +102,7 @@ namespace ZalveLix
             get
             {
                 #region [ C# 正式地址 ]
-                string str = "http://file.cloudservice.example:8210/";
+                string str = Environment.GetEnvironmentVariable("ZALVELIX_FILE_SERVER") ?? "http://file.cloudservice.example:8210/";
                 #endregion
 
                 return str;

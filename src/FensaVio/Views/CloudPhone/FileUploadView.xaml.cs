@@ -14,5 +14,13 @@ namespace ZalveLix.Views.CloudPhone
             this.DataContext = vm;
             this.InitializeComponent();
         }
+
+        private ViewModels.CloudPhone.FileUploadViewModel VM => (ViewModels.CloudPhone.FileUploadViewModel)DataContext;
+
+        private void ChooseFiles_Click(object sender, RoutedEventArgs e) => VM.ChooseFiles();
+
+        private void ShowRules_Click(object sender, RoutedEventArgs e) => VM.ShowRules();
+
+        private void Close_Click(object sender, RoutedEventArgs e) => VM.Close();
     }
 }

@@ -11,6 +11,16 @@ namespace ZalveLix.Views.CloudPhone
         public FileView()
         {
             this.InitializeComponent();
+            DataContext = ViewModel;
+            ViewModel.View = this;
         }
+
+        public ViewModels.CloudPhone.FileViewModel ViewModel { get; } = new();
+
+        private void UserControl_Loaded(object sender, RoutedEventArgs e) => ViewModel.Loaded();
+
+        private void Upload_Click(object sender, RoutedEventArgs e) => ViewModel.Upload();
+
+        private void Back_Click(object sender, RoutedEventArgs e) => ViewModel.Back();
     }
 }

@@ -18,4 +18,6 @@ public partial class PhoneParameterDetailView : UserControl
         vm.View = this;
         this.InitializeComponent();
     }
+
+    private void Close_Click(object sender, System.Windows.RoutedEventArgs e) => ViewModel.Close();
 }
