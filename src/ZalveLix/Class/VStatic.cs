@@ -8,7 +8,7 @@ namespace ZalveLix
         /// <summary>
         /// 对集合中每一项执行操作
         /// </summary>
-        public static void ForEach<T>(IEnumerable<T> source, Action<T> action)
+        public static void ForEach<T>(this IEnumerable<T> source, Action<T> action)
         {
             foreach (var item in source)
             {
