@@ -16,6 +16,13 @@ namespace ZalveLix
             Title = VConst.ProductName;
             VM = new MainWindowViewModel { View = this };
             DataContext = VM;
+            VM.ToCloudPhone();
         }
+
+        private void CloudPhone_Click(object sender, RoutedEventArgs e) => VM.ToCloudPhone();
+
+        private void Upload_Click(object sender, RoutedEventArgs e) => VM.ToUpload();
+
+        private void Buy_Click(object sender, RoutedEventArgs e) => VM.ToBuy();
     }
 }

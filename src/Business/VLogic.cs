@@ -94,6 +94,19 @@ public static class VLogic
     public static ValueTask<ApiResult?> SelectReplaceCloud(List<long> ids, long mealId, int isSyncData, int reason) =>
         Post<ApiResult>(ApiUri.SelectReplaceCloud, new { ids, mealId, isSyncData, reason });
 
+    /// <summary>
+    /// 更换设备失败后处理
+    /// </summary>
+    /// <param name="failOperationType">2 重新更换设备 11 恢复云手机</param>
+    public static ValueTask<ApiResult?> DeviceChangeRetry(long userCardId, int failOperationType) =>
+        Post<ApiResult>(ApiUri.DeviceChangeRetry, new { userCardId, failOperationType });
+
+    /// <summary>
+    /// 取消更换设备（数据迁移中）
+    /// </summary>
+    public static ValueTask<ApiResult?> DeviceChangeCancel(long userCardId) =>
+        Post<ApiResult>(ApiUri.DeviceChangeCancel, new { userCardId });
+
     #endregion
 
     #region 分组
@@ -135,7 +148,7 @@ public static class VLogic
     /// <summary>
     /// 批量应用操作
     /// </summary>
-    /// <param name="operationType">1安装 2打开 3卸载</param>
+    /// <param name="operationType">1启动 2停止 3卸载</param>
     public static ValueTask<ApiResult?> ClientBatchOperationApp(List<long> userCardIds, string packageName, int operationType) =>
         Post<ApiResult>(ApiUri.ClientBatchOperationApp, new { userCardIds, packageName, operationType });
 

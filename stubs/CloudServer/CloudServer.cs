@@ -159,6 +159,30 @@ public static class CloudServer
             });
         });
 
+        // a change that failed (12): 2 moves the data again, 11 gives the phone back on a clean device
+        app.MapPost("/cloudPhone/replaceRetry", (RetryBody b) =>
+        {
+            lock (s)
+            {
+                if (s.Find(b.userCardId) is not { } p) return Fail(1, "云机不存在");
+                if (p.businessStatus != 12 || b.failOperationType is not (2 or 11)) return Fail(1, "设备当前状态不支持该操作");
+                if (b.failOperationType == 2) Later(p, 11);
+                else s.NewDevice(p);
+                return Ok();
+            }
+        });
+        // a change still moving data (11) stops there: the phone keeps its new device
+        app.MapPost("/cloudPhone/replaceCancel", (CardBody b) =>
+        {
+            lock (s)
+            {
+                if (s.Find(b.userCardId) is not { } p) return Fail(1, "云机不存在");
+                if (p.businessStatus != 11) return Fail(1, "设备不在更换中");
+                p.businessStatus = 0;
+                return Ok();
+            }
+        });
+
         // ---- groups ----
         app.MapGet("/group/list", () => { lock (s) return Ok(s.groups); });
         app.MapPost("/group/add", (GroupBody b) =>
@@ -212,8 +236,8 @@ public static class CloudServer
                 foreach (var p in list)
                 {
                     var installed = p.apps.FirstOrDefault(a => a.packageName == b.packageName);
-                    if (b.operationType == 1 && installed == null) p.apps.Add(new App { packageName = b.packageName, appName = b.packageName });
-                    if (b.operationType == 2 && installed != null) p.openedApp = b.packageName;
+                    if (b.operationType == 1 && installed != null) p.openedApp = b.packageName;
+                    if (b.operationType == 2 && p.openedApp == b.packageName) p.openedApp = null;
                     if (b.operationType == 3 && installed != null) p.apps.Remove(installed);
                 }
                 return Ok();
@@ -520,6 +544,8 @@ public record IdBody(long id);
 public record NameBody(long id, string diskName);
 public record GroupBody(int id, string? groupName, int groupId, long[]? ids);
 public record ReplaceBody(long[] ids, long mealId, int isSyncData, int reason);
+public record RetryBody(long userCardId, int failOperationType);
+public record CardBody(long userCardId);
 public record AppBody(long[] userCardIds, string packageName, int operationType);
 public record PushBody(long[] fileIds, long[] userCardIds);
 public record PushQueryBody(long[]? fileIds, int page, int limit);

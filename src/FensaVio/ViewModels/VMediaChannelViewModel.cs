@@ -1,7 +1,6 @@
 using BY;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using Flurl.Http;
 using Newtonsoft.Json.Linq;
 using System;
 using System.Net.Http;

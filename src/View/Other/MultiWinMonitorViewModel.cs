@@ -12,7 +12,6 @@ using System.Windows.Controls;
 using System.Windows.Media.Animation;
 using System.Windows.Shapes;
 using CommunityToolkit.Mvvm.ComponentModel;
-using GongSolutions.Wpf.DragDrop;
 using Serilog;
 using ZalveLix.Business;
 using ZalveLix.Foundation;

@@ -18,7 +18,7 @@ namespace ZalveLix.ViewModels.CloudPhone
 {
     public partial class MultiWinMonitorViewModel : ViewModelBase
     {
-        private async void SetMainSyncOp(MachineMonitorItemViewModel vm, bool isCheckPaas = true)
+        public async void SetMainSyncOp(MachineMonitorItemViewModel vm, bool isCheckPaas = true)
         {
             // 2025/9/18新增：执行同步操作时防止多个设备选中主控同步，这里要根据paas主控来判断
             if (MainMonitorSyncVM != vm)

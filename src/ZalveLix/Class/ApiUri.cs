@@ -58,6 +58,8 @@ public static class ApiUri
     public static string PhoneMealBatchSwitch => Base + "meal/batchSwitch";
     public static string ChangePackageList => Base + "meal/changePackageList";
     public static string SelectReplaceCloud => Base + "cloudPhone/replace";
+    public static string DeviceChangeRetry => Base + "cloudPhone/replaceRetry";
+    public static string DeviceChangeCancel => Base + "cloudPhone/replaceCancel";
 
     // 群控
     public static string MultiControlStart => Base + "multiControl/start";

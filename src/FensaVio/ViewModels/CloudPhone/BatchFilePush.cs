@@ -127,6 +127,7 @@ public partial class BatchFilePushViewModel : ViewModelBase
 		}
 
 		FileInfoList.Clear();
+		SelectedCount = 0;
 		var list = res.As()?.list ?? [];
 		FileInfoList.Insert(0, new BatchFilePushItemViewModel(new()
 		{

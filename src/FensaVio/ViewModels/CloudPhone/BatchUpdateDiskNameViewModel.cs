@@ -78,7 +78,7 @@ public partial class BatchUpdateDiskNameViewModel : ViewModelBase
 			return;
 		}
 
-		var result = await VLogic.UpdateDiskNameList([.. PhoneModels]);
+		var result = await VLogic.UpdateDiskNameList(PhoneModels.Select(x => (x.Phone.id, x.ReDiskName)));
 		if (result?.IsSuccess == true)
 		{
 			Window.DialogResult = true;

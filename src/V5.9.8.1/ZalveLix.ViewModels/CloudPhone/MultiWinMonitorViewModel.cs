@@ -1,8 +1,5 @@
 using CommunityToolkit.Mvvm.Input;
 using CommunityToolkit.Mvvm.Messaging;
-using Downloader;
-using GongSolutions.Wpf.DragDrop;
-using GongSolutions.Wpf.DragDrop.Utilities;
 using Microsoft.Web.WebView2.Core;
 using Serilog;
 using Serilog.Formatting.Json;
@@ -15,19 +12,11 @@ using System.Net.Http;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using ZalveLix.Foundation.Utils.HttpClient;
-using HttpClient = ZalveLix.Foundation.Utils.HttpClient.HttpClient;
 using ZalveLix.Models;
 using ZalveLix.WindowViews;
 using ZalveLix.ViewModels;
-using ZalveLix.ViewModels.CloudPhoneInfo;
-using ZalveLix.WindowViews.CloudPhone;
 using ZalveLix.Business;
-using ZalveLix.Business.Models.Out;
-using ZalveLix.Business.Models.WebSocket;
 using ZalveLix.Foundation.Enums;
-using ZalveLix.Models.Out;
-using ZalveLix.Models.WebSocket;
 
 namespace ZalveLix.ViewModels.CloudPhone;
 
@@ -78,7 +67,7 @@ public partial class MultiWinMonitorViewModel : ViewModelBase
             {
                 monitorItem.BusinessStatus11Button = phone.businessStatus == 11 ? Visibility.Visible : Visibility.Hidden;
                 monitorItem.BusinessStatus12Button = phone.businessStatus == 12 ? Visibility.Visible : Visibility.Hidden;
-                var task = monitorItem.Refresh();
+                var task = monitorItem.Refresh(false);
                 if (!task.IsCompletedSuccessfully)
                     refreshTasks.Add(task.AsTask());
             }
@@ -108,7 +97,7 @@ public partial class MultiWinMonitorViewModel : ViewModelBase
         monitorItem.ConfigureSizeBatch(itemW, itemH, square, margin, tbH, sizeH, ItemViewSizeMode);
         if (!monitorItem.IsSynchronize)
         {
-            monitorItem.ConfigureSelectionBatch(BatchModeChecked, SyncOperateAllEnabled);
+            monitorItem.ConfigureSelectionBatch(BatchModeChecked, SyncOperateAllEnabled, PhoneSelectedList.ContainsKey(monitorItem.Id));
         }
     }
 

@@ -23,7 +23,7 @@ public partial class MultiWinMonitorViewModel : ViewModelBase
 
     private static readonly ConcurrentQueue<string> Commands = new();
 
-    private static readonly ConcurrentQueue<(int type, int id, string cmd, int x1, int y1, int x2, int y2, (int, int) r)> PaasCommands = new();
+    private static readonly ConcurrentQueue<(int op, int keyCode, string text, int action, int x, int y, int w, int h, int id)> PaasCommands = new();
 
     private class ConnectionState
     {
@@ -46,7 +46,7 @@ public partial class MultiWinMonitorViewModel : ViewModelBase
     /// <summary>
     /// 获取云机声卡挂载状态
     /// </summary>
-    private async void GetPhoneVolumeState()
+    public async void GetPhoneVolumeState()
     {
         BatchOpPopup = false;
         if (!SelectTipsAndBatch()) return;

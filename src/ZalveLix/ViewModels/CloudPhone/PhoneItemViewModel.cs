@@ -2,10 +2,6 @@ using System.Windows;
 using CommunityToolkit.Mvvm.ComponentModel;
 using ZalveLix.Foundation.External;
 using ZalveLix.Models;
-using ZalveLix.Services;
-using ZalveLix.Foundation.Logger;
-using ZalveLix.Foundation.Util;
-using ZalveLix.ViewModels.CloudPhone.Components;
 
 namespace ZalveLix.ViewModels.CloudPhone;
 

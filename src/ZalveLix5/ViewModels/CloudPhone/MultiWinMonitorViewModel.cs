@@ -15,16 +15,10 @@ using ZalveLix.Business;
 using ZalveLix.Foundation;
 using ZalveLix.Foundation.Enums;
 using ZalveLix.Foundation.External;
-using ZalveLix.Foundation.Ioc;
 using ZalveLix.Models;
-using ZalveLix.ViewModels.CloudPhone.Audio;
-using ZalveLix.ViewModels.CloudPhone.Console;
-using ZalveLix.ViewModels.Enum;
-using ZalveLix.ViewModels.Settings;
 using ZalveLix.Views;
 using ZalveLix.Views.CloudPhone;
 using ZalveLix.WindowViews;
-using Size = ZalveLix.Foundation.Enums.Size;
 
 namespace ZalveLix.ViewModels.CloudPhone
 {

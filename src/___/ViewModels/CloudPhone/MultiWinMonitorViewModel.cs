@@ -1,6 +1,3 @@
-using Domain.Win32;
-using Hardcodet.Wpf;
-using QRCoder;
 using Serilog;
 using System.Collections.Concurrent;
 using System.Collections.Immutable;
@@ -10,15 +7,8 @@ using System.IO;
 using System.Windows;
 using System.Windows.Input;
 using ZalveLix.Business;
-using ZalveLix.CustomControls;
-using ZalveLix.CustomControls.Miscellaneous;
-using ZalveLix.Features.Initiate;
-using ZalveLix.Foundation.Helpers;
-using ZalveLix.Infra.ViewModels;
 using ZalveLix.Models;
-using ZalveLix.ViewModels.Account;
-using static ZalveLix.Domain.CustomizeUserEvent;
-using static ZalveLix.Foundation.Enums;
+using ZalveLix.Foundation.Enums;
 
 namespace ZalveLix.ViewModels.CloudPhone;
 

@@ -118,7 +118,7 @@ public partial class FilePushViewModel : ViewModelBase
        .ToList();
 
         Phones = PhoneList
-            .AddRange();
+            .ToObservableCollection();
     }
 
     /// <summary>
@@ -287,7 +287,7 @@ public partial class FilePushViewModel : ViewModelBase
 
         if (CurrentMeal == null || CurrentMeal.Info.phoneType == "-99")
         {
-            Phones = list.AddRange();
+            Phones = list.ToObservableCollection();
         }
         else
         {

@@ -14,18 +14,13 @@ using System.Windows;
 using System.Windows.Threading;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using ZalveLix.Apis.AideDeck;
-using ZalveLix.Apis.CloudPhone;
-using ZalveLix.Apis.CloudPhone.FileTransfer;
 using ZalveLix.Business;
 using ZalveLix.Foundation;
 using ZalveLix.Foundation.Controls;
 using ZalveLix.Foundation.Enums;
 using ZalveLix.Foundation.Extensions;
 using ZalveLix.Models;
-using ZalveLix.ViewModels.Apps.AidePortal;
 using ZalveLix.WindowViews;
-using ZalveLix.WindowViews.CloudPhone;
 using static ZalveLix.Business.VLogic;
 
 namespace ZalveLix.ViewModels.CloudPhone

@@ -1,4 +1,3 @@
-using GongSolutions.Wpf.DragDrop;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -15,16 +14,12 @@ using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Media.Effects;
 using ZalveLix.Business;
-using ZalveLix.Controls;
 using ZalveLix.Foundation;
 using ZalveLix.Foundation.Extensions;
-using ZalveLix.Global;
 using ZalveLix.Models;
-using ZalveLix.Models.CloudPhone;
 using ZalveLix.ViewModels.CloudPhone;
 using ZalveLix.Views;
 using ZalveLix.Views.CloudPhone;
-using ZalveLix.WebImageViews.CloudPhone;
 using ZalveLix.WindowViews;
 
 namespace ZalveLix.ViewModels.CloudPhone;
