@@ -29,10 +29,10 @@ public class FoundationTests
         Assert.True("012345".IsVerifyCode());
         Assert.False("12345a".IsVerifyCode());
 
-        Assert.True("192.168.1.20:8080".IsAdderss());
-        Assert.False("192.168.1.20".IsAdderss());
-        Assert.True("10.0.0.255".IsAdderss(1));
-        Assert.False("10.0.0.256".IsAdderss(1));
+        Assert.True("127.0.0.1:8080".IsAdderss());
+        Assert.False("127.0.0.1".IsAdderss());
+        Assert.True("127.0.0.255".IsAdderss(1));
+        Assert.False("127.0.0.256".IsAdderss(1));
         Assert.True(":65535".IsAdderss(2));
         Assert.False(":65536".IsAdderss(2));
 
