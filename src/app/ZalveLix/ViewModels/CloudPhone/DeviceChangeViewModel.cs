@@ -114,7 +114,7 @@ public partial class DeviceChangeViewModel : ViewModelBase
         }
 
         var apiInstructions = await instructionsTask;
-        if (apiInstructions?.IsSuccess == true)
+        if (apiInstructions.IsSuccess)
         {
             // massiveText 是完整的 html 文档字符串
             var massiveText = apiInstructions.As<string>("content");
