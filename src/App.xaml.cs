@@ -14,7 +14,11 @@ namespace ZalveLix
             Log.Logger = new LoggerConfiguration()
                 .WriteTo.File(Path.Combine(V.AppDataDir, "logs", "log-.txt"), rollingInterval: RollingInterval.Day, retainedFileCountLimit: 7)
                 .CreateLogger();
-            DispatcherUnhandledException += (_, args) => Log.Error(args.Exception, "未处理的异常");
+            DispatcherUnhandledException += (_, args) =>
+            {
+                Log.Error(args.Exception, "未处理的异常");
+                args.Handled = true;
+            };
             NativeConfig.Load();
             V.MainWindow = new MainWindow();
             MainWindow = V.MainWindow;

@@ -44,7 +44,7 @@ public class DropHandler
     private void List_PreviewMouseLeftButtonDown(object sender, MouseButtonEventArgs e)
     {
         dragItem = null;
-        if (e.OriginalSource is not DependencyObject source || FindAncestor<ButtonBase>(source) != null)
+        if (e.OriginalSource is not DependencyObject source || FindAncestor<Button>(source) != null)
         {
             return;
         }

@@ -37,7 +37,10 @@ public static class VSQLite
     private static SQLiteConnection For<T>() where T : new()
     {
         var conn = Db;
-        if (Tables.TryAdd(typeof(T), true)) conn.CreateTable<T>();
+        lock (Sync)
+        {
+            if (Tables.TryAdd(typeof(T), true)) conn.CreateTable<T>();
+        }
         return conn;
     }
 

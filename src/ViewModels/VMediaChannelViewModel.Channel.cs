@@ -278,7 +278,7 @@ public partial class VMediaChannelViewModel
         ShowStopwatch.Restart();
         try
         {
-            var mounted = await MountAsync(Phone);
+            var mounted = await MountAsync(Phone, isReload || isSwitching);
             if (attempt != connectAttempt || isClosed)
             {
                 return;
@@ -307,11 +307,11 @@ public partial class VMediaChannelViewModel
     }
 
     /// <summary>
-    /// 没有连接信息时先挂载云机（取连接地址与令牌）
+    /// 没有连接信息（或重连、切换时令牌可能已更新）时先挂载云机（取连接地址与令牌）
     /// </summary>
-    private static async Task<bool> MountAsync(CloudPhoneModel phone)
+    private static async Task<bool> MountAsync(CloudPhoneModel phone, bool force)
     {
-        if (phone.IsPaaS || !string.IsNullOrEmpty(phone.internetHttp))
+        if (!force && (phone.IsPaaS || !string.IsNullOrEmpty(phone.internetHttp)))
         {
             return true;
         }
@@ -726,6 +726,7 @@ public partial class VMediaChannelViewModel
         else if (isMultiControl)
         {
             MultiWinMonitorViewModel.AddWsCommand(new { type = "key", keyCode }.ToJson());
+            MultiWinMonitorViewModel.AddPaasCommand(1, keyCode);
         }
         else
         {
@@ -834,18 +835,22 @@ public partial class VMediaChannelViewModel
         {
             return;
         }
-        if (isMultiControl)
-        {
-            MultiWinMonitorViewModel.AddWsCommand(new { type = "paste", text }.ToJson());
-            if (ClipboardViewModel != null) ClipboardViewModel.SyncOpDeviceCount = SyncedMonitors().Count;
-        }
-        else if (mediaClient != null)
+        if (mediaClient != null)
         {
             mediaClient.SendToClipboardAndExecutePaste(text);
+        }
+        else if (isMultiControl)
+        {
+            MultiWinMonitorViewModel.AddWsCommand(new { type = "paste", text }.ToJson());
         }
         else
         {
             video?.SendText(text);
+        }
+        if (isMultiControl)
+        {
+            MultiWinMonitorViewModel.AddPaasCommand(3, text: text);
+            if (ClipboardViewModel != null) ClipboardViewModel.SyncOpDeviceCount = SyncedMonitors().Count;
         }
         VToastBox.Show2(View, "已发送到云机", 60.0, 170.0);
     }

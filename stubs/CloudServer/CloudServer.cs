@@ -256,7 +256,13 @@ public static class CloudServer
             var suffix = Path.GetExtension(file.FileName).ToLowerInvariant();
             lock (s)
             {
+                var name = Path.GetFileNameWithoutExtension(file.FileName);
                 var item = new FileItem { id = s.files.Select(f => f.id).DefaultIfEmpty().Max() + 1, fileName = file.FileName, suffix = suffix, fileType = suffix == ".apk" ? 1 : 2 };
+                if (item.fileType == 1)
+                {
+                    // No APK parsing here: the file name serves as app and package name; a push then installs it
+                    (item.appName, item.packageName) = (name, "com.upload." + name.ToLowerInvariant().Replace(' ', '_'));
+                }
                 s.files.Add(item);
                 return Ok(item);
             }
@@ -458,6 +464,7 @@ public class Phone
 {
     public long id { get; set; }
     public long userCardId => id;
+    public int opStatus => resourceStatus switch { 1 => 3, 2 => 4, _ => 0 };
     public long resourceId { get; set; }
     public string diskName { get; set; } = "";
     public int groupId { get; set; }

@@ -44,10 +44,33 @@ public partial class FileViewModel : ViewModelBase
     }
 
     /// <summary>
+    /// 按套餐类型与分组选择云机，推送选中的文件
+    /// </summary>
+    public async void Push(List<FileUploadInfoModel> list)
+    {
+        if (list.Count == 0)
+        {
+            VToastViewModel.Show("请选择要推送的文件");
+            return;
+        }
+        await V.LoadMealIcon();
+        VDialogPageView.ShowDialog(new FilePushView(new FilePushViewModel
+        {
+            FileUploadInfoModelList = list.Select(x => new FileItemViewModel(x)).ToList(),
+            Title = "推送文件",
+        }));
+    }
+
+    /// <summary>
     /// 返回
     /// </summary>
     public void Back()
     {
+        if (previousView is MultiWinMonitorView)
+        {
+            V.MainWindow.VM.ToCloudPhone();
+            return;
+        }
         V.MainWindow.VM.ContentView = previousView;
     }
 }

@@ -251,7 +251,7 @@ public partial class MultiWinMonitorView
 
     private void PhoneMoveGroup_Click(object sender, RoutedEventArgs e)
     {
-        if (ViewModel?.SingleDeviceTargetPopup is Border menu)
+        if (ViewModel?.SingleDeviceTargetPopup is { } target && FindVisualAncestor<Border>(target) is { } menu)
         {
             OnPopupItem((vm, item) => vm.PhoneOpenGroupList(item, menu));
         }

@@ -30,14 +30,14 @@ namespace ZalveLix
         public static long MillisecondTimestampUTC1970 => DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
 
         /// <summary>
-        /// 把 source 的同名可写属性值复制到 target（null 值不覆盖）
+        /// 把 source 的同名可写属性值复制到 target（null 值与本地字段 [JsonIgnore] 不覆盖）
         /// </summary>
         public static void ObjectByCopy(object target, object source)
         {
             var targetType = target.GetType();
             foreach (var p in source.GetType().GetProperties(BindingFlags.Public | BindingFlags.Instance))
             {
-                if (!p.CanRead || p.GetIndexParameters().Length > 0) continue;
+                if (!p.CanRead || p.GetIndexParameters().Length > 0 || p.IsDefined(typeof(System.Text.Json.Serialization.JsonIgnoreAttribute), true)) continue;
                 var value = p.GetValue(source);
                 if (value == null) continue;
                 var tp = targetType.GetProperty(p.Name, BindingFlags.Public | BindingFlags.Instance);

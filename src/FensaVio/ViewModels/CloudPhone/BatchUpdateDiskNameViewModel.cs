@@ -78,7 +78,7 @@ public partial class BatchUpdateDiskNameViewModel : ViewModelBase
 			return;
 		}
 
-		var result = await VLogic.UpdateDiskNameList(PhoneModels.Select(x => (x.Phone.id, x.ReDiskName)));
+		var result = await VLogic.UpdateDiskNameList([.. PhoneModels]);
 		if (result?.IsSuccess == true)
 		{
 			Window.DialogResult = true;

@@ -22,5 +22,7 @@ namespace ZalveLix.Views.CloudPhone
         private void Upload_Click(object sender, RoutedEventArgs e) => ViewModel.Upload();
 
         private void Back_Click(object sender, RoutedEventArgs e) => ViewModel.Back();
+
+        private void Push_Click(object sender, RoutedEventArgs e) => ViewModel.Push(FileList.SelectedItems.Cast<Models.FileUploadInfoModel>().ToList());
     }
 }

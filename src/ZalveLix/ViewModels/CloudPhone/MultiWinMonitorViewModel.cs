@@ -61,7 +61,7 @@ public partial class MultiWinMonitorViewModel : ViewModelBase
             item.MediaStreamClient!.ScreenShotStatus = (code, imageData) =>
             {
                 if (code != 0 || string.IsNullOrWhiteSpace(imageData)) return;
-                item.MediaStreamClient?.DownloadFile(imageData, item.PhoneVM.Phone.diskName + ".png");
+                item.MediaStreamClient?.DownloadFile(imageData, item.PhoneVM.Phone.diskName);
             };
         foreach (var item in PhoneSelectedList.Values.Where(x => x.MediaStreamClient != null))
         {
