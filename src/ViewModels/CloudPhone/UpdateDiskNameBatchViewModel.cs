@@ -37,14 +37,8 @@ public partial class UpdateDiskNameBatchViewModel : ViewModelBase
             VToastBox.Show(Window, "没有可修改名称的云机", 60, 170, 2000, VToastState.Warning);
             return;
         }
-        if (name.Length == 0)
+        if (!UpdateDiskNameViewModel.CheckName(Window, name))
         {
-            VToastBox.Show(Window, "请输入设备名称", 60, 170, 2000, VToastState.Warning);
-            return;
-        }
-        if (name.Length > 12)
-        {
-            VToastBox.Show(Window, "重命名超过字符最大限制，请删除文字", 60, 170, 2000, VToastState.Error);
             return;
         }
 

@@ -24,6 +24,24 @@ public partial class UpdateDiskNameViewModel : ViewModelBase
     [ObservableProperty]
     private string diskName = "";
 
+    /// <summary>
+    /// 设备名称校验：不能为空，不超过 12 个字符（单台与批量统一改名共用）
+    /// </summary>
+    internal static bool CheckName(Window? window, string name)
+    {
+        if (name.Length == 0)
+        {
+            VToastBox.Show(window, "请输入设备名称", 60, 170, 2000, VToastState.Warning);
+            return false;
+        }
+        if (name.Length > 12)
+        {
+            VToastBox.Show(window, "重命名超过字符最大限制，请删除文字", 60, 170, 2000, VToastState.Error);
+            return false;
+        }
+        return true;
+    }
+
     public void Close()
     {
         Window?.Close();
@@ -32,14 +50,8 @@ public partial class UpdateDiskNameViewModel : ViewModelBase
     public async void Ok()
     {
         var name = DiskName?.Trim() ?? "";
-        if (name.Length == 0)
+        if (!CheckName(Window, name))
         {
-            VToastBox.Show(Window, "请输入设备名称", 60, 170, 2000, VToastState.Warning);
-            return;
-        }
-        if (name.Length > 12)
-        {
-            VToastBox.Show(Window, "重命名超过字符最大限制，请删除文字", 60, 170, 2000, VToastState.Error);
             return;
         }
 

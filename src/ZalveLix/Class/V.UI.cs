@@ -1,7 +1,7 @@
 using System.Reflection;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Media;
+using ZalveLix.Foundation.Extensions;
 
 namespace ZalveLix
 {
@@ -53,13 +53,7 @@ namespace ZalveLix
         /// </summary>
         public static T? FindVisualChild<T>(DependencyObject? element) where T : class
         {
-            if (element == null) return null;
-            if (element is T found) return found;
-            for (int i = 0; i < VisualTreeHelper.GetChildrenCount(element); i++)
-            {
-                if (FindVisualChild<T>(VisualTreeHelper.GetChild(element, i)) is { } child) return child;
-            }
-            return null;
+            return element as T ?? UIExtension.FindVisualChildren<DependencyObject>(element!).OfType<T>().FirstOrDefault();
         }
 
         /// <summary>
