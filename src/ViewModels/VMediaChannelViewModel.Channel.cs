@@ -886,7 +886,7 @@ public partial class VMediaChannelViewModel
     /// <summary>
     /// 切换到列表中的上一台（-1）或下一台（1）可用云机
     /// </summary>
-    public void SwitchPhone(int step)
+    public async void SwitchPhone(int step)
     {
         if (isSwitching)
         {
@@ -897,13 +897,14 @@ public partial class VMediaChannelViewModel
             VToastBox.Show2(View, "同步操作中不能切换设备", 60.0, 170.0);
             return;
         }
-        var next = NextPhone(step);
-        if (next == null)
+        isSwitching = true;
+        var next = await NextPhoneAsync(step);
+        if (next == null || isClosed)
         {
-            VToastBox.Show2(View, "没有可切换的设备", 60.0, 170.0);
+            isSwitching = false;
+            if (next == null) VToastBox.Show2(View, "没有可切换的设备", 60.0, 170.0);
             return;
         }
-        isSwitching = true;
         SaveWindowData();
         Disconnect();
         Release();
@@ -928,13 +929,17 @@ public partial class VMediaChannelViewModel
         _ = ConnectAsync();
     }
 
-    private CloudPhoneModel? NextPhone(int step)
+    /// <summary>
+    /// 按切换方向找下一台可用云机：跳过过期、计时云机无时长的（与卡片打开时同样检查并提示）
+    /// </summary>
+    private async Task<CloudPhoneModel?> NextPhoneAsync(int step)
     {
         var index = PhoneList.FindIndex(x => x.id == Phone.id);
         for (int i = 1; i < PhoneList.Count; i++)
         {
             var p = PhoneList[((index + step * i) % PhoneList.Count + PhoneList.Count) % PhoneList.Count];
-            if (p.resourceStatus == 0 && p.businessStatus == 0 && !p.overdue && !V.OpenedWindows.ContainsKey(p.id))
+            if (p.resourceStatus == 0 && p.businessStatus == 0 && !p.overdue && !V.OpenedWindows.ContainsKey(p.id)
+                && await MachineMonitorItemViewModel.CheckTimeAsync(p))
             {
                 return p;
             }

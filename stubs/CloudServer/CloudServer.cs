@@ -87,6 +87,8 @@ public static class CloudServer
             lock (s)
             {
                 if (s.Find(id) is not { } p) return Fail(1, "云机不存在");
+                if (p.validTime <= 0) return Fail(1, $"云手机[{p.diskName}]已过期");
+                if (p.userCardType == 1 && p.residueTime <= 0) return Fail(1, $"云手机[{p.diskName}]没有可用时长");
                 if (p.resourceStatus != 0) return Fail(1, p.resourceStatus == 1 ? "设备维护中" : "设备故障");
                 if (p.businessStatus is 8 or 9) return Fail(1, p.businessStatus == 8 ? "设备重启中" : "设备恢复出厂中");
                 return Ok(s.Connect(p, ctx.Request.Host.Value!));
@@ -482,6 +484,7 @@ public class Phone
     public string buyVipType { get; set; } = "";
     public string androidVersion { get; set; } = "";
     public bool isPaas { get; set; }
+    public bool isWebrtc { get; set; }
     public List<App> apps { get; set; } = [];
     internal string? openedApp, localIp, cardToken, sn;
 }
@@ -585,7 +588,7 @@ public class State
         {
             p.exceptTime = now.AddHours(p.validHours).ToString("yyyy-MM-dd HH:mm:ss");
             p.ctime = now.AddDays(-p.id % 100).ToString("yyyy-MM-dd HH:mm:ss");
-            if (p.resourceStatus == 1) p.maintenanceEndTime = now.AddHours(6).ToString("yyyy-MM-dd HH:mm");
+            if (p.resourceStatus is 1 or 2) p.maintenanceEndTime = now.AddHours(6).ToString("yyyy-MM-dd HH:mm");
         }
         return state;
     }
@@ -616,7 +619,6 @@ public class State
         node["cardToken"] = p.cardToken;
         node["sn"] = p.sn;
         node["factory"] = p.isPaas ? "paas" : "zalvelix";
-        node["isWebrtc"] = false;
         if (p.isPaas)
             node["paasConnectInfo"] = JsonSerializer.SerializeToNode(new
             {

@@ -27,7 +27,7 @@ public class BusinessTests : IAsyncLifetime
     {
         var phones = await Phones();
         var groups = (await VLogic.GetMultiWindowMonitorGroupList())!.As<List<PhoneGroupModel>>("data")!;
-        Assert.Equal(6, phones.Count);
+        Assert.Equal(9, phones.Count);
         Assert.Equal(2, groups.Count);
         Assert.All(phones, p => Assert.Contains(groups, g => g.id == p.groupId));
         Assert.Equal(1, (await VLogic.GetUserCardStatusList())!.As<int>("maintenanceNumber"));

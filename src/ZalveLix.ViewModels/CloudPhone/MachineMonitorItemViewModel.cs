@@ -596,27 +596,7 @@ public partial class MachineMonitorItemViewModel : ViewModelBase
 
         if (PhoneVM.Phone.businessStatus == 12) return;
 
-        if (DateTime.TryParse(PhoneVM.Phone.exceptTime, out var _exceptTime)
-            && _exceptTime != DateTime.MinValue)
-        {
-            if ((_exceptTime - V.ServerTime).TotalSeconds <= 0)
-            {
-                VToastBox.ShowWarning($"云手机[{PhoneVM.Phone.diskName}]已过期！");
-                return;
-            }
-        }
-
-        if (PhoneVM.Phone.IsTimePhone)
-        {
-            var residue = await Http.GetAsync<ApiResult>(
-                $"{ApiUri.GetResidueTime}?userCardId={PhoneVM.Phone.id}", V.AuthorizationHeader);
-
-            if (residue.As<int>("data") <= 0)
-            {
-                VToastBox.ShowWarning($"云手机[{PhoneVM.Phone.diskName}]没有可用时长！");
-                return;
-            }
-        }
+        if (!await CheckTimeAsync(PhoneVM.Phone)) return;
 
         if (IsSynchronize && !forceNewWindow)
         {
@@ -625,6 +605,35 @@ public partial class MachineMonitorItemViewModel : ViewModelBase
         }
 
         CreateStreamWindow(PhoneVM.Phone);
+    }
+
+    /// <summary>
+    /// 检查云机是否过期、计时云机是否还有时长（不可用时提示）
+    /// </summary>
+    public static async Task<bool> CheckTimeAsync(CloudPhoneModel phone)
+    {
+        if (DateTime.TryParse(phone.exceptTime, out var _exceptTime)
+            && _exceptTime != DateTime.MinValue)
+        {
+            if ((_exceptTime - V.ServerTime).TotalSeconds <= 0)
+            {
+                VToastBox.ShowWarning($"云手机[{phone.diskName}]已过期！");
+                return false;
+            }
+        }
+
+        if (phone.IsTimePhone)
+        {
+            var residue = await Http.GetAsync<ApiResult>(
+                $"{ApiUri.GetResidueTime}?userCardId={phone.id}", V.AuthorizationHeader);
+
+            if (residue.As<int>("data") <= 0)
+            {
+                VToastBox.ShowWarning($"云手机[{phone.diskName}]没有可用时长！");
+                return false;
+            }
+        }
+        return true;
     }
 
     public void CreateStreamWindow(CloudPhoneModel phone, bool IsBatchOpenWindow = false)
