@@ -45,6 +45,16 @@ public static class CloudServer
 
     static IResult Fail(int status, string msg, object? data = null) => Results.Json(new { status, msg, data });
 
+    /// <summary>对一台云机启动(1)、停止(2)、卸载(3)应用；未安装返回 false</summary>
+    static bool AppOperate(Phone p, string packageName, int operationType)
+    {
+        if (p.apps.FirstOrDefault(a => a.packageName == packageName) is not { } installed) return false;
+        if (operationType == 1) p.openedApp = packageName;
+        else if (p.openedApp == packageName) p.openedApp = null;
+        if (operationType == 3) p.apps.Remove(installed);
+        return true;
+    }
+
     /// <summary>A device takes a batch operation only when it runs normally.</summary>
     static bool Ready(Phone p) => p.resourceStatus == 0 && p.businessStatus == 0;
 
@@ -202,6 +212,7 @@ public static class CloudServer
             lock (s)
             {
                 if (string.IsNullOrWhiteSpace(b.groupName)) return Fail(1, "分组名称不能为空");
+                if (s.groups.Any(g => g.id != b.id && g.groupName == b.groupName)) return Fail(1, "分组名称已存在");
                 if (s.groups.FirstOrDefault(g => g.id == b.id) is not { } group) return Fail(1, "分组不存在");
                 group.groupName = b.groupName;
                 return Ok();
@@ -235,15 +246,19 @@ public static class CloudServer
             if (b.operationType is < 1 or > 3 || string.IsNullOrWhiteSpace(b.packageName)) return Fail(1, "参数错误");
             return Batch(b.userCardIds, Ready, p => p.resourceId, list =>
             {
-                foreach (var p in list)
-                {
-                    var installed = p.apps.FirstOrDefault(a => a.packageName == b.packageName);
-                    if (b.operationType == 1 && installed != null) p.openedApp = b.packageName;
-                    if (b.operationType == 2 && p.openedApp == b.packageName) p.openedApp = null;
-                    if (b.operationType == 3 && installed != null) p.apps.Remove(installed);
-                }
+                list.ForEach(p => AppOperate(p, b.packageName, b.operationType));
                 return Ok();
             });
+        });
+        // PaaS 云机的控制服务器（SDK 替身连它）：operationType 0 只取应用列表与前台应用，1-3 同上
+        app.MapPost("/paasControl", (PaasBody b) =>
+        {
+            lock (s)
+            {
+                if (s.phones.FirstOrDefault(p => p.isPaas && $"ins-{p.resourceId}" == b.instanceId) is not { } p) return Fail(1, "实例不存在");
+                if (b.operationType != 0 && !AppOperate(p, b.packageName ?? "", b.operationType)) return Fail(1, "应用未安装");
+                return Ok(new { p.apps, p.openedApp });
+            }
         });
         app.MapGet("/file/list", (int fileType, int page, int limit) =>
         {
@@ -295,7 +310,7 @@ public static class CloudServer
         app.MapPost("/transfer/operate", (TransferBody b) =>
         {
             if (b.toPhone is not { Length: 11 } || !b.toPhone.All(char.IsDigit)) return Fail(1, "请输入正确的手机号");
-            if (string.IsNullOrWhiteSpace(b.password)) return Fail(1, "请输入验证码");
+            if (s.Decrypt(b.password) != s.secondaryPassword) return Fail(1, "二级密码错误");
             return Batch(b.ids, p => Ready(p) && p.authPhone == "0", p => p.resourceId, list =>
             {
                 s.phones.RemoveAll(list.Contains);
@@ -355,11 +370,11 @@ public static class CloudServer
                 return Ok();
             }
         });
-        // every message from one member of a session goes to the others
+        // a link is one device's channel: the device takes each message as its own
         app.Map("/groupControl", async (HttpContext ctx, string sessionId) =>
         {
             lock (s) if (!s.sessions.ContainsKey(sessionId)) { ctx.Response.StatusCode = 404; return; }
-            await Relay(ctx, s.Room(sessionId), (ws, text) => Task.CompletedTask);
+            await Serve(ctx, (ws, text) => Task.CompletedTask);
         });
 
         // ---- the device side: business channel and preview picture ----
@@ -368,7 +383,7 @@ public static class CloudServer
             Phone? p;
             lock (s) p = s.phones.FirstOrDefault(x => x.localIp == cardIp && x.cardToken == token);
             if (p == null) { ctx.Response.StatusCode = 401; return; }
-            await Relay(ctx, [], (ws, text) =>
+            await Serve(ctx, (ws, text) =>
             {
                 var type = Read(text, "type");
                 string reply;
@@ -398,12 +413,11 @@ public static class CloudServer
         try { return JsonNode.Parse(json)?[key]?.ToString(); } catch (JsonException) { return null; }
     }
 
-    /// <summary>Accepts a websocket, keeps it in the room while open, and hands each text message to the handler and to the room.</summary>
-    static async Task Relay(HttpContext ctx, List<WebSocket> room, Func<WebSocket, string, Task> handle)
+    /// <summary>Accepts a websocket and hands each text message to the handler while it is open.</summary>
+    static async Task Serve(HttpContext ctx, Func<WebSocket, string, Task> handle)
     {
         if (!ctx.WebSockets.IsWebSocketRequest) { ctx.Response.StatusCode = 400; return; }
         using var ws = await ctx.WebSockets.AcceptWebSocketAsync();
-        lock (room) room.Add(ws);
         var buffer = new byte[64 * 1024];
         try
         {
@@ -418,15 +432,10 @@ public static class CloudServer
                 } while (!r.EndOfMessage);
                 if (r.MessageType == WebSocketMessageType.Close) break;
                 await handle(ws, text.ToString());
-                WebSocket[] others;
-                lock (room) others = room.Where(x => x != ws && x.State == WebSocketState.Open).ToArray();
-                foreach (var other in others)
-                    await other.SendAsync(Encoding.UTF8.GetBytes(text.ToString()), WebSocketMessageType.Text, true, ctx.RequestAborted);
             }
             await ws.CloseAsync(WebSocketCloseStatus.NormalClosure, null, CancellationToken.None);
         }
         catch (Exception e) when (e is WebSocketException or OperationCanceledException) { }
-        finally { lock (room) room.Remove(ws); }
     }
 
     /// <summary>The preview ticket is AES-ECB of "sn|userCardId|time" keyed by the last 16 characters of sn.</summary>
@@ -561,6 +570,7 @@ public record PushBody(long[] fileIds, long[] userCardIds);
 public record PushQueryBody(long[]? fileIds, int page, int limit);
 public record TransferBody(string toPhone, long[] ids, string password, int isClear);
 public record CardIdsBody(long[] userCardIds);
+public record PaasBody(string instanceId, string? packageName, int operationType);
 public record MultiBody(long[]? userCardIds, long masterId, string? sessionId);
 
 public class State
@@ -573,11 +583,13 @@ public class State
     public JsonElement mealList { get; set; }
     public List<ChangePackage> changePackages { get; set; } = [];
     public Dictionary<string, string> agreements { get; set; } = [];
+    /// <summary>账号的二级密码；客户端用 rsaPrivateKey 对应的公钥（V.Rsa.cs）加密后发来</summary>
+    public string secondaryPassword { get; set; } = "";
+    public string rsaPrivateKey { get; set; } = "";
     internal readonly List<PushRecord> pushRecords = [];
     internal readonly List<TransferRecord> transfers = [];
     internal readonly List<JsonElement> cardLinkLogs = [];
     internal readonly Dictionary<string, Session> sessions = [];
-    private readonly Dictionary<string, List<WebSocket>> rooms = [];
 
     public static State Load()
     {
@@ -594,6 +606,18 @@ public class State
     }
 
     public Phone? Find(long id) => phones.FirstOrDefault(p => p.id == id);
+
+    /// <summary>用私钥解密客户端 RSA 加密的密码（Base64）；解不开为 null</summary>
+    public string? Decrypt(string? cipher)
+    {
+        try
+        {
+            using var rsa = RSA.Create();
+            rsa.ImportPkcs8PrivateKey(Convert.FromBase64String(rsaPrivateKey), out _);
+            return Encoding.UTF8.GetString(rsa.Decrypt(Convert.FromBase64String(cipher ?? ""), RSAEncryptionPadding.Pkcs1));
+        }
+        catch (Exception e) when (e is FormatException or CryptographicException) { return null; }
+    }
 
     /// <summary>The phone as the list answers it.</summary>
     public JsonObject Out(Phone p)
@@ -622,7 +646,7 @@ public class State
         if (p.isPaas)
             node["paasConnectInfo"] = JsonSerializer.SerializeToNode(new
             {
-                instanceInfo = new { forwardServer = new[] { new { publicIp = ip } } },
+                instanceInfo = new { forwardServer = new[] { new { publicIp = host } } },
                 vclustersPaasStreamToken = new { instanceId = $"ins-{p.resourceId}", ip, token = p.cardToken, signalInfo = new { signalTcp = host } },
                 vclustersPaasControlToken = new { token = p.cardToken },
             });
@@ -647,9 +671,4 @@ public class State
         failList,
         paasMasterId = session.masterId,
     };
-
-    public List<WebSocket> Room(string sessionId)
-    {
-        lock (rooms) return rooms.TryGetValue(sessionId, out var room) ? room : rooms[sessionId] = [];
-    }
 }

@@ -78,9 +78,13 @@ public class BusinessTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task TransferredDevicesLeaveTheList()
+    public async Task TransferredDevicesLeaveTheListOnlyWithTheSecondaryPassword()
     {
-        Assert.True((await VLogic.TransferOperate("13800000000", [1001, 1004], "123456", 1))!.IsSuccess);
+        var wrong = (await VLogic.TransferOperate("13800000000", [1001, 1004], await V.GetRsaPassword("000000"), 1))!;
+        Assert.Equal((false, "二级密码错误"), (wrong.IsSuccess, wrong.msg));
+        Assert.Contains(await Phones(), p => p.id == 1001);
+
+        Assert.True((await VLogic.TransferOperate("13800000000", [1001, 1004], await V.GetRsaPassword("135790"), 1))!.IsSuccess);
         Assert.DoesNotContain(await Phones(), p => p.id is 1001 or 1004);
         Assert.Equal(2, (await VLogic.GetTransferRecodeByClient(1, 500))!.As()!.list.Single().count);
     }

@@ -120,6 +120,20 @@ public class StreamTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task PaaSPhoneListsTheAppsTheServicePushedToIt()
+    {
+        Assert.True((await VLogic.CardPushFile([1], [1002]))!.IsSuccess);
+        using var stream = new PaaSMediaStream();
+        await stream.SetWebRtcInfo((await VLogic.GetRbd2(1002))!.As()!);
+        var apps = new TaskCompletionSource<List<AppPackageModel>>();
+        stream.CloudPhoneAppInfoListResult = x => apps.TrySetResult(x);
+
+        stream.GetAllAppList();
+        var app = Assert.Single(await apps.Task.WaitAsync(TimeSpan.FromSeconds(10)));
+        Assert.Equal(("com.zl.notes", "笔记"), (app.PackageName2, app.Label));
+    }
+
+    [Fact]
     public async Task WatsonClientTalksToTheBusinessChannel()
     {
         var phone = (await VLogic.GetRbd2(1001))!.As()!;

@@ -37,6 +37,7 @@ public partial class PhoneParameterDetailViewModel : ViewModelBase
         var res = await VLogic.GetPhoneObj(Phone.id);
         if (res?.IsSuccess == true && res.As() is { } model)
         {
+            model.internetIp ??= Phone.internetIp;
             Phone = model;
         }
     }

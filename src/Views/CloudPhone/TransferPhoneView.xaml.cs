@@ -32,6 +32,8 @@ public partial class TransferPhoneView : UserControl
 
     private void Group_Click(object sender, RoutedEventArgs e) => vm.GroupStateChanged((PhoneGroupViewModel)((FrameworkElement)sender).DataContext);
 
+    private void GroupHeader_MouseLeftButtonUp(object sender, MouseButtonEventArgs e) => ((PhoneGroupViewModel)((FrameworkElement)sender).DataContext).HeightChanged();
+
     private void Phone_MouseLeftButtonUp(object sender, MouseButtonEventArgs e) => vm.PhoneItemSelected((PhoneItemViewModel)((FrameworkElement)sender).DataContext);
 
     private void ToPhone_PreviewTextInput(object sender, TextCompositionEventArgs e) => vm.PreviewTextInput(e);

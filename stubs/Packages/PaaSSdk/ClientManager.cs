@@ -49,7 +49,7 @@ public static class ClientManager
 }
 
 /// <summary>
-/// 一台云机实例的状态：屏幕、已装应用、输入、剪贴板、存储
+/// 一台云机实例的状态：屏幕、输入、剪贴板、存储（应用在服务替身那里）
 /// </summary>
 public sealed class CloudPhoneDevice(string instanceId)
 {
@@ -60,15 +60,6 @@ public sealed class CloudPhoneDevice(string instanceId)
     public int Height { get; set; } = 1280;
 
     public int Density { get; set; } = 320;
-
-    /// <summary>
-    /// 已安装的应用：包名 → 应用名
-    /// </summary>
-    public Dictionary<string, string> Apps { get; } = new();
-
-    public HashSet<string> Running { get; } = new();
-
-    public string? Foreground { get; set; }
 
     public string Clipboard { get; set; } = "";
 

@@ -1,7 +1,10 @@
 // 替身：厂商云手机串流 SDK（PaaSSdk）的 PaaSClient，只含本项目重写的回调和调用的方法。
 // 它是渲染器与设备：开始串流时以 TCP 连信令服务器和控制服务器（控制服务器地址不带端口时只连信令服务器），
-// 都连上即报已连接和首帧，连不上报失败；不解码也不画视频。截图、预览回所要尺寸的空白图；应用、输入、剪贴板作用于 ClientManager 里的云机实例。
+// 都连上即报已连接和首帧，连不上报失败；不解码也不画视频。截图、预览回所要尺寸的空白图；输入、剪贴板作用于 ClientManager 里的云机实例；
+// 应用列表与应用启停、卸载经控制服务器（替身服务的 /paasControl）作用于服务替身里的同一台云机。
+using System.Net.Http;
 using System.Net.Sockets;
+using System.Text;
 using System.Text.Json;
 
 namespace PaaSSdk;
@@ -349,80 +352,40 @@ public class PaaSClient : IDisposable
 
     public void GetAllAppList(string instanceId, string controlServer, string internalIp, string controlToken)
     {
-        var device = ClientManager.Device(instanceId);
-        string json;
-        lock (device)
+        Fire(() =>
         {
-            json = JsonSerializer.Serialize(device.Apps.Select(x => new { packageName2 = x.Key, label = x.Value }));
-        }
-        Fire(() => OnGetAllAppListResponse(instanceId, 0, "", json));
+            if (Control(controlServer, instanceId, 0) is not { } data)
+            {
+                OnGetAllAppListResponse(instanceId, -1, "control server unreachable", "");
+                return;
+            }
+            var apps = data.GetProperty("apps").EnumerateArray()
+                .Select(x => new { packageName2 = x.GetProperty("packageName").GetString(), label = x.GetProperty("appName").GetString() });
+            OnGetAllAppListResponse(instanceId, 0, "", JsonSerializer.Serialize(apps));
+        });
     }
 
     public bool StartApp(string instanceId, string controlServer, string internalIp, string controlToken, string packageName, int timeout)
     {
-        var device = ClientManager.Device(instanceId);
-        lock (device)
-        {
-            if (!device.Apps.ContainsKey(packageName))
-            {
-                return false;
-            }
-            device.Running.Add(packageName);
-            device.Foreground = packageName;
-            return true;
-        }
+        return Control(controlServer, instanceId, 1, packageName) != null;
     }
 
     public bool StopApp(string instanceId, string controlServer, string internalIp, string controlToken, string packageName, int timeout)
     {
-        return CloseApp(ClientManager.Device(instanceId), packageName, false);
+        return Control(controlServer, instanceId, 2, packageName) != null;
     }
 
     public bool UninstallApp(string instanceId, string controlServer, string internalIp, string controlToken, string packageName, int timeout)
     {
-        return CloseApp(ClientManager.Device(instanceId), packageName, true);
+        return Control(controlServer, instanceId, 3, packageName) != null;
     }
 
     /// <summary>
-    /// 停止（或卸载）已安装的应用；未安装返回 false
+    /// 依次把应用切到前台（未安装的返回 false）
     /// </summary>
-    private static bool CloseApp(CloudPhoneDevice device, string packageName, bool uninstall)
-    {
-        lock (device)
-        {
-            if (!device.Apps.ContainsKey(packageName))
-            {
-                return false;
-            }
-            if (uninstall)
-            {
-                device.Apps.Remove(packageName);
-            }
-            device.Running.Remove(packageName);
-            if (device.Foreground == packageName)
-            {
-                device.Foreground = null;
-            }
-            return true;
-        }
-    }
-
     public bool DisplayApp(string instanceId, string controlServer, string internalIp, string controlToken, List<string> packageNames, int timeout)
     {
-        var device = ClientManager.Device(instanceId);
-        lock (device)
-        {
-            if (packageNames.Count == 0 || packageNames.Any(x => !device.Apps.ContainsKey(x)))
-            {
-                return false;
-            }
-            foreach (var name in packageNames)
-            {
-                device.Running.Add(name);
-            }
-            device.Foreground = packageNames[^1];
-            return true;
-        }
+        return packageNames.Count > 0 && packageNames.All(x => Control(controlServer, instanceId, 1, x) != null);
     }
 
     public bool SubscribeTopicMessageTransmission(string instanceId, string controlServer, string internalIp, string controlToken)
@@ -437,13 +400,9 @@ public class PaaSClient : IDisposable
 
     public bool AppMessageTransmission(string instanceId, string controlServer, string internalIp, string controlToken, string packageName, string message)
     {
-        var device = ClientManager.Device(instanceId);
-        lock (device)
+        if (Control(controlServer, instanceId, 0)?.GetProperty("openedApp").GetString() != packageName)
         {
-            if (!device.Running.Contains(packageName))
-            {
-                return false;
-            }
+            return false;
         }
         Fire(() => OnAppMessageTransmitted(instanceId, 0, ""));
         return true;
@@ -608,6 +567,33 @@ public class PaaSClient : IDisposable
         lock (device)
         {
             device.Input.Add(input);
+        }
+    }
+
+    private static readonly HttpClient http = new() { Timeout = TimeSpan.FromSeconds(5) };
+
+    /// <summary>
+    /// 经控制服务器对云机实例做应用操作（0 取列表、1 启动、2 停止、3 卸载）：成功回应答的 data，失败或连不上为 null
+    /// </summary>
+    private static JsonElement? Control(string controlServer, string instanceId, int operationType, string packageName = "")
+    {
+        if (!TryEndpoint(controlServer, out var host, out var port))
+        {
+            return null;
+        }
+        try
+        {
+            using var request = new HttpRequestMessage(HttpMethod.Post, $"http://{host}:{port}/paasControl")
+            {
+                Content = new StringContent(JsonSerializer.Serialize(new { instanceId, packageName, operationType }), Encoding.UTF8, "application/json"),
+            };
+            using var response = http.Send(request);
+            using var json = JsonDocument.Parse(response.Content.ReadAsStream());
+            return json.RootElement.GetProperty("status").GetInt32() == 0 ? json.RootElement.GetProperty("data").Clone() : null;
+        }
+        catch (Exception e) when (e is HttpRequestException or TaskCanceledException or JsonException or KeyNotFoundException)
+        {
+            return null;
         }
     }
 
