@@ -1,8 +1,7 @@
-// Stand-in for the cloud-phone service (the vendor's back end that the client reaches through VLogic).
-// It answers every endpoint VLogic calls from in-memory state seeded from seed.json, doing the plain work
-// each one names, and hosts the websocket channels whose links it hands out (business channel, group control).
-// It is not a rebuild of the service: billing is not here and nothing in it decides that a purchase is paid.
-// It also stands in for the file server that uploads go to (ZALVELIX_FILE_SERVER points at it: /file/upload).
+// 替身：云手机服务（客户端经 VLogic 访问的厂商后端）。
+// 以 seed.json 初始化的内存状态应答 VLogic 调用的每个接口，做接口名所说的事，并承载它发出链接的 WebSocket 通道（业务通道、群控）。
+// 它不是服务的重建：这里没有计费，也没有任何地方判定已付款。
+// 它也替代上传所去的文件服务器（ZALVELIX_FILE_SERVER 指向它：/file/upload）。
 using System.Net.WebSockets;
 using System.Security.Cryptography;
 using System.Text;
@@ -16,7 +15,7 @@ namespace ZalveLix.Stubs.CloudServer;
 
 public static class CloudServer
 {
-    /// <summary>Builds the stand-in; without --urls it listens on http://127.0.0.1:5180.</summary>
+    /// <summary>建替身；没有 --urls 时监听 http://127.0.0.1:5180</summary>
     public static WebApplication Build(string[] args)
     {
         var builder = WebApplication.CreateBuilder(new WebApplicationOptions
@@ -32,10 +31,10 @@ public static class CloudServer
         return app;
     }
 
-    /// <summary>Starts the stand-in on 127.0.0.1 (port 0: a free port) and returns it with its base address.</summary>
-    public static async Task<(WebApplication App, string Address)> StartAsync(int port = 0)
+    /// <summary>在 127.0.0.1 的空闲端口上启动替身，返回它与它的基地址</summary>
+    public static async Task<(WebApplication App, string Address)> StartAsync()
     {
-        var app = Build(["--urls", $"http://127.0.0.1:{port}"]);
+        var app = Build(["--urls", "http://127.0.0.1:0"]);
         await app.StartAsync();
         var address = app.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!.Addresses.First();
         return (app, address.TrimEnd('/') + "/");
@@ -55,12 +54,12 @@ public static class CloudServer
         return true;
     }
 
-    /// <summary>A device takes a batch operation only when it runs normally.</summary>
+    /// <summary>设备正常运行时才接受批量操作</summary>
     static bool Ready(Phone p) => p.resourceStatus == 0 && p.businessStatus == 0;
 
     static void Map(WebApplication app, State s)
     {
-        // All or nothing: when some chosen devices can't take it, answer 10001 with their IDs (as strings).
+        // 全做或全不做：有选中的设备不能做时，应答 10001 并带上它们的 ID（字符串）
         IResult Batch(IEnumerable<long> ids, Func<Phone, bool> can, Func<Phone, long> failId, Func<List<Phone>, IResult> work)
         {
             lock (s)
@@ -72,13 +71,13 @@ public static class CloudServer
             }
         }
 
-        // Reboot / reset / sync-change end after operationSeconds.
-        void Later(Phone p, int busy, Action<Phone>? done = null)
+        // 重启、恢复出厂、同步数据的更换在 operationSeconds 秒后结束
+        void Later(Phone p, int busy)
         {
             p.businessStatus = busy;
             _ = Task.Delay(TimeSpan.FromSeconds(s.operationSeconds)).ContinueWith(_ =>
             {
-                lock (s) if (p.businessStatus == busy) { p.businessStatus = 0; done?.Invoke(p); }
+                lock (s) if (p.businessStatus == busy) p.businessStatus = 0;
             });
         }
 
@@ -88,7 +87,7 @@ public static class CloudServer
             return Ok(new { list = list.Skip((Math.Max(page, 1) - 1) * Math.Max(limit, 1)).Take(Math.Max(limit, 1)), total = list.Count });
         }
 
-        // ---- cloud phones ----
+        // ---- 云机 ----
         app.MapGet("/cloudPhone/list", () => { lock (s) return Ok(new { diskInfo = s.phones.Select(s.Out).ToList() }); });
         app.MapGet("/cloudPhone/commonUserCard", () => { lock (s) return Ok(s.phones.Where(p => p.authPhone == "0").Select(s.Out).ToList()); });
         app.MapGet("/cloudPhone/get", (long id) => { lock (s) return s.Find(id) is { } p ? Ok(s.Out(p)) : Fail(1, "云机不存在"); });
@@ -149,13 +148,13 @@ public static class CloudServer
         app.MapPost("/cloudPhone/webrtcNetworkAnalysis", (HttpContext ctx) =>
             Ok(new { outIpPort = $"{ctx.Connection.RemoteIpAddress}:{ctx.Connection.RemotePort}" }));
         app.MapPost("/cloudPhone/paasNetworkAnalysis", (HttpContext ctx) => Ok($"stun:{ctx.Request.Host.Value}"));
-        app.MapPost("/cloudPhone/cardLinkLog", (JsonElement log) => { lock (s) s.cardLinkLogs.Add(log); return Ok(); });
+        app.MapPost("/cloudPhone/cardLinkLog", (JsonElement log) => Ok());
         app.MapPost("/cloudPhone/replace", (ReplaceBody b) =>
         {
             if (b.reason is < 1 or > 4) return Fail(1, "请选择更换原因");
             var product = s.changePackages.SelectMany(x => x.mealUpgradeProductVOList).FirstOrDefault(x => x.id == b.mealId);
             if (product == null) return Fail(1, "套餐不存在");
-            // a fault device may be changed, one under maintenance or busy may not
+            // 故障设备可以更换，维护中或忙的不行
             return Batch(b.ids, p => p.resourceStatus != 1 && p.businessStatus is 0 or 12, p => p.resourceId, list =>
             {
                 if (product.price > 0)
@@ -171,7 +170,7 @@ public static class CloudServer
             });
         });
 
-        // a change that failed (12): 2 moves the data again, 11 gives the phone back on a clean device
+        // 更换失败（12）：2 重新迁移数据，11 以一台干净的设备交还云机
         app.MapPost("/cloudPhone/replaceRetry", (RetryBody b) =>
         {
             lock (s)
@@ -183,7 +182,7 @@ public static class CloudServer
                 return Ok();
             }
         });
-        // a change still moving data (11) stops there: the phone keeps its new device
+        // 仍在迁移数据的更换（11）就此停下：云机保留新设备
         app.MapPost("/cloudPhone/replaceCancel", (CardBody b) =>
         {
             lock (s)
@@ -195,7 +194,7 @@ public static class CloudServer
             }
         });
 
-        // ---- groups ----
+        // ---- 分组 ----
         app.MapGet("/group/list", () => { lock (s) return Ok(s.groups); });
         app.MapPost("/group/add", (GroupBody b) =>
         {
@@ -240,7 +239,7 @@ public static class CloudServer
             }
         });
 
-        // ---- apps and files ----
+        // ---- 应用与文件 ----
         app.MapPost("/app/batchOperate", (AppBody b) =>
         {
             if (b.operationType is < 1 or > 3 || string.IsNullOrWhiteSpace(b.packageName)) return Fail(1, "参数错误");
@@ -264,7 +263,7 @@ public static class CloudServer
         {
             lock (s) return Page(s.files.Where(f => fileType == 0 || f.fileType == fileType), page, limit);
         });
-        // The file server (ZALVELIX_FILE_SERVER points here): an upload joins the file list.
+        // 文件服务器（ZALVELIX_FILE_SERVER 指向这里）：上传的文件加入文件列表
         app.MapPost("/file/upload", [DisableRequestSizeLimit, RequestFormLimits(MultipartBodyLengthLimit = long.MaxValue)] async (HttpRequest req) =>
         {
             if (string.IsNullOrEmpty(req.Headers["AccessKey"])) return Results.Unauthorized();
@@ -277,7 +276,7 @@ public static class CloudServer
                 var item = new FileItem { id = s.files.Select(f => f.id).DefaultIfEmpty().Max() + 1, fileName = file.FileName, suffix = suffix, fileType = suffix == ".apk" ? 1 : 2 };
                 if (item.fileType == 1)
                 {
-                    // No APK parsing here: the file name serves as app and package name; a push then installs it
+                    // 这里不解析 APK：文件名当作应用名和包名；推送时安装
                     (item.appName, item.packageName) = (name, "com.upload." + name.ToLowerInvariant().Replace(' ', '_'));
                 }
                 s.files.Add(item);
@@ -306,7 +305,7 @@ public static class CloudServer
             lock (s) return Page(s.pushRecords.Where(r => b.fileIds is not { Length: > 0 } || b.fileIds.Contains(r.userFileId)).Reverse(), b.page, b.limit);
         });
 
-        // ---- transfer ----
+        // ---- 转移 ----
         app.MapPost("/transfer/operate", (TransferBody b) =>
         {
             if (b.toPhone is not { Length: 11 } || !b.toPhone.All(char.IsDigit)) return Fail(1, "请输入正确的手机号");
@@ -320,7 +319,7 @@ public static class CloudServer
         });
         app.MapGet("/transfer/records", (int page, int limit) => { lock (s) return Page(Enumerable.Reverse(s.transfers), page, limit); });
 
-        // ---- meals ----
+        // ---- 套餐 ----
         app.MapGet("/meal/list", () => Ok(s.mealList));
         app.MapGet("/meal/batchSwitch", () => Ok(s.batchSwitch));
         app.MapPost("/meal/changePackageList", (CardIdsBody b) =>
@@ -332,12 +331,12 @@ public static class CloudServer
             }
         });
 
-        // ---- group control ----
+        // ---- 群控 ----
         app.MapPost("/multiControl/start", (MultiBody b, HttpContext ctx) =>
         {
             var ids = b.userCardIds ?? [];
             if (ids.Length < 2 || !ids.Contains(b.masterId)) return Fail(1, "至少选择两台设备，且包含主控");
-            // the caller matches these failures against the IDs it sent
+            // 调用方拿这些失败 ID 对照它发出的 ID
             return Batch(ids, Ready, p => p.id, list =>
             {
                 var session = new Session { ids = [.. ids], masterId = b.masterId };
@@ -370,14 +369,14 @@ public static class CloudServer
                 return Ok();
             }
         });
-        // a link is one device's channel: the device takes each message as its own
+        // 一条链接是一台设备的通道：设备把收到的每条消息当作自己的
         app.Map("/groupControl", async (HttpContext ctx, string sessionId) =>
         {
             lock (s) if (!s.sessions.ContainsKey(sessionId)) { ctx.Response.StatusCode = 404; return; }
             await Serve(ctx, (ws, text) => Task.CompletedTask);
         });
 
-        // ---- the device side: business channel and preview picture ----
+        // ---- 设备端：业务通道与预览图 ----
         app.Map("/businessChannel", async (HttpContext ctx, string cardIp, string token) =>
         {
             Phone? p;
@@ -402,7 +401,7 @@ public static class CloudServer
                 : Results.StatusCode(401);
         });
 
-        // ---- system ----
+        // ---- 系统 ----
         app.MapGet("/system/time", () => Ok(DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss")));
         app.MapGet("/system/agreement", (string agreementCoding) =>
             s.agreements.TryGetValue(agreementCoding, out var html) ? Ok(new { content = html }) : Fail(1, "协议不存在"));
@@ -413,7 +412,7 @@ public static class CloudServer
         try { return JsonNode.Parse(json)?[key]?.ToString(); } catch (JsonException) { return null; }
     }
 
-    /// <summary>Accepts a websocket and hands each text message to the handler while it is open.</summary>
+    /// <summary>接受 WebSocket，连接期间把每条文本消息交给 handle</summary>
     static async Task Serve(HttpContext ctx, Func<WebSocket, string, Task> handle)
     {
         if (!ctx.WebSockets.IsWebSocketRequest) { ctx.Response.StatusCode = 400; return; }
@@ -438,7 +437,7 @@ public static class CloudServer
         catch (Exception e) when (e is WebSocketException or OperationCanceledException) { }
     }
 
-    /// <summary>The preview ticket is AES-ECB of "sn|userCardId|time" keyed by the last 16 characters of sn.</summary>
+    /// <summary>预览票据是 "sn|userCardId|time" 的 AES-ECB 密文，密钥为 sn 的后 16 个字符</summary>
     static string? Ticket(string sn, string ticket)
     {
         try
@@ -451,7 +450,7 @@ public static class CloudServer
         catch (Exception e) when (e is FormatException or CryptographicException or ArgumentException) { return null; }
     }
 
-    /// <summary>A plain 24-bit BMP, coloured by the device, as the preview picture.</summary>
+    /// <summary>按设备着色的 24 位 BMP，作预览图</summary>
     static byte[] Bmp(int w, int h, long seed)
     {
         int row = (w * 3 + 3) & ~3, size = 54 + row * h;
@@ -469,7 +468,7 @@ public static class CloudServer
     }
 }
 
-// ---- state ----
+// ---- 状态 ----
 
 public class Phone
 {
@@ -588,7 +587,6 @@ public class State
     public string rsaPrivateKey { get; set; } = "";
     internal readonly List<PushRecord> pushRecords = [];
     internal readonly List<TransferRecord> transfers = [];
-    internal readonly List<JsonElement> cardLinkLogs = [];
     internal readonly Dictionary<string, Session> sessions = [];
 
     public static State Load()
@@ -619,7 +617,7 @@ public class State
         catch (Exception e) when (e is FormatException or CryptographicException) { return null; }
     }
 
-    /// <summary>The phone as the list answers it.</summary>
+    /// <summary>列表里应答的云机</summary>
     public JsonObject Out(Phone p)
     {
         var node = JsonSerializer.SerializeToNode(p, new JsonSerializerOptions(JsonSerializerDefaults.Web))!.AsObject();
@@ -628,7 +626,7 @@ public class State
         return node;
     }
 
-    /// <summary>The phone with its connection: the device side is served by this stand-in at the request's host.</summary>
+    /// <summary>带连接信息的云机：设备端由本替身在请求的主机上提供</summary>
     public JsonObject Connect(Phone p, string host)
     {
         p.localIp ??= $"card-{p.resourceId}";
@@ -653,7 +651,7 @@ public class State
         return node;
     }
 
-    /// <summary>A new device (resource) behind the same cloud phone: data and apps are gone.</summary>
+    /// <summary>同一台云机换一台新设备（资源）：数据与应用都没了</summary>
     public void NewDevice(Phone p)
     {
         p.resourceId = phones.Max(x => x.resourceId) + 1;

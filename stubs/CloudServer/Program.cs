@@ -1,2 +1,2 @@
-// Stand-in for the cloud-phone service: see CloudServer.cs.
+// 替身：云手机服务，见 CloudServer.cs
 await ZalveLix.Stubs.CloudServer.CloudServer.Build(args).RunAsync();

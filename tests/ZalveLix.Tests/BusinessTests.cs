@@ -149,6 +149,7 @@ public class VSQLiteTests
     [Fact]
     public async Task KeepsOneRowPerKey()
     {
+        using var kept = new KeptFile(Path.Combine(V.UserDataDir, "zalvelix.db"));
         long id = Random.Shared.NextInt64(1, long.MaxValue);
         VSQLite.Insert(new PhoneWindowDataModel { Id = id, X = 1 });
         VSQLite.Insert(new PhoneWindowDataModel { Id = id, X = 2 });

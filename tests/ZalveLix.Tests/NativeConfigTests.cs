@@ -9,6 +9,8 @@ public class NativeConfigTests
     [Fact]
     public void SaveThenLoadReadsTheSameUsersFromTheEncryptedFile()
     {
+        using var kept = new KeptFile(Path.Combine(V.AppDataDir, "NativeConfig.json"));
+        var user = NativeConfig.GetUser()?.phoneNumber;
         string a = Phone(1), b = Phone(2), c = Phone(3);
         NativeConfig.Add(new UserModel { phoneNumber = a, token = "ta" });
         NativeConfig.Add(new UserModel { phoneNumber = b, token = "tb" });
@@ -26,6 +28,7 @@ public class NativeConfigTests
         Assert.Null(NativeConfig.Get(c));
         Assert.Equal(b, NativeConfig.GetFrist()?.phoneNumber);
         Assert.Equal("tb", NativeConfig.GetUser()?.token);
+        NativeConfig.SetUser(user!);
     }
 
     [Fact]
@@ -45,5 +48,19 @@ public class NativeConfigTests
 
         Assert.True(NativeConfig.Remove(phones[5]));
         Assert.False(NativeConfig.Remove("10000000000"));
+    }
+}
+
+/// <summary>
+/// 测试前记下用户的数据文件（没有也记下），结束时原样放回：测试不改用户自己的数据
+/// </summary>
+public sealed class KeptFile(string path) : IDisposable
+{
+    private readonly byte[]? saved = File.Exists(path) ? File.ReadAllBytes(path) : null;
+
+    public void Dispose()
+    {
+        if (saved == null) File.Delete(path);
+        else File.WriteAllBytes(path, saved);
     }
 }

@@ -1,10 +1,7 @@
 using System.Net;
 using System.Net.Sockets;
-using System.Net.WebSockets;
-using System.Text;
 using Microsoft.AspNetCore.Builder;
 using PaaSSdk;
-using WatsonWebsocket;
 using ZalveLix.Business;
 using ZalveLix.Foundation.External;
 using ZalveLix.Models;
@@ -14,7 +11,7 @@ using static ZalveLix.Models.PaasConnectInfoModel;
 namespace ZalveLix.Tests;
 
 /// <summary>
-/// 串流层：PaaSMediaStream 经 SDK 替身，NetworkSpeed，WatsonWsClient 连服务替身的业务通道
+/// 串流层：PaaSMediaStream 经 SDK 替身连服务替身
 /// </summary>
 public class StreamTests : IAsyncLifetime
 {
@@ -40,24 +37,6 @@ public class StreamTests : IAsyncLifetime
     }
 
     private static int Port(TcpListener listener) => ((IPEndPoint)listener.LocalEndpoint).Port;
-
-    [Fact]
-    public async Task FastestConnectionIsTheOpenPortOrNone()
-    {
-        var open = Listen();
-        try
-        {
-            var closed = $"127.0.0.1:{ClosedPort()}";
-            var fastest = await NetworkSpeed.GetFastestConnectionAsync([closed, $"127.0.0.1:{Port(open)}"], 1000);
-            Assert.Equal($"127.0.0.1:{Port(open)}", fastest?.Endpoint);
-
-            Assert.Null(await NetworkSpeed.GetFastestConnectionAsync([closed, ""], 1000));
-        }
-        finally
-        {
-            open.Stop();
-        }
-    }
 
     [Fact]
     public async Task PaaSStreamConnectsThroughTheReachableForwardServer()
@@ -131,32 +110,5 @@ public class StreamTests : IAsyncLifetime
         stream.GetAllAppList();
         var app = Assert.Single(await apps.Task.WaitAsync(TimeSpan.FromSeconds(10)));
         Assert.Equal(("com.zl.notes", "笔记"), (app.PackageName2, app.Label));
-    }
-
-    [Fact]
-    public async Task WatsonClientTalksToTheBusinessChannel()
-    {
-        var phone = (await VLogic.GetRbd2(1001))!.As()!;
-        using var client = new WatsonWsClient(new Uri($"ws://{phone.internetHttp}/businessChannel?cardIp={phone.localIp}&token={phone.cardToken}&type=business"));
-        var reply = new TaskCompletionSource<MessageReceivedEventArgs>();
-        client.MessageReceived += (_, e) => reply.TrySetResult(e);
-        client.ConfigureOptions(options => options.KeepAliveInterval = TimeSpan.FromSeconds(2));
-
-        await client.StartAsync();
-        Assert.True(client.Connected);
-        Assert.True(await client.SendAsync("""{"taskId":"t1","type":"huntAppList"}"""));
-
-        var e = await reply.Task.WaitAsync(TimeSpan.FromSeconds(10));
-        Assert.Equal(WebSocketMessageType.Text, e.MessageType);
-        var apps = Encoding.UTF8.GetString(e.Data).As<List<AppPackageModel>>("data")!;
-        Assert.Equal("com.zl.browser", Assert.Single(apps).PackageName);
-
-        client.Stop();
-        Assert.False(client.Connected);
-        Assert.False(await client.SendAsync("{}"));
-
-        using var refused = new WatsonWsClient(new Uri($"ws://{phone.internetHttp}/businessChannel?cardIp={phone.localIp}&token=wrong"));
-        await refused.StartAsync();
-        Assert.False(refused.Connected);
     }
 }

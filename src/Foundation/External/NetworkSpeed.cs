@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
 
@@ -10,9 +9,9 @@ namespace ZalveLix.Foundation.External;
 public static class NetworkSpeed
 {
     /// <summary>
-    /// 测速结果：地址与用时（毫秒）
+    /// 测速结果：最先连通的地址
     /// </summary>
-    public sealed record Connection(string Endpoint, long Milliseconds);
+    public sealed record Connection(string Endpoint);
 
     /// <summary>
     /// 同时探测各地址（带端口的连 TCP，不带端口的 ping），返回 timeoutMs 内最先连通的；都不通返回 null
@@ -37,7 +36,6 @@ public static class NetworkSpeed
 
     private static async Task<Connection?> ProbeAsync(string endpoint, int timeoutMs, CancellationToken token)
     {
-        var watch = Stopwatch.StartNew();
         try
         {
             var uri = new Uri(endpoint.Contains("://") ? endpoint : "tcp://" + endpoint);
@@ -55,7 +53,7 @@ public static class NetworkSpeed
                     return null;
                 }
             }
-            return new Connection(endpoint, watch.ElapsedMilliseconds);
+            return new Connection(endpoint);
         }
         catch (Exception)
         {

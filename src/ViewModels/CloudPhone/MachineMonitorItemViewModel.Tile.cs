@@ -20,12 +20,6 @@ public partial class MachineMonitorItemViewModel
     public ValueTask Refresh() => Refresh(false);
 
     /// <summary>
-    /// 批量配置选择模式与可用状态，保留当前选中
-    /// </summary>
-    public void ConfigureSelectionBatch(bool isSelectedMode, bool enabled)
-        => ConfigureSelectionBatch(isSelectedMode, enabled, Selected);
-
-    /// <summary>
     /// 把 ImageBytes（BGRA 像素，ImageWidth x ImageHeight）画到 Writeable
     /// </summary>
     public unsafe void ImageRender(bool isPaaS = false)

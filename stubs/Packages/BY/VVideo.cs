@@ -61,15 +61,7 @@ public class VVideo
     /// </summary>
     public StringBuilder? LogMessage { get; set; }
 
-    public bool Uniform { get; private set; }
-
     public int Rotation { get; private set; }
-
-    public bool PauseSendControl { get; private set; }
-
-    public bool Microphone { get; private set; }
-
-    public bool Camera { get; private set; }
 
     /// <summary>
     /// 码率（kbps，0 为默认）
@@ -180,9 +172,11 @@ public class VVideo
         Send(new { type = "stats", t = Stopwatch.GetTimestamp() });
     }
 
+    /// <summary>
+    /// 画面缩放方式：替身只出空白帧，无事可做
+    /// </summary>
     public void SetScale(bool uniform)
     {
-        Uniform = uniform;
     }
 
     public void SetVideoRotation(int rotation, string caller)
@@ -196,17 +190,18 @@ public class VVideo
         }
     }
 
+    /// <summary>
+    /// 虚拟麦克风、摄像头：替身没有这些设备，无事可做
+    /// </summary>
     public void SubscribeVirtualMicrophoneCamera(bool microphone, bool camera, string deviceId)
     {
-        (Microphone, Camera) = (microphone, camera);
     }
 
     /// <summary>
-    /// 暂停（true）或恢复向云机发送控制
+    /// 暂停（true）或恢复从画面向云机转发触控：替身不从画面转发触控，无事可停
     /// </summary>
     public void SetPauseSendControl(bool pause)
     {
-        PauseSendControl = pause;
     }
 
     /// <summary>

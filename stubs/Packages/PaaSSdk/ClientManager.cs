@@ -1,6 +1,5 @@
 // 替身：厂商云手机串流 SDK（PaaSSdk）的 ClientManager；替身里的云机实例（CloudPhoneDevice）也记在这里。
 using System.Collections.Concurrent;
-using System.Text;
 
 namespace PaaSSdk;
 
@@ -16,7 +15,7 @@ public static class ClientManager
     /// <summary>
     /// 按实例 ID 取云机（没有则按默认屏幕新建）
     /// </summary>
-    public static CloudPhoneDevice Device(string instanceId) => devices.GetOrAdd(instanceId, id => new CloudPhoneDevice(id));
+    public static CloudPhoneDevice Device(string instanceId) => devices.GetOrAdd(instanceId, _ => new CloudPhoneDevice());
 
     /// <summary>
     /// 按云机上的路径找文件
@@ -49,33 +48,18 @@ public static class ClientManager
 }
 
 /// <summary>
-/// 一台云机实例的状态：屏幕、输入、剪贴板、存储（应用在服务替身那里）
+/// 一台云机实例的状态：屏幕、收到的输入、存储（应用在服务替身那里）
 /// </summary>
-public sealed class CloudPhoneDevice(string instanceId)
+public sealed class CloudPhoneDevice
 {
-    public string InstanceId { get; } = instanceId;
-
     public int Width { get; set; } = 720;
 
     public int Height { get; set; } = 1280;
 
-    public int Density { get; set; } = 320;
-
-    public string Clipboard { get; set; } = "";
-
     /// <summary>
-    /// 输入框收到的文字
-    /// </summary>
-    public StringBuilder Text { get; } = new();
-
-    /// <summary>
-    /// 收到的按键、触控等输入（如 "key 3"）
+    /// 收到的按键、触控、文字、剪贴板等输入（如 "key 3"）
     /// </summary>
     public List<string> Input { get; } = new();
-
-    public bool KeyboardPassthrough { get; set; }
-
-    public HashSet<string> Topics { get; } = new();
 
     /// <summary>
     /// 云机存储：路径 → 内容

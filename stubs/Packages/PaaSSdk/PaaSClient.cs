@@ -1,6 +1,6 @@
 // 替身：厂商云手机串流 SDK（PaaSSdk）的 PaaSClient，只含本项目重写的回调和调用的方法。
 // 它是渲染器与设备：开始串流时以 TCP 连信令服务器和控制服务器（控制服务器地址不带端口时只连信令服务器），
-// 都连上即报已连接和首帧，连不上报失败；不解码也不画视频。截图、预览回所要尺寸的空白图；输入、剪贴板作用于 ClientManager 里的云机实例；
+// 都连上即报已连接和首帧，连不上报失败；不解码也不画视频。截图、预览回所要尺寸的空白图；按键、文字、剪贴板记入 ClientManager 里云机实例收到的输入；
 // 应用列表与应用启停、卸载经控制服务器（替身服务的 /paasControl）作用于服务替身里的同一台云机。
 using System.Net.Http;
 using System.Net.Sockets;
@@ -22,8 +22,7 @@ public class PaaSClient : IDisposable
         public required CloudPhoneDevice Device { get; init; }
         public readonly CancellationTokenSource Cts = new();
         public bool Connected;
-        public int Width, Height, Fps, Orientation;
-        public bool Uniform, Microphone, Camera;
+        public int Width, Height, Fps;
         public long LatencyMs;
     }
 
@@ -208,19 +207,17 @@ public class PaaSClient : IDisposable
         }
     }
 
+    /// <summary>
+    /// 画面缩放方式：替身不画视频，无事可做
+    /// </summary>
     public void SetScale(bool uniform)
     {
-        if (Live() is { } s)
-        {
-            s.Uniform = uniform;
-        }
     }
 
     public void SetScreenOrientation(int orientation)
     {
         if (Live() is { } s)
         {
-            s.Orientation = orientation;
             var turned = orientation % 180 != 0;
             Fire(() => OnFrameResolutionChanged(turned ? s.Height : s.Width, turned ? s.Width : s.Height));
         }
@@ -232,7 +229,7 @@ public class PaaSClient : IDisposable
         {
             lock (s.Device)
             {
-                (s.Device.Width, s.Device.Height, s.Device.Density) = (width, height, density);
+                (s.Device.Width, s.Device.Height) = (width, height);
             }
         }
     }
@@ -248,32 +245,19 @@ public class PaaSClient : IDisposable
 
     public void SwitchKeyboardPassthrough(int value)
     {
-        if (Live() is { } s)
-        {
-            lock (s.Device)
-            {
-                s.Device.KeyboardPassthrough = value == 1;
-            }
-        }
+        Input(Live(), $"passthrough {value}");
     }
 
     public void SendKeyboardPassthroughValue(string text)
     {
-        if (Live() is { } s)
-        {
-            lock (s.Device)
-            {
-                s.Device.Text.Append(text);
-            }
-        }
+        Input(Live(), $"text {text}");
     }
 
+    /// <summary>
+    /// 虚拟麦克风、摄像头：替身没有这些设备，无事可做
+    /// </summary>
     public void SubscribeVirtualMicrophoneCamera(bool microphone, bool camera, string deviceId)
     {
-        if (Live() is { } s)
-        {
-            (s.Microphone, s.Camera) = (microphone, camera);
-        }
     }
 
     #endregion
@@ -293,39 +277,22 @@ public class PaaSClient : IDisposable
 
     public void SwitchKeyboardPassthrough(string instanceId, string controlServer, string internalIp, string controlToken, int value)
     {
-        var device = ClientManager.Device(instanceId);
-        lock (device)
-        {
-            device.KeyboardPassthrough = value == 1;
-        }
+        Input(ClientManager.Device(instanceId), $"passthrough {value}");
     }
 
     public void SendToClipboardAndExecutePaste(string instanceId, string controlServer, string internalIp, string controlToken, string text)
     {
-        var device = ClientManager.Device(instanceId);
-        lock (device)
-        {
-            device.Clipboard = text;
-            device.Text.Append(text);
-        }
+        Input(ClientManager.Device(instanceId), $"paste {text}");
     }
 
     public void ClipBoard(string instanceId, string controlServer, string internalIp, string controlToken, string text, int type)
     {
-        var device = ClientManager.Device(instanceId);
-        lock (device)
-        {
-            device.Clipboard = text;
-        }
+        Input(ClientManager.Device(instanceId), $"clipboard {text}");
     }
 
     public void SendText(string instanceId, string controlServer, string internalIp, string controlToken, string text, int type)
     {
-        var device = ClientManager.Device(instanceId);
-        lock (device)
-        {
-            device.Text.Append(text);
-        }
+        Input(ClientManager.Device(instanceId), $"text {text}");
     }
 
     public void Shake(string instanceId, string controlServer, string internalIp, string controlToken, int level)
@@ -390,12 +357,12 @@ public class PaaSClient : IDisposable
 
     public bool SubscribeTopicMessageTransmission(string instanceId, string controlServer, string internalIp, string controlToken)
     {
-        return Subscribe(instanceId, "message");
+        return Subscribe(instanceId);
     }
 
     public bool SubscribeTopicClipboardTransmission(string instanceId, string controlServer, string internalIp, string controlToken)
     {
-        return Subscribe(instanceId, "clipboard");
+        return Subscribe(instanceId);
     }
 
     public bool AppMessageTransmission(string instanceId, string controlServer, string internalIp, string controlToken, string packageName, string message)
@@ -408,13 +375,8 @@ public class PaaSClient : IDisposable
         return true;
     }
 
-    private bool Subscribe(string instanceId, string topic)
+    private bool Subscribe(string instanceId)
     {
-        var device = ClientManager.Device(instanceId);
-        lock (device)
-        {
-            device.Topics.Add(topic);
-        }
         Fire(() => OnTopicSubscribed(instanceId, 0, ""));
         return true;
     }

@@ -41,13 +41,6 @@ namespace Windows.Win32.UI.WindowsAndMessaging
     /// </summary>
     public enum SHOW_WINDOW_CMD
     {
-        SW_HIDE = 0,
-        SW_SHOWNORMAL = 1,
-        SW_SHOWMINIMIZED = 2,
-        SW_SHOWMAXIMIZED = 3,
-        SW_SHOWNOACTIVATE = 4,
         SW_SHOW = 5,
-        SW_MINIMIZE = 6,
-        SW_RESTORE = 9,
     }
 }

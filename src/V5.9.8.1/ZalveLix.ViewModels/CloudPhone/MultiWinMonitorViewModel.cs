@@ -67,7 +67,7 @@ public partial class MultiWinMonitorViewModel : ViewModelBase
             {
                 monitorItem.BusinessStatus11Button = phone.businessStatus == 11 ? Visibility.Visible : Visibility.Hidden;
                 monitorItem.BusinessStatus12Button = phone.businessStatus == 12 ? Visibility.Visible : Visibility.Hidden;
-                var task = monitorItem.Refresh(false);
+                var task = monitorItem.Refresh();
                 if (!task.IsCompletedSuccessfully)
                     refreshTasks.Add(task.AsTask());
             }
