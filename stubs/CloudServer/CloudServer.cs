@@ -254,7 +254,7 @@ public static class CloudServer
         {
             lock (s)
             {
-                if (s.phones.FirstOrDefault(p => p.isPaas && $"ins-{p.resourceId}" == b.instanceId) is not { } p) return Fail(1, "实例不存在");
+                if (s.phones.FirstOrDefault(p => p.isPaas && p.instanceId == b.instanceId) is not { } p) return Fail(1, "实例不存在");
                 if (b.operationType != 0 && !AppOperate(p, b.packageName ?? "", b.operationType)) return Fail(1, "应用未安装");
                 return Ok(new { p.apps, p.openedApp });
             }
@@ -495,6 +495,8 @@ public class Phone
     public bool isWebrtc { get; set; }
     public List<App> apps { get; set; } = [];
     internal string? openedApp, localIp, cardToken, sn;
+    /// <summary>PaaS 实例 ID：随设备（资源）而变</summary>
+    internal string instanceId => $"ins-{resourceId}";
 }
 
 public class App
@@ -645,7 +647,7 @@ public class State
             node["paasConnectInfo"] = JsonSerializer.SerializeToNode(new
             {
                 instanceInfo = new { forwardServer = new[] { new { publicIp = host } } },
-                vclustersPaasStreamToken = new { instanceId = $"ins-{p.resourceId}", ip, token = p.cardToken, signalInfo = new { signalTcp = host } },
+                vclustersPaasStreamToken = new { p.instanceId, ip, token = p.cardToken, signalInfo = new { signalTcp = host } },
                 vclustersPaasControlToken = new { token = p.cardToken },
             });
         return node;
