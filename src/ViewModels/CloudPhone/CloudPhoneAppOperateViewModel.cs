@@ -146,7 +146,11 @@ public partial class CloudPhoneAppOperateViewModel : ViewModelBase
         bool isSuccess = false;
         if (Suffix == "卸载")
         {
-            isSuccess = await (MultiWinMonitorViewModel.Self?.OneGroupControl(CloudPhones, 0, packageList[0]) ?? ValueTask.FromResult(false));
+            isSuccess = true;
+            foreach (var package in packageList)
+            {
+                isSuccess &= await (MultiWinMonitorViewModel.Self?.OneGroupControl(CloudPhones, 0, package) ?? ValueTask.FromResult(false));
+            }
         }
         else if (Suffix == "启动")
         {

@@ -1175,7 +1175,8 @@ public partial class MachineMonitorItemViewModel : ViewModelBase
             // 停旧 PaaS 预览子流，保留原 MediaStreamClient 实例
             try { this.MediaStreamClient?.StopPreview(); } catch { }
 
-            // 重换票 + 重挂载，成功后重启预览
+            // 重换票 + 重挂载（挂载态置回 1 才会重新挂载），成功后重启预览
+            this.MountState = 1;
             await this.StartMountAsync(true, true).ConfigureAwait(false);
             if (this.IsLoaded && this.MountState == 0)
             {

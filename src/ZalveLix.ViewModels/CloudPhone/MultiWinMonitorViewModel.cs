@@ -234,7 +234,7 @@ namespace ZalveLix.ViewModels.CloudPhone
                     .Where(x => selList.Any(y => y.PhoneVM.Phone.id == x.Key))
                     .Select(x => x.Value)
                     .ToList()
-                    .ForEach(x => x.Dispatcher.Invoke(((VMediaChannelView)x).ViewModel.Close));
+                    .ForEach(x => x.Dispatcher.Invoke(x is VMediaChannelView media ? media.ViewModel.Close : x.Close));
                 SetMainSyncOp(firstM, false);
                 try
                 {
@@ -292,7 +292,7 @@ namespace ZalveLix.ViewModels.CloudPhone
                     {
                         win.Dispatcher.Invoke(() =>
                         {
-                            ((VMediaChannelView)win).IsEnabled = true;
+                            win.IsEnabled = true;
                         });
                     }
 

@@ -82,7 +82,11 @@ public partial class BatchStopViewModel : ViewModelBase
 			VSQLite.InsertNew(x.AppPackage);
 		});
 
-		var success = await (MultiWinMonitorViewModel.Self?.OneGroupControl(CloudPhones, 2, list[0]) ?? ValueTask.FromResult(false));
+		var success = true;
+		foreach (var app in list)
+		{
+			success &= await (MultiWinMonitorViewModel.Self?.OneGroupControl(CloudPhones, 2, app) ?? ValueTask.FromResult(false));
+		}
 		if (!success)
 		{
 			return;

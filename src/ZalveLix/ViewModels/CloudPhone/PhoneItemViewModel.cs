@@ -219,7 +219,7 @@ public partial class PhoneItemViewModel : ViewModelBase
             }
 
             var str = "";
-            if (diff != TimeSpan.Zero)
+            if (diff > TimeSpan.Zero)
             {
                 if (Phone is { userCardType: 1 or 2 or 3 })
                 {

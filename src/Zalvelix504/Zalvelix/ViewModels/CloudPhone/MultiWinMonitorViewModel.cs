@@ -290,7 +290,7 @@ public partial class MultiWinMonitorViewModel : ViewModelBase
         }
         else if (mode == "2")
         {
-            var result = VDialogPageView.ShowDialog(new BatchUpdateDiskNameView(new BatchUpdateDiskNameViewModel(item.UserCards.ToList())));
+            var result = VDialogPageView.ShowDialog(new BatchUpdateDiskNameView(new BatchUpdateDiskNameViewModel(item.UserCards.Where(x => x.Phone.authPhone == "0").ToList())));
             if (result == true)
             {
                 ReGetPhoneName();

@@ -181,14 +181,13 @@ public partial class DeviceChangeViewModel : ViewModelBase
             item.Visible = list.Any(x => item.Version == x.androidVersion) ? Visibility.Visible : Visibility.Collapsed;
         }
 
+        selectMeal = null;
         var vm = AndroidVersionList.FirstOrDefault(x => x.Version == model.Info.androidVersion);
         if (vm != null)
         {
             vm.IsChecked = true;
             AndroidVersionSelected(vm);
         }
-
-        selectMeal = null;
     }
     public void PhoneItemSelected(PhoneItemViewModel model)
     {
@@ -225,7 +224,7 @@ public partial class DeviceChangeViewModel : ViewModelBase
                 x.mealUpgradeProductVOList?.Sort(new MealUpgradeProductVOComparer());
             });
             ChangeMealList = api;
-            phoneChangeMealList.Add(model.Phone.id, ChangeMealList);
+            phoneChangeMealList[model.Phone.id] = ChangeMealList;
         }
 
     }
