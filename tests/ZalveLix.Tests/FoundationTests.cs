@@ -28,6 +28,10 @@ public class FoundationTests
 
         Assert.True("012345".IsVerifyCode());
         Assert.False("12345a".IsVerifyCode());
+        Assert.True("135790".IsNumber());
+        Assert.False("1357a".IsNumber());
+        Assert.True("11010519491231002X".IsIDCard());
+        Assert.False("11010519491231002X99".IsIDCard());
 
         Assert.True("127.0.0.1:8080".IsAdderss());
         Assert.False("127.0.0.1".IsAdderss());
@@ -60,11 +64,18 @@ public class FoundationTests
     }
 
     [Fact]
-    public void UriQueryAndMacAddress()
+    public void UriQueryMacAddressAndStreamBytes()
     {
         var query = new Dictionary<string, object> { ["name"] = "a b&c", ["page"] = 2 };
         Assert.Equal("name=a b&c&page=2", query.ToUriQuery());
         Assert.Equal("name=a+b%26c&page=2", query.ToUriQueryEncode());
+        var withNull = new Dictionary<string, object> { ["name"] = null!, ["page"] = 2 };
+        Assert.Equal("name=&page=2", withNull.ToUriQuery());
+        Assert.Equal("name=&page=2", withNull.ToUriQueryEncode());
+
+        var written = new MemoryStream();
+        written.Write([1, 2, 3]);
+        Assert.Equal([1, 2, 3], written.AsBytes());
 
         Assert.Equal("00:1A:FF", new byte[] { 0x00, 0x1A, 0xFF }.ToMacAddress());
     }

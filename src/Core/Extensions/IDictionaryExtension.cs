@@ -14,7 +14,7 @@ public static class IDictionaryExtension
         {
             foreach (KeyValuePair<string, object> item in obj)
             {
-                content = content + item.Key + "=" + item.Value.ToString() + "&";
+                content = content + item.Key + "=" + item.Value?.ToString() + "&";
             }
             content = content.Trim('&');
         }
@@ -29,7 +29,7 @@ public static class IDictionaryExtension
         {
             foreach (KeyValuePair<string, object> item in obj)
             {
-                content = content + item.Key + "=" + HttpUtility.UrlEncode(item.Value.ToString()) + "&";
+                content = content + item.Key + "=" + HttpUtility.UrlEncode(item.Value?.ToString()) + "&";
             }
             content = content.Trim('&');
         }

@@ -12,7 +12,9 @@ public static class StreamExtension
         JpegBitmapEncoder encoder = new JpegBitmapEncoder();
         BitmapFrame img = BitmapFrame.Create(bitmapImage);
         encoder.Frames.Add(img);
-        return encoder.Frames[0];
+        var stream = new MemoryStream();
+        encoder.Save(stream);
+        return BitmapFrame.Create(stream, BitmapCreateOptions.None, BitmapCacheOption.OnLoad);
     }
 
     /// <summary>
@@ -22,7 +24,9 @@ public static class StreamExtension
     {
         PngBitmapEncoder encoder = new PngBitmapEncoder();
         encoder.Frames.Add(BitmapFrame.Create(bitmapImage));
-        return encoder.Frames[0];
+        var stream = new MemoryStream();
+        encoder.Save(stream);
+        return BitmapFrame.Create(stream, BitmapCreateOptions.None, BitmapCacheOption.OnLoad);
     }
 
     /// <summary>
@@ -31,7 +35,8 @@ public static class StreamExtension
     public static byte[] AsBytes(this Stream stream)
     {
         byte[] bytes = new byte[stream.Length];
-        stream.Read(bytes, 0, bytes.Length);
+        stream.Seek(0, SeekOrigin.Begin);
+        stream.ReadExactly(bytes, 0, bytes.Length);
         // 设置当前流的位置为流的开始   
         stream.Seek(0, SeekOrigin.Begin);
         return bytes;
@@ -48,7 +53,9 @@ public static class StreamExtension
         try
         {
             encoder.Frames.Add(BitmapFrame.Create(bitmapImage));
-            return encoder.Frames[0];
+            var stream = new MemoryStream();
+            encoder.Save(stream);
+            return BitmapFrame.Create(stream, BitmapCreateOptions.None, BitmapCacheOption.OnLoad);
         }
         catch (Exception ex)
         {

@@ -107,7 +107,7 @@ public static class StringExtension
     {
         if (string.IsNullOrWhiteSpace(hm))
             return false;
-        Regex rx = new Regex(@"^\d$");
+        Regex rx = new Regex(@"^\d+$");
         return rx.IsMatch(hm);
     }
 
@@ -220,7 +220,7 @@ public static class StringExtension
     {
         if (string.IsNullOrWhiteSpace(hm))
             return false;
-        Regex rx = new Regex(@"^[1-9]\d{5}(18|19|([23]\d))\d{2}((0[1-9])|(10|11|12))(([0-2][1-9])|10|20|30|31)\d{3}[0-9Xx]");
+        Regex rx = new Regex(@"^[1-9]\d{5}(18|19|([23]\d))\d{2}((0[1-9])|(10|11|12))(([0-2][1-9])|10|20|30|31)\d{3}[0-9Xx]$");
         return rx.IsMatch(hm);
     }
 

@@ -94,7 +94,7 @@ public static class WebView2Extension
         var task = EnsureCoreAsync(webView, memberName);
         InitTasks.AddOrUpdate(webView, task);
         var ok = await task;
-        if (!ok) InitTasks.AddOrUpdate(webView, null); // 失败则允许外层重试
+        if (!ok) InitTasks.Remove(webView); // 失败则允许外层重试
         return ok;
     }
 

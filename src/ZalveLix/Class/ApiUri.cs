@@ -5,7 +5,7 @@ namespace ZalveLix;
 /// </summary>
 public static class ApiUri
 {
-    private const string Production = "http://api.cloudservice.example/";
+    private const string Production = "https://api.cloudservice.example/";
 
     private static string _base = Normalize(Environment.GetEnvironmentVariable("ZALVELIX_API") ?? Production);
 
