@@ -12,9 +12,7 @@ public static class StreamExtension
         JpegBitmapEncoder encoder = new JpegBitmapEncoder();
         BitmapFrame img = BitmapFrame.Create(bitmapImage);
         encoder.Frames.Add(img);
-        var stream = new MemoryStream();
-        encoder.Save(stream);
-        return BitmapFrame.Create(stream, BitmapCreateOptions.None, BitmapCacheOption.OnLoad);
+        return encoder.Encoded();
     }
 
     /// <summary>
@@ -24,7 +22,15 @@ public static class StreamExtension
     {
         PngBitmapEncoder encoder = new PngBitmapEncoder();
         encoder.Frames.Add(BitmapFrame.Create(bitmapImage));
-        var stream = new MemoryStream();
+        return encoder.Encoded();
+    }
+
+    /// <summary>
+    /// 编码器编出的图像（读回内存）
+    /// </summary>
+    private static BitmapSource Encoded(this BitmapEncoder encoder)
+    {
+        using var stream = new MemoryStream();
         encoder.Save(stream);
         return BitmapFrame.Create(stream, BitmapCreateOptions.None, BitmapCacheOption.OnLoad);
     }
@@ -53,9 +59,7 @@ public static class StreamExtension
         try
         {
             encoder.Frames.Add(BitmapFrame.Create(bitmapImage));
-            var stream = new MemoryStream();
-            encoder.Save(stream);
-            return BitmapFrame.Create(stream, BitmapCreateOptions.None, BitmapCacheOption.OnLoad);
+            return encoder.Encoded();
         }
         catch (Exception ex)
         {

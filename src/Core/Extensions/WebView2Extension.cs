@@ -88,7 +88,7 @@ public static class WebView2Extension
         if (webView.CoreWebView2 is not null) return true;
         if (InitTasks.TryGetValue(webView, out var existing))
         {
-            return existing is not null && await existing;
+            return await existing;
         }
 
         var task = EnsureCoreAsync(webView, memberName);
