@@ -32,6 +32,7 @@ public static class StreamExtension
     {
         using var stream = new MemoryStream();
         encoder.Save(stream);
+        stream.Seek(0, SeekOrigin.Begin);
         return BitmapFrame.Create(stream, BitmapCreateOptions.None, BitmapCacheOption.OnLoad);
     }
 
