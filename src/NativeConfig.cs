@@ -10,7 +10,7 @@ namespace ZalveLix
     public class NativeConfig
     {
         private static readonly string jsonPath = $"NativeConfig.json";
-        private static readonly string appData = Path.Combine(V.AppDataDir, jsonPath);
+        private static readonly string configPath = Path.Combine(V.AppDataDir, jsonPath);
         private static readonly string Key = $"ewetHDZRMKFVKn8BsAS3EquZPy9jqGwWFroHdzqEfKw=";
         private static readonly string Iv = $"bKZWAFCkwI6r03S44QwHZg==";
         private static NativeConfigJson Native = new NativeConfigJson();
@@ -33,9 +33,9 @@ namespace ZalveLix
 
         public static void Load()
         {
-            if (File.Exists(appData))
+            if (File.Exists(configPath))
             {
-                string text = File.ReadAllText(appData);
+                string text = File.ReadAllText(configPath);
                 string data = VAES.AesDecrypt(text.Replace("\0", ""), Key, Iv, CipherMode.ECB, PaddingMode.PKCS7);
                 if (string.IsNullOrWhiteSpace(data)) return;
                 var config = data.Json<NativeConfigJson>();
@@ -50,15 +50,15 @@ namespace ZalveLix
         {
             try
             {
-                string client_body = Native.ToJson();
-                var rs = VAES.AesEncrypt(client_body, Convert.FromBase64String(Key), Convert.FromBase64String(Iv), CipherMode.ECB, PaddingMode.PKCS7);
-                File.WriteAllText(appData, rs);
+                string json = Native.ToJson();
+                var encrypted = VAES.AesEncrypt(json, Convert.FromBase64String(Key), Convert.FromBase64String(Iv), CipherMode.ECB, PaddingMode.PKCS7);
+                File.WriteAllText(configPath, encrypted);
             }
             catch (UnauthorizedAccessException)
             {
-                string client_body = Native.ToJson();
-                var rs = VAES.AesEncrypt(client_body, Convert.FromBase64String(Key), Convert.FromBase64String(Iv), CipherMode.ECB, PaddingMode.PKCS7);
-                File.WriteAllText(appData, rs);
+                string json = Native.ToJson();
+                var encrypted = VAES.AesEncrypt(json, Convert.FromBase64String(Key), Convert.FromBase64String(Iv), CipherMode.ECB, PaddingMode.PKCS7);
+                File.WriteAllText(configPath, encrypted);
             }
         }
 
@@ -79,11 +79,11 @@ namespace ZalveLix
             }
         }
 
-        public static bool Remove(string item)
+        public static bool Remove(string phoneNumber)
         {
             if (Native.Users != null && Native.Users.Count > 0)
             {
-                var usr = Native.Users.FirstOrDefault(x => x.phoneNumber == item);
+                var usr = Native.Users.FirstOrDefault(x => x.phoneNumber == phoneNumber);
                 if (usr != null)
                 {
                     Native.Users.Remove(usr);

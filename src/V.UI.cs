@@ -40,10 +40,10 @@ namespace ZalveLix
                 if (!p.CanRead || p.GetIndexParameters().Length > 0 || p.IsDefined(typeof(System.Text.Json.Serialization.JsonIgnoreAttribute), true)) continue;
                 var value = p.GetValue(source);
                 if (value == null) continue;
-                var tp = targetType.GetProperty(p.Name, BindingFlags.Public | BindingFlags.Instance);
-                if (tp is { CanWrite: true } && tp.GetIndexParameters().Length == 0 && tp.PropertyType.IsInstanceOfType(value))
+                var targetProperty = targetType.GetProperty(p.Name, BindingFlags.Public | BindingFlags.Instance);
+                if (targetProperty is { CanWrite: true } && targetProperty.GetIndexParameters().Length == 0 && targetProperty.PropertyType.IsInstanceOfType(value))
                 {
-                    tp.SetValue(target, value);
+                    targetProperty.SetValue(target, value);
                 }
             }
         }

@@ -19,12 +19,12 @@ namespace ZalveLix
         /// </summary>
         public static DispatcherTimer Timerout(double ms, Action<DispatcherTimer> action)
         {
-            return StartCloseTimer1(ms, action);
+            return StartOneShotTimer(ms, action);
         }
 
         public static DispatcherTimer Timerout(TimeSpan ts, Action<DispatcherTimer> action)
         {
-            return StartCloseTimer1(ts, action);
+            return StartOneShotTimer(ts, action);
         }
 
         private static DispatcherTimer StartCloseTimer(TimeSpan ts, Action<DispatcherTimer> action)
@@ -52,27 +52,27 @@ namespace ZalveLix
             return dispatcherTimer;
         }
 
-        private static DispatcherTimer StartCloseTimer1(double milliseconds, Action<DispatcherTimer> action)
+        private static DispatcherTimer StartOneShotTimer(double milliseconds, Action<DispatcherTimer> action)
         {
             DispatcherTimer dispatcherTimer = new DispatcherTimer
             {
                 Tag = action,
                 Interval = TimeSpan.FromMilliseconds(milliseconds)
             };
-            dispatcherTimer.Tick += new EventHandler(TimerTick1);
+            dispatcherTimer.Tick += new EventHandler(OneShotTimerTick);
             dispatcherTimer.Start();
 
             return dispatcherTimer;
         }
 
-        private static DispatcherTimer StartCloseTimer1(TimeSpan ts, Action<DispatcherTimer> action)
+        private static DispatcherTimer StartOneShotTimer(TimeSpan ts, Action<DispatcherTimer> action)
         {
             DispatcherTimer dispatcherTimer = new DispatcherTimer
             {
                 Tag = action,
                 Interval = ts
             };
-            dispatcherTimer.Tick += new EventHandler(TimerTick1);
+            dispatcherTimer.Tick += new EventHandler(OneShotTimerTick);
             dispatcherTimer.Start();
 
             return dispatcherTimer;
@@ -83,7 +83,7 @@ namespace ZalveLix
             DispatcherTimer dispatcherTimer = (DispatcherTimer)sender!;
             ((Action<DispatcherTimer>)dispatcherTimer.Tag).Invoke(dispatcherTimer);
         }
-        private static void TimerTick1(object? sender, EventArgs e)
+        private static void OneShotTimerTick(object? sender, EventArgs e)
         {
             DispatcherTimer dispatcherTimer = (DispatcherTimer)sender!;
             ((Action<DispatcherTimer>)dispatcherTimer.Tag).Invoke(dispatcherTimer);

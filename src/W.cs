@@ -90,8 +90,7 @@ namespace ZalveLix
         {
             get
             {
-                string str = "极速云手机";
-                return str;
+                return "极速云手机";
             }
         }
         /// <summary>
@@ -128,8 +127,7 @@ namespace ZalveLix
         {
             get
             {
-                string str = "http://maintenance.cloudservice.example:8080/";
-                return str;
+                return "http://maintenance.cloudservice.example:8080/";
             }
         }
 

@@ -65,11 +65,11 @@ namespace ZalveLix.ViewModels
             ErrorVisibility = Visibility.Visible;
             this.webRtcConnectTimer.Stop();
             this.webRtcConnectTimer = null;
-            var c = (this.RtcParams = new WebRtcParams
+            var timeoutParams = (this.RtcParams = new WebRtcParams
             {
                 CurrentRoundTripTime = 999
             });
-            this.WebRtcLatencyState(c);
+            this.WebRtcLatencyState(timeoutParams);
             if (this.View.IsLoaded)
             {
                 this.View.Dispatcher.InvokeAsync(new Action(() =>
@@ -214,7 +214,7 @@ namespace ZalveLix.ViewModels
                     this.exceptTimer.Tick += this.ExceptTimer_Tick;
                     this.exceptTimer.Start();
                 }
-                if (this.isMultiControl == true)
+                if (this.isMultiControl)
                 {
                     var master = MultiWinMonitorViewModel.CurrentMaster;
                     if (master != null && View.Name != master.View?.Name)
@@ -236,7 +236,7 @@ namespace ZalveLix.ViewModels
                     this.BitRate(this.definitionItem?.Value ?? 0);
                 }
 
-                if (this.isMultiControl != true)
+                if (!this.isMultiControl)
                 {
                     this.video?.SetPauseSendControl(V.UserSettings.IsVirtualKeyMapping);
                 }

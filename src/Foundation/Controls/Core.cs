@@ -7,9 +7,9 @@ namespace ZalveLix.Foundation.Controls;
 /// </summary>
 public class NumberedTextBoxLineChangedArgs : EventArgs
 {
-    public NumberedTextBoxLineChangedArgs(int _lines)
+    public NumberedTextBoxLineChangedArgs(int lines)
     {
-        Lines = _lines;
+        Lines = lines;
     }
 
     /// <summary>

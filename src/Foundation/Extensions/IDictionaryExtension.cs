@@ -7,12 +7,12 @@ public static class IDictionaryExtension
     /// <summary>
     /// 转换成Uri查询
     /// </summary>
-    public static string ToUriQuery(this IDictionary<string, object> obj)
+    public static string ToUriQuery(this IDictionary<string, object> dictionary)
     {
         string content = "";
         try
         {
-            foreach (KeyValuePair<string, object> item in obj)
+            foreach (KeyValuePair<string, object> item in dictionary)
             {
                 content = content + item.Key + "=" + item.Value?.ToString() + "&";
             }
@@ -22,12 +22,12 @@ public static class IDictionaryExtension
         return content;
     }
 
-    public static string ToUriQueryEncode(this IDictionary<string, object> obj)
+    public static string ToUriQueryEncode(this IDictionary<string, object> dictionary)
     {
         string content = "";
         try
         {
-            foreach (KeyValuePair<string, object> item in obj)
+            foreach (KeyValuePair<string, object> item in dictionary)
             {
                 content = content + item.Key + "=" + HttpUtility.UrlEncode(item.Value?.ToString()) + "&";
             }

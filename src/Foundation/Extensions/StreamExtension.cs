@@ -7,21 +7,20 @@ public static class StreamExtension
     /// <summary>
     /// 转Jpeg（强制阻塞式转换）
     /// </summary>
-    public static BitmapSource AsJpeg(this Stream bitmapImage)
+    public static BitmapSource AsJpeg(this Stream stream)
     {
         JpegBitmapEncoder encoder = new JpegBitmapEncoder();
-        BitmapFrame img = BitmapFrame.Create(bitmapImage);
-        encoder.Frames.Add(img);
+        encoder.Frames.Add(BitmapFrame.Create(stream));
         return encoder.Encoded();
     }
 
     /// <summary>
     /// 转Png（强制阻塞式转换）
     /// </summary>
-    public static BitmapSource AsPng(this Stream bitmapImage)
+    public static BitmapSource AsPng(this Stream stream)
     {
         PngBitmapEncoder encoder = new PngBitmapEncoder();
-        encoder.Frames.Add(BitmapFrame.Create(bitmapImage));
+        encoder.Frames.Add(BitmapFrame.Create(stream));
         return encoder.Encoded();
     }
 
@@ -52,14 +51,14 @@ public static class StreamExtension
     /// <summary>
     /// Stream 转Jpeg
     /// </summary>
-    public static BitmapSource Jpeg(this Stream bitmapImage)
+    public static BitmapSource Jpeg(this Stream stream)
     {
         //生成位图编码器
         BitmapEncoder encoder = new JpegBitmapEncoder();
 
         try
         {
-            encoder.Frames.Add(BitmapFrame.Create(bitmapImage));
+            encoder.Frames.Add(BitmapFrame.Create(stream));
             return encoder.Encoded();
         }
         catch (Exception ex)

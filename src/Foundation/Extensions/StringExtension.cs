@@ -103,43 +103,43 @@ public static class StringExtension
     /// <summary>
     /// 是否为数字
     /// </summary>
-    public static bool IsNumber(this string hm)
+    public static bool IsNumber(this string str)
     {
-        if (string.IsNullOrWhiteSpace(hm))
+        if (string.IsNullOrWhiteSpace(str))
             return false;
         Regex rx = new Regex(@"^\d+$");
-        return rx.IsMatch(hm);
+        return rx.IsMatch(str);
     }
 
     /// <summary>
     /// 验证码格式
     /// </summary>
-    public static bool IsVerifyCode(this string hm)
+    public static bool IsVerifyCode(this string str)
     {
-        if (string.IsNullOrWhiteSpace(hm))
+        if (string.IsNullOrWhiteSpace(str))
             return false;
         Regex rx = new Regex(@"^\d{6}$");
-        return rx.IsMatch(hm);
+        return rx.IsMatch(str);
     }
 
     /// <summary>
     /// 不以0开始的数字
     /// </summary>
-    public static bool IsNumberF0(this string hm)
+    public static bool IsNumberF0(this string str)
     {
-        if (string.IsNullOrWhiteSpace(hm))
+        if (string.IsNullOrWhiteSpace(str))
             return false;
         Regex rx = new Regex(@"^[1-9]{1}[0-9]{0,7}$");
-        return rx.IsMatch(hm);
+        return rx.IsMatch(str);
     }
 
     /// <summary>
     /// 校验是否为IP地址
     /// </summary>
     /// <param name="mode">0 IP+端口，1 IP，2 端口</param>
-    public static bool IsAdderss(this string adderss, int mode = 0)
+    public static bool IsAdderss(this string address, int mode = 0)
     {
-        if (string.IsNullOrWhiteSpace(adderss))
+        if (string.IsNullOrWhiteSpace(address))
             return false;
         string regexStr;
         if (mode == 1)
@@ -155,73 +155,73 @@ public static class StringExtension
             regexStr = @"^(\d{1,2}|1\d\d|2[0-4]\d|25[0-5])\.(\d{1,2}|1\d\d|2[0-4]\d|25[0-5])\.(\d{1,2}|1\d\d|2[0-4]\d|25[0-5])\.(\d{1,2}|1\d\d|2[0-4]\d|25[0-5])\:([0-9]|[1-9]\d{1,3}|[1-5]\d{4}|6[0-4]\d{3}|65[0-4]\d{2}|655[0-2]\d|6553[0-5])$";
         }
         Regex rx = new Regex(regexStr);
-        return rx.IsMatch(adderss);
+        return rx.IsMatch(address);
     }
 
     /// <summary>
     /// 验证是否为手机号
     /// </summary>
-    public static bool IsPhone(this string hm)
+    public static bool IsPhone(this string str)
     {
-        if (string.IsNullOrWhiteSpace(hm))
+        if (string.IsNullOrWhiteSpace(str))
             return false;
         Regex rx = new Regex(@"^1[3-9]\d{9}$");
-        return rx.IsMatch(hm);
+        return rx.IsMatch(str);
     }
 
     /// <summary>
     /// 验证是否为密码，数字和英文
     /// </summary>
-    public static bool IsPassword(this string hm)
+    public static bool IsPassword(this string str)
     {
-        if (string.IsNullOrWhiteSpace(hm))
+        if (string.IsNullOrWhiteSpace(str))
             return false;
         Regex rx = new Regex(@"^[a-zA-Z0-9]*$");
-        return rx.IsMatch(hm);
+        return rx.IsMatch(str);
     }
 
     /// <summary>
     /// 8-16位
     /// </summary>
-    public static bool IsPassword8_16(this string hm)
+    public static bool IsPassword8_16(this string str)
     {
-        if (string.IsNullOrWhiteSpace(hm))
+        if (string.IsNullOrWhiteSpace(str))
             return false;
         Regex rx = new Regex(@"^[a-zA-Z0-9]{8,16}$");
-        return rx.IsMatch(hm);
+        return rx.IsMatch(str);
     }
 
     /// <summary>
     /// 验证是否为固话
     /// </summary>
-    public static bool IsTel(this string hm)
+    public static bool IsTel(this string str)
     {
-        if (string.IsNullOrWhiteSpace(hm))
+        if (string.IsNullOrWhiteSpace(str))
             return false;
         Regex rx = new Regex(@"^0\d{2,3}-\d{7,8}$");
-        return rx.IsMatch(hm);
+        return rx.IsMatch(str);
     }
 
     /// <summary>
     /// 验证是否为邮箱
     /// </summary>
-    public static bool IsEmail(this string hm)
+    public static bool IsEmail(this string str)
     {
-        if (string.IsNullOrWhiteSpace(hm))
+        if (string.IsNullOrWhiteSpace(str))
             return false;
         Regex rx = new Regex(@"^[a-zA-Z0-9_-]+@[a-zA-Z0-9_-]+(\.[a-zA-Z0-9_-]+)+$");
-        return rx.IsMatch(hm);
+        return rx.IsMatch(str);
     }
 
     /// <summary>
     /// 验证是否为身份证
     /// </summary>
-    public static bool IsIDCard(this string hm)
+    public static bool IsIDCard(this string str)
     {
-        if (string.IsNullOrWhiteSpace(hm))
+        if (string.IsNullOrWhiteSpace(str))
             return false;
         Regex rx = new Regex(@"^[1-9]\d{5}(18|19|([23]\d))\d{2}((0[1-9])|(10|11|12))(([0-2][1-9])|10|20|30|31)\d{3}[0-9Xx]$");
-        return rx.IsMatch(hm);
+        return rx.IsMatch(str);
     }
 
     /// <summary>
@@ -285,8 +285,7 @@ public static class StringExtension
         {
             phone = "";
         }
-        string result = Regex.Replace(phone, @"(.{3}).*(.{4})", "$1****$2");
-        return result;
+        return Regex.Replace(phone, @"(.{3}).*(.{4})", "$1****$2");
     }
 
     /// <summary>
@@ -298,7 +297,6 @@ public static class StringExtension
         {
             str = "";
         }
-        string result = Regex.Replace(str, $@"(.{{{before}}}).*(.{{{after}}})", "$1****$2");
-        return result;
+        return Regex.Replace(str, $@"(.{{{before}}}).*(.{{{after}}})", "$1****$2");
     }
 }

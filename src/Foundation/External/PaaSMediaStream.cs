@@ -88,8 +88,7 @@ namespace ZalveLix.Foundation.External
             controlToken = phone.paasConnectInfo.vclustersPaasControlToken.token; // 使用控制 token
             videoToken = phone.paasConnectInfo?.vclustersPaasStreamToken?.token ?? "mediakit"; // 使用流 token 固定参数(mediakit^/mediarelay^)
 
-            var netdomain = await VLogic.PaaSNetworkAnalysis(phone);
-            iceServer = netdomain;
+            iceServer = await VLogic.PaaSNetworkAnalysis(phone);
             videoSignalTcp = phone.paasConnectInfo.vclustersPaasStreamToken.signalInfo.signalTcp; // 使用 vclustersPaasStreamToken.signalInfo.signalTcp
         }
 
@@ -264,7 +263,7 @@ namespace ZalveLix.Foundation.External
             PreviewStatus?.Invoke(0, code, message);
         }
 
-        public override void OnPreviewStopped(string ins, int code, string message)
+        public override void OnPreviewStopped(string instanceId, int code, string message)
         {
             PreviewStatus?.Invoke(1, code, message);
         }
@@ -390,7 +389,7 @@ namespace ZalveLix.Foundation.External
         }
 
 
-        public override void OnRealKeyboardWindowShow(float a)
+        public override void OnRealKeyboardWindowShow(float height)
         {
             KeyboardShowOrHidden?.Invoke(true);
         }
@@ -680,9 +679,9 @@ namespace ZalveLix.Foundation.External
 
             var path = Path.Combine(tempPath, "cutscreen");   // path一般填调用者应用的 Documents 或者 tempPath 路径
 
-            var a = Path.Combine(tempPath, "cutscreen/" + name + ".png");
+            var localFile = Path.Combine(tempPath, "cutscreen/" + name + ".png");
 
-            a = V.FileRename(a);
+            localFile = V.FileRename(localFile);
 
             // 兜底：若目录仍不存在则先创建，避免 DownloadFileEx 落空 OSError(2)
             if (!System.IO.Directory.Exists(path))
@@ -691,7 +690,7 @@ namespace ZalveLix.Foundation.External
             }
 
             DownloadFileEx(100000,cloudPhoneFilename,
-                path + @"\", internalIp, controlServer, controlToken, Path.GetFileName(a));
+                path + @"\", internalIp, controlServer, controlToken, Path.GetFileName(localFile));
             Log.Information("{0} MediaStream DownloadFile", cloudPhoneFilename);
         }
 

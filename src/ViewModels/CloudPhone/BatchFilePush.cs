@@ -183,13 +183,13 @@ public partial class BatchFilePushViewModel : ViewModelBase
 					return;
 				}
 
-				var unavailableUdList = new List<string>();
+				var unavailableResourceIds = new List<string>();
 				var availableCardIds = new List<long>();
 				for (int i = 0; i < pushCardIds.Count; i++)
 				{
 					if (failedResourceIds.Contains(CardResourceIds[i]))
 					{
-						unavailableUdList.Add(CardResourceIds[i].ToString());
+						unavailableResourceIds.Add(CardResourceIds[i].ToString());
 					}
 					else
 					{
@@ -197,7 +197,7 @@ public partial class BatchFilePushViewModel : ViewModelBase
 					}
 				}
 
-				int failedCount = unavailableUdList.Count;
+				int failedCount = unavailableResourceIds.Count;
 
 				// 0 台可用
 				if (availableCardIds.Count == 0)
@@ -209,13 +209,13 @@ public partial class BatchFilePushViewModel : ViewModelBase
 						return;
 					}
 
-					VPartialSupport.ShowNoAvailableDeviceDialog(failedCount, res.status, unavailableUdList, VDialogPageView.Get(View));
+					VPartialSupport.ShowNoAvailableDeviceDialog(failedCount, res.status, unavailableResourceIds, VDialogPageView.Get(View));
 					return;
 				}
 
 				// 部分可用：弹出确认
 				var actionTitle = FileType == 1 ? "批量安装确认" : "批量推送确认";
-				bool? continueResult = VPartialSupport.ShowPartialFailedConfirmDialog(failedCount, availableCardIds.Count, res.status, unavailableUdList, actionTitle, VDialogPageView.Get(View));
+				bool? continueResult = VPartialSupport.ShowPartialFailedConfirmDialog(failedCount, availableCardIds.Count, res.status, unavailableResourceIds, actionTitle, VDialogPageView.Get(View));
 
 				if (continueResult != true)
 				{

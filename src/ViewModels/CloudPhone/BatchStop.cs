@@ -115,12 +115,12 @@ public partial class BatchStopViewModel : ViewModelBase
 
 			if (list != null)
 			{
-				for (int i2 = list.Count - 1; i2 >= 0; i2--)
+				for (int j = list.Count - 1; j >= 0; j--)
 				{
-					var app = list[i2];
+					var app = list[j];
 					if (CommonAppList.Any(x => x.AppPackage.PackageName == app.PackageName))
 					{
-						list.RemoveAt(i2);
+						list.RemoveAt(j);
 					}
 
 				}

@@ -46,9 +46,9 @@ public partial class BatchUpdateDiskNameViewModel : ViewModelBase
 
 	public BatchUpdateDiskNameViewModel(List<PhoneItemViewModel> phoneModels)
 	{
-		PhoneModels = phoneModels.AddRange((m, inx) =>
+		PhoneModels = phoneModels.AddRange((m, index) =>
 		{
-			m.NumberOrder = inx + 1;
+			m.NumberOrder = index + 1;
 			m.ReDiskName = "";
 		});
 
@@ -92,24 +92,24 @@ public partial class BatchUpdateDiskNameViewModel : ViewModelBase
 
 	private void PreUpdateDiskNames()
 	{
-		int num = 1;
-		int numMax = 1;
-		int numLength = 0;
+		int number = 1;
+		int numberMax = 1;
+		int numberLength = 0;
 		if (!string.IsNullOrWhiteSpace(StartNumber))
 		{
-			numLength = StartNumber.Length;
-			num = int.Parse(StartNumber);
-			numMax = StartNumber.Length == 1
+			numberLength = StartNumber.Length;
+			number = int.Parse(StartNumber);
+			numberMax = StartNumber.Length == 1
 				? 9 : StartNumber.Length == 2
 				? 99 : StartNumber.Length == 3
 				? 999 : 9999;
 		}
 		PhoneModels.ForEach(x =>
 		{
-			string n = num <= numMax ? num.ToString().PadLeft(numLength, '0') : num.ToString();
-			x.ReDiskName = Prefix + n + Suffix;
+			string numberText = number <= numberMax ? number.ToString().PadLeft(numberLength, '0') : number.ToString();
+			x.ReDiskName = Prefix + numberText + Suffix;
 
-			num++;
+			number++;
 		});
 	}
 

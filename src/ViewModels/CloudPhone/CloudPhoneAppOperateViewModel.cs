@@ -108,12 +108,12 @@ public partial class CloudPhoneAppOperateViewModel : ViewModelBase
 
     public void ItemCheckBox()
     {
-        int check = AppList.Count(x => x.IsChecked);
-        if (check == AppList.Count)
+        int checkedCount = AppList.Count(x => x.IsChecked);
+        if (checkedCount == AppList.Count)
         {
             AllChecked = true;
         }
-        else if (check > 0)
+        else if (checkedCount > 0)
         {
             AllChecked = null;
         }
@@ -161,17 +161,17 @@ public partial class CloudPhoneAppOperateViewModel : ViewModelBase
 
         if (isSuccess)
         {
-            var run = new Run($"{Suffix}应用指令已发送{Environment.NewLine}")
+            var sentRun = new Run($"{Suffix}应用指令已发送{Environment.NewLine}")
             {
                 Foreground = "#333333".Brush(),
                 FontSize = 13
             };
-            var run2 = new Run($"若{Suffix}失败可重试")
+            var retryRun = new Run($"若{Suffix}失败可重试")
             {
                 Foreground = "#333333".Brush(),
                 FontSize = 12
             };
-            VDialogBox.Show(Window, [run, run2]);
+            VDialogBox.Show(Window, [sentRun, retryRun]);
         }
         GetAppList();
     }

@@ -137,7 +137,7 @@ public partial class DeviceChangeViewModel : ViewModelBase
 
         if (currentPhoneList.Count > 0)
         {
-            var model = currentPhoneList.FirstOrDefault(GetPhoneByState);
+            var model = currentPhoneList.FirstOrDefault(IsSelectable);
 
             if (model == null)
             {
@@ -240,16 +240,16 @@ public partial class DeviceChangeViewModel : ViewModelBase
     public void AllCheckedClick()
     {
         if (Phones == null || Phones.Count == 0) return;
-        var ch = false;
-        if (AllChecked == null) AllChecked = ch = false;
-        else ch = AllChecked.Value;
+        var isChecked = false;
+        if (AllChecked == null) AllChecked = isChecked = false;
+        else isChecked = AllChecked.Value;
         Phones?.ForEach(x =>
         {
-            if (GetPhoneByState(x))
-                x.IsSelected = ch;
+            if (IsSelectable(x))
+                x.IsSelected = isChecked;
         });
         foreach (var g in PhoneGroupList)
-            g.IsChecked = ch;
+            g.IsChecked = isChecked;
     }
 
     public void OpenOptionPopup()
@@ -273,7 +273,7 @@ public partial class DeviceChangeViewModel : ViewModelBase
 
     private List<PhoneItemViewModel> GetPhoneList(List<PhoneItemViewModel> raw, string diskName = null)
     {
-        var v = AndroidVersionList.FirstOrDefault(x => x.IsChecked)?.Version;
+        var version = AndroidVersionList.FirstOrDefault(x => x.IsChecked)?.Version;
 
         if (IsOrderName)
         {
@@ -281,8 +281,8 @@ public partial class DeviceChangeViewModel : ViewModelBase
                  .Where(x =>
                  {
                      if (!string.IsNullOrWhiteSpace(diskName))
-                         return x.Phone.buyVipType == BuyVip && x.Phone.androidVersion == v && x.Phone.diskName.ToLower().Contains(diskName.ToLower());
-                     return x.Phone.buyVipType == BuyVip && x.Phone.androidVersion == v;
+                         return x.Phone.buyVipType == BuyVip && x.Phone.androidVersion == version && x.Phone.diskName.ToLower().Contains(diskName.ToLower());
+                     return x.Phone.buyVipType == BuyVip && x.Phone.androidVersion == version;
                  })
                  .OrderBy(x => x.Phone.diskName)
                  .ToList();
@@ -293,8 +293,8 @@ public partial class DeviceChangeViewModel : ViewModelBase
                  .Where(x =>
                  {
                      if (!string.IsNullOrWhiteSpace(diskName))
-                         return x.Phone.buyVipType == BuyVip && x.Phone.androidVersion == v && x.Phone.diskName.ToLower().Contains(diskName.ToLower());
-                     return x.Phone.buyVipType == BuyVip && x.Phone.androidVersion == v;
+                         return x.Phone.buyVipType == BuyVip && x.Phone.androidVersion == version && x.Phone.diskName.ToLower().Contains(diskName.ToLower());
+                     return x.Phone.buyVipType == BuyVip && x.Phone.androidVersion == version;
                  })
                  .OrderByDescending(x => x.Phone.diskName)
                  .ToList();
@@ -305,8 +305,8 @@ public partial class DeviceChangeViewModel : ViewModelBase
                  .Where(x =>
                  {
                      if (!string.IsNullOrWhiteSpace(diskName))
-                         return x.Phone.buyVipType == BuyVip && x.Phone.androidVersion == v && x.Phone.diskName.ToLower().Contains(diskName.ToLower());
-                     return x.Phone.buyVipType == BuyVip && x.Phone.androidVersion == v;
+                         return x.Phone.buyVipType == BuyVip && x.Phone.androidVersion == version && x.Phone.diskName.ToLower().Contains(diskName.ToLower());
+                     return x.Phone.buyVipType == BuyVip && x.Phone.androidVersion == version;
                  })
                  .OrderBy(x => x.Phone.validTime)
                  .ToList();
@@ -318,8 +318,8 @@ public partial class DeviceChangeViewModel : ViewModelBase
                  .Where(x =>
                  {
                      if (!string.IsNullOrWhiteSpace(diskName))
-                         return x.Phone.buyVipType == BuyVip && x.Phone.androidVersion == v && x.Phone.diskName.ToLower().Contains(diskName.ToLower());
-                     return x.Phone.buyVipType == BuyVip && x.Phone.androidVersion == v;
+                         return x.Phone.buyVipType == BuyVip && x.Phone.androidVersion == version && x.Phone.diskName.ToLower().Contains(diskName.ToLower());
+                     return x.Phone.buyVipType == BuyVip && x.Phone.androidVersion == version;
                  })
                  .OrderByDescending(x => x.Phone.validTime)
                  .ToList();
@@ -327,7 +327,7 @@ public partial class DeviceChangeViewModel : ViewModelBase
         return new();
     }
 
-    private static bool GetPhoneByState(PhoneItemViewModel x)
+    private static bool IsSelectable(PhoneItemViewModel x)
     {
         if(x.Phone.ExpiredLessThan1Day)
         {
@@ -392,7 +392,7 @@ public partial class DeviceChangeViewModel : ViewModelBase
     {
         bool isChecked = group.IsChecked.GetValueOrDefault();
 
-        foreach (var phone in group.UserCards.Where(GetPhoneByState))
+        foreach (var phone in group.UserCards.Where(IsSelectable))
         {
             if (!phone.Phone.ExpiredLessThan1Day || !IsSyncData)
                 phone.IsSelected = isChecked;
@@ -403,8 +403,8 @@ public partial class DeviceChangeViewModel : ViewModelBase
 
     private void UpdateAllCheckedState()
     {
-        if (currentPhoneList.Where(GetPhoneByState).Any(x => x.IsSelected))
-            AllChecked = currentPhoneList.Where(GetPhoneByState).All(x => x.IsSelected) ? true : null;
+        if (currentPhoneList.Where(IsSelectable).Any(x => x.IsSelected))
+            AllChecked = currentPhoneList.Where(IsSelectable).All(x => x.IsSelected) ? true : null;
         else
             AllChecked = false;
     }
@@ -417,8 +417,8 @@ public partial class DeviceChangeViewModel : ViewModelBase
     {
         if (currentPhoneList.Count == 0)
             return;
-        var ps = currentPhoneList.Where(x => x.IsSelected).Select(x => x.Phone.id).ToList();
-        if (ps.Count == 0)
+        var selectedIds = currentPhoneList.Where(x => x.IsSelected).Select(x => x.Phone.id).ToList();
+        if (selectedIds.Count == 0)
         {
             VMessageDialogViewModel.ShowDialog(ZalveLix.Views.VDialogPageView.Get(View), "提示", "请选择需要操作的设备");
             return;
@@ -444,7 +444,7 @@ public partial class DeviceChangeViewModel : ViewModelBase
     private async ValueTask Submit(List<PhoneItemViewModel> items)
     {
         var ids = items.Select(x => x.Phone.id).ToList();
-        var ida = string.Join(',', ids);
+        var userCardIds = string.Join(',', ids);
         ApiResult api = await VLogic.SelectReplaceCloud(ids, selectMeal.id, IsSyncData ? 1 : 0, reasonForReplacement);
         if (api == null)
         {
@@ -484,7 +484,7 @@ public partial class DeviceChangeViewModel : ViewModelBase
                 MealId = selectMeal.id,
                 MealType = selectMeal.phoneType,
                 UserCardIdCount = ids.Count,
-                UserCardIds = ida,
+                UserCardIds = userCardIds,
 				ReasonForReplacement = reasonForReplacement,
                 SuccessCallback = () =>
                 {
@@ -528,17 +528,17 @@ public partial class DeviceChangeViewModel : ViewModelBase
     /// <summary>
     /// 同步数据 1无同步 其他 全部同步
     /// </summary>
-    /// <param name="t"></param>
-    public void RdoSyncData(int t)
+    /// <param name="syncMode"></param>
+    public void RdoSyncData(int syncMode)
     {
-        if (t == 1)
+        if (syncMode == 1)
         {
             IsNoSyncData = true;
             foreach (var item in ChangeMealList)
             {
-                foreach (var item1 in item.mealUpgradeProductVOList ?? [])
+                foreach (var product in item.mealUpgradeProductVOList ?? [])
                 {
-                    item1.IsDisable = false;
+                    product.IsDisable = false;
                 }
             }
         }
@@ -554,14 +554,14 @@ public partial class DeviceChangeViewModel : ViewModelBase
 
             foreach (var item in ChangeMealList)
             {
-                foreach (var item1 in item.mealUpgradeProductVOList ?? [])
+                foreach (var product in item.mealUpgradeProductVOList ?? [])
                 {
-                    if (item1.upgradeChangeMode == 0)
+                    if (product.upgradeChangeMode == 0)
                     {
-                        item1.IsSelected = true;
+                        product.IsSelected = true;
                     }
                     else
-                        item1.IsDisable = true;
+                        product.IsDisable = true;
                 }
             }
         }

@@ -130,7 +130,7 @@ public partial class FilePushViewModel : ViewModelBase
         {
             var ids = FileUploadInfoModelList.Select(x => x.Info.id).ToList();
 
-            var dic = FileUploadInfoModelList.ToDictionary(x => x.Info.id);
+            var fileById = FileUploadInfoModelList.ToDictionary(x => x.Info.id);
 
             while (true)
             {
@@ -160,7 +160,7 @@ public partial class FilePushViewModel : ViewModelBase
                             continue;
                         }
 
-                        if (!dic.TryGetValue(item.userFileId, out var file))
+                        if (!fileById.TryGetValue(item.userFileId, out var file))
                         {
                             list.Remove(item);
                             continue;
@@ -376,11 +376,11 @@ public partial class FilePushViewModel : ViewModelBase
                     return;
                 }
 
-                var failedFriendlyNames = VPartialSupport.IntersectFailedResourceIds(
+                var failedResourceIds = VPartialSupport.IntersectFailedResourceIds(
                     selected.Select(x => x.Phone.resourceId),
                     failedSet);
 
-                int failedCount = failedFriendlyNames.Count;
+                int failedCount = failedResourceIds.Count;
 
                 var successful = selected.Where(x => !failedSet.Contains(x.Phone.resourceId)).ToList();
 
@@ -389,7 +389,7 @@ public partial class FilePushViewModel : ViewModelBase
                     VPartialSupport.ShowNoAvailableDeviceDialog(
                         failedCount,
                         apiResult.status,
-                        failedFriendlyNames,
+                        failedResourceIds,
                         VDialogPageView.Get(View));
                     return;
                 }
@@ -402,7 +402,7 @@ public partial class FilePushViewModel : ViewModelBase
                     failedCount,
                     successful.Count,
                     apiResult.status,
-                    failedFriendlyNames,
+                    failedResourceIds,
                     pushConfirmTitle,
                     VDialogPageView.Get(View));
 

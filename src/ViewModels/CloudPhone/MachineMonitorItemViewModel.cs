@@ -418,8 +418,7 @@ public partial class MachineMonitorItemViewModel : ViewModelBase
     {
         if (IsSynchronize)
         {
-            var actualCheckView = MultiWinMonitorViewModel.Self?.MainMonitorSyncVM != this;
-            if (actualCheckView)
+            if (MultiWinMonitorViewModel.Self?.MainMonitorSyncVM != this)
             {
                 this.SwitchDeviceVisibility = Visibility.Visible;
             }
@@ -449,8 +448,7 @@ public partial class MachineMonitorItemViewModel : ViewModelBase
 
         if (V.OpenedWindows.TryGetValue(PhoneVM.Phone.id, out _))
         {
-            var vm = MultiWinMonitorViewModel.Self;
-            vm?.SetMainSyncOp(this, true);
+            MultiWinMonitorViewModel.Self?.SetMainSyncOp(this, true);
             e.Handled = true;
         }
         else
@@ -481,8 +479,8 @@ public partial class MachineMonitorItemViewModel : ViewModelBase
     {
         if (skipIfReady && (this.MediaStreamClient != null || this.MountState == 0))
             return true;
-        var response1 = await VLogic.GetRbd2(PhoneVM.Phone.id);
-        if (response1 == null)
+        var response = await VLogic.GetRbd2(PhoneVM.Phone.id);
+        if (response == null)
         {
             if (showToast)
             {
@@ -493,18 +491,18 @@ public partial class MachineMonitorItemViewModel : ViewModelBase
             return false;
         }
 
-        if (response1.status != 0)
+        if (response.status != 0)
         {
             if (showToast)
             {
-                this.ReportCardLinkLog(DateTime.Now, 4, 2, response1.msg ?? "");
-                VToastBox.ShowWarning("[5229]" + response1.msg);
+                this.ReportCardLinkLog(DateTime.Now, 4, 2, response.msg ?? "");
+                VToastBox.ShowWarning("[5229]" + response.msg);
             }
 
             return false;
         }
 
-        var rbdModel = response1.As();
+        var rbdModel = response.As();
         if (rbdModel == null) return false;
         PreviewDiag.Info("挂载", PhoneVM.DiskName,
             "CloudPhoneMountCore(强制挂载) 成功 接口返回：" + PreviewDiag.Fields(rbdModel) +
@@ -544,9 +542,9 @@ public partial class MachineMonitorItemViewModel : ViewModelBase
     public void OpenSingleDevicePopup(MouseButtonEventArgs e)
     {
         e.Handled = true;
-        var storyboardControl = V.MainWindow.VM.ContentView as MultiWinMonitorView;
+        var monitorView = V.MainWindow.VM.ContentView as MultiWinMonitorView;
 
-        storyboardControl?.ViewModel?.OpenSingleDevicePopup(PhoneVM, e);
+        monitorView?.ViewModel?.OpenSingleDevicePopup(PhoneVM, e);
     }
 
     /// <summary>
@@ -752,8 +750,8 @@ public partial class MachineMonitorItemViewModel : ViewModelBase
 
             PreviewDiag.Info("挂载", diagName, $"StartMountAsync 开始 isForceRefresh={isForceRefresh} isJmp={isJmp} 等信号量={swWait.ElapsedMilliseconds}ms");
             var swMount = Stopwatch.StartNew();
-            var isMounting = await IsMount2(isForceRefresh).ConfigureAwait(false);
-            MountState = isMounting ? 0 : 1;
+            var isMounted = await IsMount2(isForceRefresh).ConfigureAwait(false);
+            MountState = isMounted ? 0 : 1;
             swMount.Stop();
             PreviewDiag.Info("挂载", diagName, $"StartMountAsync 结束 结果MountState={MountState}（0=成功 1=失败）耗时={swMount.ElapsedMilliseconds}ms " + PreviewDiag.Fields(PhoneVM.Phone));
             if (MountState == 0)
@@ -956,9 +954,9 @@ public partial class MachineMonitorItemViewModel : ViewModelBase
             return;
         }
 
-        var args = GetPreviewImageArgs();
+        var hasArgs = GetPreviewImageArgs();
         PreviewDiag.Info("启动预览", PhoneVM.DiskName,
-            $"StartPreviewImage(HTTP) 参数{(args ? "齐全" : "不齐")} MountState={MountState} IsLoaded={IsLoaded} IsWaiting={PhoneVM.IsWaiting} url={PreviewDiag.SafeUrl(ImageUrl)}");
+            $"StartPreviewImage(HTTP) 参数{(hasArgs ? "齐全" : "不齐")} MountState={MountState} IsLoaded={IsLoaded} IsWaiting={PhoneVM.IsWaiting} url={PreviewDiag.SafeUrl(ImageUrl)}");
         HttpImage.AddHttp(this);
     }
 
@@ -1127,11 +1125,11 @@ public partial class MachineMonitorItemViewModel : ViewModelBase
         }
     }
 
-    private void OnPaaSPreviewStatus(int m, int code, string msg)
+    private void OnPaaSPreviewStatus(int previewState, int code, string msg)
     {
         if (code == 0)
         {
-            isPreview = m == 0;
+            isPreview = previewState == 0;
             // 成功取到预览图 = 会话恢复，清零连续失败计数
             _previewAuthFailStreak = 0;
             return;
@@ -1152,8 +1150,8 @@ public partial class MachineMonitorItemViewModel : ViewModelBase
         try
         {
             var now = Stopwatch.GetTimestamp();
-            var cur = Volatile.Read(ref _previewLastAuthRefreshTicks);
-            if (now - cur < PreviewAuthCoolDownTicks) return;
+            var lastRefreshTicks = Volatile.Read(ref _previewLastAuthRefreshTicks);
+            if (now - lastRefreshTicks < PreviewAuthCoolDownTicks) return;
             Volatile.Write(ref _previewLastAuthRefreshTicks, now);
 
             // 失败计数自增，超阈值即熔断，不再无限重试
@@ -1404,10 +1402,10 @@ public partial class MachineMonitorItemViewModel : ViewModelBase
             while (retryCount <= RetryDelaysMs.Length)
             {
                 var swApi = Stopwatch.StartNew();
-                var response1 = await VLogic.GetRbd2(PhoneVM.Phone.id);
+                var response = await VLogic.GetRbd2(PhoneVM.Phone.id);
                 swApi.Stop();
 
-                if (response1 == null)
+                if (response == null)
                 {
                     PreviewDiag.Info("挂载", diagName, $"IsMount2 connect 第{retryCount + 1}/{RetryDelaysMs.Length + 1}次返回 null（网络异常）耗时={swApi.ElapsedMilliseconds}ms");
                     if (retryCount < RetryDelaysMs.Length)
@@ -1420,9 +1418,9 @@ public partial class MachineMonitorItemViewModel : ViewModelBase
                     return false;
                 }
 
-                if (response1.status == 0)
+                if (response.status == 0)
                 {
-                    var rbdModel = response1.As();
+                    var rbdModel = response.As();
                     if (rbdModel == null) { PreviewDiag.Info("挂载", diagName, $"IsMount2 connect 第{retryCount + 1}次 status=0 但 data 为空 → 判失败"); return false; }
                     PreviewDiag.Info("挂载", diagName, $"IsMount2 connect 第{retryCount + 1}次成功 耗时={swApi.ElapsedMilliseconds}ms 接口返回：{PreviewDiag.Fields(rbdModel)}");
                     PreviewDiag.Info("挂载", diagName, "IsMount2 写回前本地：" + PreviewDiag.Fields(PhoneVM.Phone));
@@ -1446,9 +1444,9 @@ public partial class MachineMonitorItemViewModel : ViewModelBase
                 }
                 else
                 {
-                    PreviewDiag.Info("挂载", diagName, $"IsMount2 connect 第{retryCount + 1}/{RetryDelaysMs.Length + 1}次失败 status={response1.status} msg={response1.msg} 耗时={swApi.ElapsedMilliseconds}ms");
+                    PreviewDiag.Info("挂载", diagName, $"IsMount2 connect 第{retryCount + 1}/{RetryDelaysMs.Length + 1}次失败 status={response.status} msg={response.msg} 耗时={swApi.ElapsedMilliseconds}ms");
                     // 设备忙（恢复出厂/重启中）：原地重试没意义，交给挂载推送或稍后 backoff，这里直接判失败
-                    if (IsDeviceBusyMessage(response1.msg))
+                    if (IsDeviceBusyMessage(response.msg))
                     {
                         PreviewDiag.Info("挂载", diagName, "IsMount2 识别为设备忙（恢复出厂/重启中）→ 不原地重试，交给推送或看门狗稍后重挂");
                         return false;
@@ -1571,8 +1569,8 @@ public partial class MachineMonitorItemViewModel : ViewModelBase
             PhoneId = PhoneVM.Phone.userCardId,
             FailOperationType = failOperationType // 2云手机更换设备 11云手机恢复
         });
-        var shoot = VDialogPageView.ShowDialog(commonTipsView); //弹出重试窗口
-        if (shoot is true)
+        var dialogResult = VDialogPageView.ShowDialog(commonTipsView); //弹出重试窗口
+        if (dialogResult is true)
         {
             await Refresh(true);
         }

@@ -47,8 +47,8 @@ public partial class MultiWinMonitorViewModel : ViewModelBase
 
         if (vm.Phone.resourceStatus == 1)  // 规约：1=云机维护中（0=正常运行，2=故障维护）
         {
-            var strArray = vm.Phone.maintenanceEndTime.Split(' ');
-            VToastViewModel.Show($"设备维护中，预计{strArray[0]}{strArray[1]}维护结束");
+            var parts = vm.Phone.maintenanceEndTime.Split(' ');
+            VToastViewModel.Show($"设备维护中，预计{parts[0]}{parts[1]}维护结束");
             return;
         }
 
@@ -371,9 +371,9 @@ public partial class MultiWinMonitorViewModel : ViewModelBase
                                 item.BusinessStatus11Button = model.businessStatus == 11 ? Visibility.Visible : Visibility.Collapsed;
                                 item.BusinessStatus12Button = model.businessStatus == 12 ? Visibility.Visible : Visibility.Collapsed;
                             }
-                            if (ZalveLix.Foundation.External.PaaSMediaStream.Clients.TryGetValue(item.PhoneVM.Phone.userCardId, out var exists))
+                            if (ZalveLix.Foundation.External.PaaSMediaStream.Clients.TryGetValue(item.PhoneVM.Phone.userCardId, out var client))
                             {
-                                exists.Dispose();
+                                client.Dispose();
                                 item.MediaStreamClient = null;
                                 ZalveLix.Foundation.External.PaaSMediaStream.Clients.TryRemove(item.PhoneVM.Phone.userCardId, out _);
                             }
@@ -540,8 +540,8 @@ public partial class MultiWinMonitorViewModel : ViewModelBase
 
         // ── 紧凑平铺布局算法 ──
         // 规则：≤3台单行铺满工作区；≥4台时每行最多5台（9:16）
-        int rowCount  = Math.Min(count, 5);           // 最多5列
-        int colCount  = (count + rowCount - 1) / rowCount; // 行数
+        int colCount  = Math.Min(count, 5);           // 最多5列
+        int rowCount  = (count + colCount - 1) / colCount; // 行数
 
         // 获取主屏工作区（排除任务栏）
         var workArea = SystemParameters.WorkArea;
@@ -558,12 +558,12 @@ public partial class MultiWinMonitorViewModel : ViewModelBase
         }
         else
         {
-            winWidth  = screenWidth / rowCount;
+            winWidth  = screenWidth / colCount;
             winHeight = winWidth * 16.0 / 9.0;
             // 若总高超出工作区，按高度纵向收缩
-            if (winHeight * colCount > screenHeight)
+            if (winHeight * rowCount > screenHeight)
             {
-                winHeight = screenHeight / colCount;
+                winHeight = screenHeight / rowCount;
                 winWidth  = winHeight * 9.0 / 16.0;
             }
         }
@@ -584,8 +584,8 @@ public partial class MultiWinMonitorViewModel : ViewModelBase
 
             if (window != null)
             {
-                int col = i / rowCount;
-                int row = i % rowCount;
+                int row = i / colCount;
+                int col = i % colCount;
 
                 // 取消屏幕中心定位；恢复后用 Left/Top 绝对坐标
                 window.WindowStartupLocation = WindowStartupLocation.Manual;
@@ -605,8 +605,8 @@ public partial class MultiWinMonitorViewModel : ViewModelBase
                 window.Height = winHeight;
 
                 // 设置坐标
-                window.Left = startLeft + row * winWidth;
-                window.Top  = startTop  + col * winHeight;
+                window.Left = startLeft + col * winWidth;
+                window.Top  = startTop  + row * winHeight;
 
                 // 激活窗口（仅当窗口可见时）
                 if (window.IsVisible)

@@ -75,7 +75,7 @@ public partial class MultiWinMonitorViewModel : ViewModelBase
                 return;
             }
 
-            (var width, var height, var fontSize, var bh, var bs, var diskNameWidth) = GetItemViewSize(ItemViewSizeMode);
+            (var width, var height, var fontSize, var bHeight, var bSize, var diskNameWidth) = GetItemViewSize(ItemViewSizeMode);
 
             // 快照所有依赖属性值（避免后台线程访问ViewModel属性）
             var viewSizeMode = ItemViewSizeMode;
@@ -84,7 +84,7 @@ public partial class MultiWinMonitorViewModel : ViewModelBase
             var currentOrder = phoneItemOrder;
 
             // 批量创建ViewModel并初始化 - 快照属性 + 计算合并
-            var (rawVMList, newPhoneItemMap, sortedList) = await Task.Run(() =>
+            var (rawVMList, newPhoneItemMap, rawPhoneList) = await Task.Run(() =>
             {
                 var sortedList = currentOrder switch
                 {
@@ -117,10 +117,10 @@ public partial class MultiWinMonitorViewModel : ViewModelBase
             phoneItemMap = newPhoneItemMap;
 
             // 记录当前 sizeConfig 基线
-            lastSizeConfig = (width, height, fontSize, bh, bs, diskNameWidth, viewSizeMode);
+            lastSizeConfig = (width, height, fontSize, bHeight, bSize, diskNameWidth, viewSizeMode);
             lastSelectionConfig = (batchMode, syncEnabled);
 
-            NewAddedItemVM.ConfigureSizeBatch(width, height, fontSize, bh, bs, diskNameWidth, viewSizeMode);
+            NewAddedItemVM.ConfigureSizeBatch(width, height, fontSize, bHeight, bSize, diskNameWidth, viewSizeMode);
 
             // 每次切换视图模式都产生一个新的 List<VM> 实例（防止WPF跳过未变化的绑定）
             var fullList = new List<PhoneItemViewModel>(RawVMList) { NewAddedPhoneVM };
@@ -129,11 +129,11 @@ public partial class MultiWinMonitorViewModel : ViewModelBase
             // 设置新增窗口监控的顺序（保持不变）
             NewAddedItemVM.PhoneVM.Phone.DiskNameOrderAsc = NewAddedItemVM.PhoneVM.Phone.ValidTimeOrderAsc =
                 NewAddedItemVM.PhoneVM.Phone.CreateTimeOrderAsc = NewAddedItemVM.PhoneVM.Phone.DiskNameOrderDesc =
-                NewAddedItemVM.PhoneVM.Phone.ValidTimeOrderDesc = NewAddedItemVM.PhoneVM.Phone.CreateTimeOrderDesc = sortedList.Count + 1;
+                NewAddedItemVM.PhoneVM.Phone.ValidTimeOrderDesc = NewAddedItemVM.PhoneVM.Phone.CreateTimeOrderDesc = rawPhoneList.Count + 1;
 
             _ = Task.Run(() =>
             {
-                OrderPhone(sortedList);
+                OrderPhone(rawPhoneList);
             });
             
         }
@@ -146,14 +146,14 @@ public partial class MultiWinMonitorViewModel : ViewModelBase
     /// <summary>
     /// 仅负责更新选中的实例的状态  统一配置的时候不触发、仅在批量模式下触发
     /// </summary>
-    /// <param name="e"></param>
+    /// <param name="isSelected"></param>
     /// <param name="monitorItem"></param>
     // 处理选中和未选中状态变化（也检查是否启用）
-    private void PhoneSelectedChanged(bool e, MachineMonitorItemViewModel monitorItem)
+    private void PhoneSelectedChanged(bool isSelected, MachineMonitorItemViewModel monitorItem)
     {
         if (SyncOperateSelected || monitorItem.IsNewAdded == Visibility.Visible) return;
 
-        if (e)
+        if (isSelected)
         {
             if (PhoneSelectedList.TryAdd(monitorItem.PhoneVM.Phone.id, monitorItem))
             {
@@ -223,14 +223,14 @@ public partial class MultiWinMonitorViewModel : ViewModelBase
             .ToDictionary(x => x.Key, x => x.ToList());
         foreach (var item in groupList)
         {
-            MultiWinMonitorGroupViewModel card = new()
+            MultiWinMonitorGroupViewModel groupVM = new()
             {
                 GroupId = item.id,
                 GroupName = item.groupName,
                 UserCards = new ObservableCollection<PhoneItemViewModel>(dict.GetValueOrDefault(item.id) ?? []),
             };
-            this.PhoneGroupList.Add(card);
-            card.Count = card.UserCards.Count;
+            this.PhoneGroupList.Add(groupVM);
+            groupVM.Count = groupVM.UserCards.Count;
         }
         this.groupItemMap = PhoneGroupList.ToDictionary(x => x.GroupId);
 

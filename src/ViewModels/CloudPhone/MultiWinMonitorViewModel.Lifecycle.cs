@@ -27,9 +27,9 @@ public partial class MultiWinMonitorViewModel : ViewModelBase
         var list = await GetRawPhoneData();
         if (list.Count == 0) return;
         var newIds = new HashSet<long>();
-        foreach (var phone in list.Select(x => x.id))
+        foreach (var id in list.Select(x => x.id))
         {
-            newIds.Add(phone);
+            newIds.Add(id);
         }
         var removedPhones = RawVMList.Where(x => !newIds.Contains(x.Phone.id)).ToList();
         var dicVM = RawVMList.ToDictionary(x => x.Phone.id);
@@ -93,8 +93,8 @@ public partial class MultiWinMonitorViewModel : ViewModelBase
     private void InitializeMonitorState(MachineMonitorItemViewModel monitorItem)
     {
         monitorItem.PhoneSelectedChanged = PhoneSelectedChanged;
-        var (itemW, itemH, square, margin, tbH, sizeH) = GetItemViewSize(ItemViewSizeMode);
-        monitorItem.ConfigureSizeBatch(itemW, itemH, square, margin, tbH, sizeH, ItemViewSizeMode);
+        var (itemW, itemH, fontSize, bHeight, bSize, diskNameWidth) = GetItemViewSize(ItemViewSizeMode);
+        monitorItem.ConfigureSizeBatch(itemW, itemH, fontSize, bHeight, bSize, diskNameWidth, ItemViewSizeMode);
         if (!monitorItem.IsSynchronize)
         {
             monitorItem.ConfigureSelectionBatch(BatchModeChecked, SyncOperateAllEnabled, PhoneSelectedList.ContainsKey(monitorItem.Id));
@@ -140,8 +140,8 @@ public partial class MultiWinMonitorViewModel : ViewModelBase
         {
             IsPhoneGroup = true;
         }
-        var treeOrder = V.UserSettings.PhoneListOrder;
-        phoneItemOrder = (PhoneItemOrder)(treeOrder > 5 ? 0 : treeOrder);
+        var savedOrder = V.UserSettings.PhoneListOrder;
+        phoneItemOrder = (PhoneItemOrder)(savedOrder > 5 ? 0 : savedOrder);
         switch (phoneItemOrder)
         {
             case PhoneItemOrder.NameAsc:
@@ -556,8 +556,8 @@ public partial class MultiWinMonitorViewModel : ViewModelBase
 
     public void ShowItems(IEnumerable<PhoneItemViewModel>? phones = null)
     {
-        var (itemW, itemH, square, margin, tbH, sizeH) = GetItemViewSize(ItemViewSizeMode);
-        var currentSizeConfig = (itemW, itemH, square, margin, tbH, sizeH, ItemViewSizeMode);
+        var (itemW, itemH, fontSize, bHeight, bSize, diskNameWidth) = GetItemViewSize(ItemViewSizeMode);
+        var currentSizeConfig = (itemW, itemH, fontSize, bHeight, bSize, diskNameWidth, ItemViewSizeMode);
         var currentSelectionConfig = (BatchModeChecked, SyncOperateAllEnabled);
         if (lastSizeConfig != currentSizeConfig || lastSelectionConfig != currentSelectionConfig)
         {
@@ -565,14 +565,14 @@ public partial class MultiWinMonitorViewModel : ViewModelBase
             {
                 if (item.MonitorIfCreated is { } monitorItem)
                 {
-                    monitorItem.ConfigureSizeBatch(itemW, itemH, square, margin, tbH, sizeH, ItemViewSizeMode);
+                    monitorItem.ConfigureSizeBatch(itemW, itemH, fontSize, bHeight, bSize, diskNameWidth, ItemViewSizeMode);
                     if (!monitorItem.IsSynchronize && monitorItem.IsSelectedMode != BatchModeChecked)
                     {
                         monitorItem.IsSelectedMode = BatchModeChecked;
                     }
                 }
             }
-            NewAddedItemVM.ConfigureSizeBatch(itemW, itemH, square, margin, tbH, sizeH, ItemViewSizeMode);
+            NewAddedItemVM.ConfigureSizeBatch(itemW, itemH, fontSize, bHeight, bSize, diskNameWidth, ItemViewSizeMode);
             lastSizeConfig = currentSizeConfig;
             lastSelectionConfig = currentSelectionConfig;
         }

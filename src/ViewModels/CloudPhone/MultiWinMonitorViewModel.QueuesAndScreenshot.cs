@@ -50,8 +50,8 @@ public partial class MultiWinMonitorViewModel : ViewModelBase
     {
         BatchOpPopup = false;
         if (!SelectTipsAndBatch()) return;
-        foreach (var value in PhoneSelectedList.Values.Where(x => !x.IsLoadSound))
-            await value.GetCloudPhoneMount();
+        foreach (var item in PhoneSelectedList.Values.Where(x => !x.IsLoadSound))
+            await item.GetCloudPhoneMount();
 
         await PhoneSelectedList.Values.Where(x => x.MediaStreamClient != null).ToList()
             .ForEachAsync(async (item, token) => { await item.ShortCat(); });
@@ -94,9 +94,9 @@ public partial class MultiWinMonitorViewModel : ViewModelBase
             if (V.MainWindow.VM != null)
                 V.MainWindow.VM.RenewalCount = ExpiringCount;
         }
-        catch (Exception arg)
+        catch (Exception ex)
         {
-            MsLogger.Error($"LoadExpiredCount 异常 {arg}");
+            MsLogger.Error($"LoadExpiredCount 异常 {ex}");
         }
     }
 }

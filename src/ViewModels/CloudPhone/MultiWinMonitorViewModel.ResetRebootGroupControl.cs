@@ -111,7 +111,7 @@ namespace ZalveLix.ViewModels.CloudPhone
         /// <returns></returns>
         private bool SelectTipsAndBatch()
         {
-            if (BatchModeChecked != true)
+            if (!BatchModeChecked)
             {
                 if (VMessageDialogViewModel.ShowDialog("提示",
                         "未选择设备是否切换到选择模式选择设备") != true)
@@ -168,7 +168,7 @@ namespace ZalveLix.ViewModels.CloudPhone
             V.UserSettings.MultiWinScreenDirection = (int)screenDirection;
             V.UserSettings.Save();
             lastSizeConfig = default;
-            (double width, double height, int pageSize, _, _, _) = GetItemViewSize(ItemViewSizeMode);
+            (double width, double height, _, _, _, _) = GetItemViewSize(ItemViewSizeMode);
 
             VirItemWidth = width;
 
@@ -185,38 +185,38 @@ namespace ZalveLix.ViewModels.CloudPhone
         private async void Recovery(List<MachineMonitorItemViewModel> list)
         {
             // ① 只关闭本次操作的设备窗口（不影响本窗口其他设备）
-            foreach (MachineMonitorItemViewModel ii in list)
+            foreach (MachineMonitorItemViewModel item in list)
             {
-                if (V.OpenedWindows.TryGetValue(ii.PhoneVM.Phone.id, out Window window))
+                if (V.OpenedWindows.TryGetValue(item.PhoneVM.Phone.id, out Window window))
                 {
                     window.Dispatcher.Invoke(window.Close);
                 }
             }
 
-            List<MachineMonitorItemViewModel> ls = list.Where(item => item.PhoneVM.Phone.validTime > 0).ToList();
+            List<MachineMonitorItemViewModel> validItems = list.Where(item => item.PhoneVM.Phone.validTime > 0).ToList();
 
             // ② 调批量API
-            var apiRet = await VLogic.RestoreFactory(ls.Select(x => x.PhoneVM.Phone.id).ToArray());
+            var apiRet = await VLogic.RestoreFactory(validItems.Select(x => x.PhoneVM.Phone.id).ToArray());
 
             if (apiRet is { success: true })
             {
                 // 全部成功 → 重启倒计时等待
-                SetRecoveryWaiting(ls);
+                SetRecoveryWaiting(validItems);
                 return;
             }
 
             if (apiRet?.status == 10001) // 部分云机未授权：分流
             {
                 var failedSet = VPartialSupport.ParseFailedIdSet(apiRet.data);
-                var failedResIds = VPartialSupport.IntersectFailedResourceIds(ls.Select(x => x.PhoneVM.Phone.resourceId), failedSet);
-                int f = failedResIds.Count;
-                List<MachineMonitorItemViewModel> retryItems = ls.Where(x => !failedSet.Contains(x.PhoneVM.Phone.resourceId)).ToList();
+                var failedResIds = VPartialSupport.IntersectFailedResourceIds(validItems.Select(x => x.PhoneVM.Phone.resourceId), failedSet);
+                int failedCount = failedResIds.Count;
+                List<MachineMonitorItemViewModel> retryItems = validItems.Where(x => !failedSet.Contains(x.PhoneVM.Phone.resourceId)).ToList();
                 if (retryItems.Count == 0)
                 {
-                    VPartialSupport.ShowNoAvailableDeviceDialog(f, apiRet.status, failedResIds);
+                    VPartialSupport.ShowNoAvailableDeviceDialog(failedCount, apiRet.status, failedResIds);
                     return;
                 }
-                if (VPartialSupport.ShowPartialFailedConfirmDialog(f, retryItems.Count, apiRet.status, failedResIds) != true) return;
+                if (VPartialSupport.ShowPartialFailedConfirmDialog(failedCount, retryItems.Count, apiRet.status, failedResIds) != true) return;
 
                 var apiRet2 = await VLogic.RestoreFactory(retryItems.Select(x => x.PhoneVM.Phone.id).ToArray());
                 if (apiRet2 is { success: true })
@@ -239,16 +239,16 @@ namespace ZalveLix.ViewModels.CloudPhone
             // 每台设备的"恢复等待窗口 ID"——标识本次下发。
             // 批量恢复时多台设备的兜底任务是并发跑的，所以按设备分别记录。
             var epochs = new Dictionary<long, long>(list.Count);
-            foreach (MachineMonitorItemViewModel ii in list)
+            foreach (MachineMonitorItemViewModel item in list)
             {
                 // 诊断：恢复出厂下发成功后的等待态入口
-                PreviewDiag.Info("恢复出厂", ii.PhoneVM.DiskName,
-                    $"批量恢复出厂下发成功 → 置 MountState=1（轮询闸会关闭）+ 等待态 businessStatus=9。字段：{PreviewDiag.Fields(ii.PhoneVM.Phone)}");
-                epochs[ii.PhoneVM.Phone.id] = BeginRecoveryWait(ii.PhoneVM);
-                ii.MountState = 1;
-                ii.PhoneVM.IsWaiting = true;
-                ii.PhoneVM.Phone.businessStatus = 9;
-                ii.PhoneVM.WaitText = "设备重置中\n预计需要1-3分钟";
+                PreviewDiag.Info("恢复出厂", item.PhoneVM.DiskName,
+                    $"批量恢复出厂下发成功 → 置 MountState=1（轮询闸会关闭）+ 等待态 businessStatus=9。字段：{PreviewDiag.Fields(item.PhoneVM.Phone)}");
+                epochs[item.PhoneVM.Phone.id] = BeginRecoveryWait(item.PhoneVM);
+                item.MountState = 1;
+                item.PhoneVM.IsWaiting = true;
+                item.PhoneVM.Phone.businessStatus = 9;
+                item.PhoneVM.WaitText = "设备重置中\n预计需要1-3分钟";
             }
             try
             {
@@ -280,8 +280,8 @@ namespace ZalveLix.ViewModels.CloudPhone
             }
         }
 
-        private static Task RecoveryWaitFallbackAsync(MachineMonitorItemViewModel x, long epoch)
-            => RecoveryWaitFallbackAsync(x.PhoneVM, epoch);
+        private static Task RecoveryWaitFallbackAsync(MachineMonitorItemViewModel item, long epoch)
+            => RecoveryWaitFallbackAsync(item.PhoneVM, epoch);
 
         /// <summary>为指定设备开启一个新的恢复等待窗口，返回其标识。</summary>
         private static long BeginRecoveryWait(PhoneItemViewModel vm)
@@ -314,36 +314,36 @@ namespace ZalveLix.ViewModels.CloudPhone
         // ── 重启 ──
         private async void Reboot(List<MachineMonitorItemViewModel> list)
         {
-            foreach (MachineMonitorItemViewModel ii in list)
+            foreach (MachineMonitorItemViewModel item in list)
             {
-                if (V.OpenedWindows.TryGetValue(ii.PhoneVM.Phone.id, out Window window))
+                if (V.OpenedWindows.TryGetValue(item.PhoneVM.Phone.id, out Window window))
                 {
                     window.Dispatcher.Invoke(window.Close);
                 }
             }
 
-            List<MachineMonitorItemViewModel> ls = list.Where(item => item.PhoneVM.Phone.validTime > 0).ToList();
+            List<MachineMonitorItemViewModel> validItems = list.Where(item => item.PhoneVM.Phone.validTime > 0).ToList();
 
-            var apiRet = await VLogic.Reboot(ls.Select(x => x.PhoneVM.Phone.id).ToArray());
+            var apiRet = await VLogic.Reboot(validItems.Select(x => x.PhoneVM.Phone.id).ToArray());
 
             if (apiRet is { success: true })
             {
-                SetRebootWaiting(ls);
+                SetRebootWaiting(validItems);
                 return;
             }
 
             if (apiRet?.status == 10001) // 部分云机未授权：分流
             {
                 var failedSet = VPartialSupport.ParseFailedIdSet(apiRet.data);
-                var failedResIds = VPartialSupport.IntersectFailedResourceIds(ls.Select(x => x.PhoneVM.Phone.resourceId), failedSet);
-                int f = failedResIds.Count;
-                List<MachineMonitorItemViewModel> retryItems = ls.Where(x => !failedSet.Contains(x.PhoneVM.Phone.resourceId)).ToList();
+                var failedResIds = VPartialSupport.IntersectFailedResourceIds(validItems.Select(x => x.PhoneVM.Phone.resourceId), failedSet);
+                int failedCount = failedResIds.Count;
+                List<MachineMonitorItemViewModel> retryItems = validItems.Where(x => !failedSet.Contains(x.PhoneVM.Phone.resourceId)).ToList();
                 if (retryItems.Count == 0)
                 {
-                    VPartialSupport.ShowNoAvailableDeviceDialog(f, apiRet.status, failedResIds);
+                    VPartialSupport.ShowNoAvailableDeviceDialog(failedCount, apiRet.status, failedResIds);
                     return;
                 }
-                if (VPartialSupport.ShowPartialFailedConfirmDialog(f, retryItems.Count, apiRet.status, failedResIds) != true) return;
+                if (VPartialSupport.ShowPartialFailedConfirmDialog(failedCount, retryItems.Count, apiRet.status, failedResIds) != true) return;
 
                 var apiRet2 = await VLogic.Reboot(retryItems.Select(x => x.PhoneVM.Phone.id).ToArray());
                 if (apiRet2 is { success: true })
@@ -363,12 +363,12 @@ namespace ZalveLix.ViewModels.CloudPhone
 
         private async void SetRebootWaiting(List<MachineMonitorItemViewModel> list)
         {
-            foreach (MachineMonitorItemViewModel ii in list)
+            foreach (MachineMonitorItemViewModel item in list)
             {
-                ii.MountState = 1;
-                ii.PhoneVM.IsWaiting = true;
-                ii.PhoneVM.Phone.businessStatus = 8;
-                ii.PhoneVM.WaitText = "设备重启中\n预计需要1-3分钟";
+                item.MountState = 1;
+                item.PhoneVM.IsWaiting = true;
+                item.PhoneVM.Phone.businessStatus = 8;
+                item.PhoneVM.WaitText = "设备重启中\n预计需要1-3分钟";
             }
             try
             {
@@ -401,7 +401,7 @@ namespace ZalveLix.ViewModels.CloudPhone
 
             V.UserSettings.ItemViewSizeMode = ItemViewSizeMode;
             V.UserSettings.Save();
-            (double width, double height, int pageSize, _, _, _) = GetItemViewSize(mode);
+            (double width, double height, _, _, _, _) = GetItemViewSize(mode);
 
             VirItemWidth = width;
 
@@ -520,14 +520,14 @@ namespace ZalveLix.ViewModels.CloudPhone
             {
                 var failedSet = VPartialSupport.ParseFailedIdSet(ret.data);
                 var failedResIds = VPartialSupport.IntersectFailedResourceIds(vms.Select(x => x.PhoneVM.Phone.resourceId), failedSet);
-                int f = failedResIds.Count;
+                int failedCount = failedResIds.Count;
                 List<MachineMonitorItemViewModel> retryItems = vms.Where(x => !failedSet.Contains(x.PhoneVM.Phone.resourceId)).ToList();
                 if (retryItems.Count == 0)
                 {
-                    VPartialSupport.ShowNoAvailableDeviceDialog(f, ret.status, failedResIds);
+                    VPartialSupport.ShowNoAvailableDeviceDialog(failedCount, ret.status, failedResIds);
                     return false;
                 }
-                if (VPartialSupport.ShowPartialFailedConfirmDialog(f, retryItems.Count, ret.status, failedResIds) != true) return false;
+                if (VPartialSupport.ShowPartialFailedConfirmDialog(failedCount, retryItems.Count, ret.status, failedResIds) != true) return false;
 
                 var ret2 = await VLogic.ClientBatchOperationApp(
                     retryItems.Select(x => x.PhoneVM.Phone.userCardId).ToList(), packageName, operationType);

@@ -54,9 +54,9 @@ public partial class MultiWinMonitorViewModel
     /// <summary>
     /// 同步操作：0 按钮开启/关闭，1 关闭
     /// </summary>
-    public void SyncOperate(int m)
+    public void SyncOperate(int mode)
     {
-        btnSyncOp_Click(m);
+        btnSyncOp_Click(mode);
     }
 
     /// <summary>

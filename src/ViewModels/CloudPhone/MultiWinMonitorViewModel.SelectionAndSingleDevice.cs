@@ -105,9 +105,9 @@ namespace ZalveLix.ViewModels.CloudPhone
 
             if (!BatchModeChecked && PhoneSelectedList.Count > 0)
             {
-                foreach (var kv in PhoneSelectedList.Values.ToList())
+                foreach (var item in PhoneSelectedList.Values.ToList())
                 {
-                    kv.Selected = false;
+                    item.Selected = false;
                 }
 
                 PhoneSelectedList.Clear();
@@ -283,10 +283,10 @@ namespace ZalveLix.ViewModels.CloudPhone
             selectionCanvas.Children.Remove(selectionBox);
             selectionBox = null;
 
-            GetElementsWithinSelection(selectionCanvas, selectionRect);
+            ToggleElementsWithinSelection(selectionCanvas, selectionRect);
         }
 
-        void GetElementsWithinSelection(Canvas selectionCanvas, Rect selectionRect)
+        void ToggleElementsWithinSelection(Canvas selectionCanvas, Rect selectionRect)
         {
             if (selectionCanvas.Parent is not Grid parentGrid)
             {
@@ -355,9 +355,9 @@ namespace ZalveLix.ViewModels.CloudPhone
             return FindVisualParent<T>(parent);
         }
 
-        public void OpenListOrderPopup(Image e)
+        public void OpenListOrderPopup(Image image)
         {
-            OrderTargetPopup = e;
+            OrderTargetPopup = image;
             IsOrderPopup = true;
         }
 
@@ -509,8 +509,7 @@ namespace ZalveLix.ViewModels.CloudPhone
             if (next != true)
                 return;
 
-            long[] param = [vm.Phone.id];
-            var api = await VLogic.Reboot(param);
+            var api = await VLogic.Reboot([vm.Phone.id]);
             if (api is { success: true })
             {
                 VToastBox.ShowSuccess("重启成功");

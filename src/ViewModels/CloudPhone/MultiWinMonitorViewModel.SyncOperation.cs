@@ -39,28 +39,28 @@ namespace ZalveLix.ViewModels.CloudPhone
 
                 PInvoke.FindWindow((string)null, vm.PhoneVM.Phone.diskName);
                 // 2026-02-04 获取同步窗口不能直接使用CloudPhoneWindow类型去获取同步窗口，可能是以VirtualCallPhoneView打开的普通窗口
-                if (V.OpenedWindows.TryGetValue(vm.PhoneVM.Phone.id, out var windowQr))
+                if (V.OpenedWindows.TryGetValue(vm.PhoneVM.Phone.id, out var openedWindow))
                 {
                     // 更换主控时先激活窗口
-                    if (windowQr.WindowState == WindowState.Minimized)
+                    if (openedWindow.WindowState == WindowState.Minimized)
                     {
-                        windowQr.WindowState = WindowState.Normal;
+                        openedWindow.WindowState = WindowState.Normal;
                     }
                     else
                     {
-                        windowQr.Show();
+                        openedWindow.Show();
                     }
-                    windowQr.Activate();
+                    openedWindow.Activate();
                     // 还要修改媒体控件的屬性，2025/7/30 以WebView2实现的控件媒体控制功能集成到总控进程了，可以统一为都是媒体控件
-                    if (windowQr is VMediaChannelView webViewControlModel)
+                    if (openedWindow is VMediaChannelView mediaView)
                     {
-                        webViewControlModel.ViewModel.IsSynchronize = true;
-                        webViewControlModel.ViewModel.IsMainSynchronize = true;
-                        webViewControlModel.ViewModel.Synchronized2();
-                        MainMediaSyncVM = webViewControlModel.ViewModel;
+                        mediaView.ViewModel.IsSynchronize = true;
+                        mediaView.ViewModel.IsMainSynchronize = true;
+                        mediaView.ViewModel.Synchronized2();
+                        MainMediaSyncVM = mediaView.ViewModel;
 
                         // 这里很恶心以前所有的功能也要适应paas效果，这里必须要备注一下是媒体控件是以磁盘盘符为唯一id，切换paas并不会改变id
-                        if (!webViewControlModel.ViewModel.Phone.IsPaaS)
+                        if (!mediaView.ViewModel.Phone.IsPaaS)
                         {
                             MainMediaSyncVM.SetPauseSendControl(true);
                         }
@@ -138,9 +138,9 @@ namespace ZalveLix.ViewModels.CloudPhone
             }
         }
 
-        private async void btnSyncOp_Click(int m)
+        private async void btnSyncOp_Click(int mode)
         {
-            if (!BatchModeChecked && m == 0)
+            if (!BatchModeChecked && mode == 0)
             {
                 var rs = VMessageDialogViewModel.ShowDialog("提示", "未选择设备是否切换到选择模式选择设备");
                 if (rs != true)
@@ -154,7 +154,7 @@ namespace ZalveLix.ViewModels.CloudPhone
             }
 
             var selList = this.OrderPhoneSelectedList();
-            if (selList.Count <= 1 && m == 0)
+            if (selList.Count <= 1 && mode == 0)
             {
                 VMessageDialogViewModel.ShowDialog("提示", "选中两台以上的设备才能进行同步操作");
                 return;
@@ -162,21 +162,21 @@ namespace ZalveLix.ViewModels.CloudPhone
 
             if (!this.SyncOperateSelected)
             {
-                var firstM = selList.First();
-                var result = await VLogic.MultiControlStart(selList.Select(x => x.PhoneVM.Phone.id).ToList(), firstM.PhoneVM.Phone.userCardId);
+                var firstItem = selList.First();
+                var result = await VLogic.MultiControlStart(selList.Select(x => x.PhoneVM.Phone.id).ToList(), firstItem.PhoneVM.Phone.userCardId);
                 if (result != null && result.status == 10001)
                 {
                     var failedSet = VPartialSupport.ParseFailedIdSet(result.data);
-                    var failedNames = VPartialSupport.IntersectFailedResourceIds(selList.Select(x => x.PhoneVM.Phone.id), failedSet);
-                    var failedCount = failedNames.Count;
+                    var failedIds = VPartialSupport.IntersectFailedResourceIds(selList.Select(x => x.PhoneVM.Phone.id), failedSet);
+                    var failedCount = failedIds.Count;
                     var availableList = selList.Where(x => !failedSet.Contains(x.PhoneVM.Phone.id)).ToList();
                     if (availableList.Count == 0)
                     {
-                        VPartialSupport.ShowNoAvailableDeviceDialog(failedCount, result.status, failedNames);
+                        VPartialSupport.ShowNoAvailableDeviceDialog(failedCount, result.status, failedIds);
                         return;
                     }
                     var confirmed = VPartialSupport.ShowPartialFailedConfirmDialog(
-                        failedCount, availableList.Count, result.status, failedNames, "同步操作确认");
+                        failedCount, availableList.Count, result.status, failedIds, "同步操作确认");
                     if (confirmed != true) return;
                     // 取消异常设备的选中状态，并停止对其发送控制指令
                     foreach (var failedItem in selList.Where(x => failedSet.Contains(x.PhoneVM.Phone.id)))
@@ -191,8 +191,8 @@ namespace ZalveLix.ViewModels.CloudPhone
                         return;
                     }
 
-                    firstM = selList.First();
-                    result = await VLogic.MultiControlStart(selList.Select(x => x.PhoneVM.Phone.id).ToList(), firstM.PhoneVM.Phone.userCardId);
+                    firstItem = selList.First();
+                    result = await VLogic.MultiControlStart(selList.Select(x => x.PhoneVM.Phone.id).ToList(), firstItem.PhoneVM.Phone.userCardId);
                     if (result is not { IsSuccess: true })
                     {
                         Log.Error("MultiControlStart Retry Fail：{0}", result?.msg ?? "");
@@ -235,7 +235,7 @@ namespace ZalveLix.ViewModels.CloudPhone
                     .Select(x => x.Value)
                     .ToList()
                     .ForEach(x => x.Dispatcher.Invoke(x is VMediaChannelView media ? media.ViewModel.Close : x.Close));
-                SetMainSyncOp(firstM, false);
+                SetMainSyncOp(firstItem, false);
                 try
                 {
                     // 首先要解析多平台操作的会话信息

@@ -181,25 +181,25 @@ public partial class MultiWinMonitorViewModel : ViewModelBase
     MultiWinMonitorViewModel.Self = this;
     string itemViewSizeMode = V.UserSettings.ItemViewSizeMode;
     this.itemViewSizeMode = itemViewSizeMode == "200%" || itemViewSizeMode == "100%" || itemViewSizeMode == "80%" || itemViewSizeMode == "60%" || itemViewSizeMode == "40%" || itemViewSizeMode == "20%" ? itemViewSizeMode : "60%";
-    this.screenDirection = V.UserSettings.MultiWinScreenDirection == 1 ? VScreenDirection.Vertical : VScreenDirection.Cross;
+    this.screenDirection = V.UserSettings.MultiWinScreenDirection == (int)VScreenDirection.Vertical ? VScreenDirection.Vertical : VScreenDirection.Cross;
     PhoneItemViewModel phoneItemViewModel = new PhoneItemViewModel(new CloudPhoneModel() { id = -9999L });
-    phoneItemViewModel.MonitorCreated = new Action<MachineMonitorItemViewModel>(this.InitializeMonitorState);
+    phoneItemViewModel.MonitorCreated = this.InitializeMonitorState;
     this.NewAddedPhoneVM = phoneItemViewModel;
     this.NewAddedItemVM.IsNewAdded = Visibility.Visible;
     this.NewAddedItemVM.IsNotNewAdded = Visibility.Collapsed;
     this.NewAddedItemVM.ItemVisibility = Visibility.Visible;
-    this.PhoneListItemDropHandler.OnDropChanged = (Action) (async () =>
+    this.PhoneListItemDropHandler.OnDropChanged = async () =>
     {
       try
       {
-        List<GroupOrderData> list = this.PhoneGroupList.Select<MultiWinMonitorGroupViewModel, GroupOrderData>((Func<MultiWinMonitorGroupViewModel, int, GroupOrderData>) ((group, index) => new GroupOrderData(group.GroupId, index))).ToList<GroupOrderData>();
-        await File.WriteAllTextAsync(Path.Combine(V.UserDataDir, "group_order.json"), list.Json(), new CancellationToken());
+        List<GroupOrderData> list = this.PhoneGroupList.Select<MultiWinMonitorGroupViewModel, GroupOrderData>((group, index) => new GroupOrderData(group.GroupId, index)).ToList<GroupOrderData>();
+        await File.WriteAllTextAsync(Path.Combine(V.UserDataDir, "group_order.json"), list.Json());
       }
       catch (Exception ex)
       {
         Log.Error(ex, "OnDropChanged");
       }
-    });
+    };
   }
 
   private async ValueTask<List<CloudPhoneModel>> GetRawPhoneData()
@@ -240,54 +240,54 @@ public partial class MultiWinMonitorViewModel : ViewModelBase
 
   private static void ProcessSortingsSimple(List<CloudPhoneModel> items)
   {
-    CloudPhoneModel[] sortedT1 = ((IEnumerable<CloudPhoneModel>) items.OrderBy<CloudPhoneModel, string>((Func<CloudPhoneModel, string>) (x => x.diskName), (IComparer<string>) VNaturalSortComparer.Instance)).ToArray<CloudPhoneModel>();
-    CloudPhoneModel[] sortedT2 = ((IEnumerable<CloudPhoneModel>) items.OrderByDescending<CloudPhoneModel, string>((Func<CloudPhoneModel, string>) (x => x.diskName), (IComparer<string>) VNaturalSortComparer.Instance)).ToArray<CloudPhoneModel>();
-    MultiWinMonitorViewModel.SetSimpleOrder(sortedT1, (Action<CloudPhoneModel, int>) ((p, o) => p.DiskNameOrderAsc = o));
-    MultiWinMonitorViewModel.SetSimpleOrder(sortedT2, (Action<CloudPhoneModel, int>) ((p, o) => p.DiskNameOrderDesc = o));
-    CloudPhoneModel[] sortedT3 = ((IEnumerable<CloudPhoneModel>) items.OrderBy<CloudPhoneModel, int>((Func<CloudPhoneModel, int>) (x => x.validTime))).ToArray<CloudPhoneModel>();
-    CloudPhoneModel[] sortedT4 = ((IEnumerable<CloudPhoneModel>) items.OrderByDescending<CloudPhoneModel, int>((Func<CloudPhoneModel, int>) (x => x.validTime))).ToArray<CloudPhoneModel>();
-    MultiWinMonitorViewModel.SetSimpleOrder(sortedT3, (Action<CloudPhoneModel, int>) ((p, o) => p.ValidTimeOrderAsc = o));
-    MultiWinMonitorViewModel.SetSimpleOrder(sortedT4, (Action<CloudPhoneModel, int>) ((p, o) => p.ValidTimeOrderDesc = o));
-    CloudPhoneModel[] sortedT5 = ((IEnumerable<CloudPhoneModel>) items.OrderBy<CloudPhoneModel, string>((Func<CloudPhoneModel, string>) (x => x.ctime))).ToArray<CloudPhoneModel>();
-    CloudPhoneModel[] sortedT6 = ((IEnumerable<CloudPhoneModel>) items.OrderByDescending<CloudPhoneModel, string>((Func<CloudPhoneModel, string>) (x => x.ctime))).ToArray<CloudPhoneModel>();
-    MultiWinMonitorViewModel.SetSimpleOrder(sortedT5, (Action<CloudPhoneModel, int>) ((p, o) => p.CreateTimeOrderAsc = o));
-    MultiWinMonitorViewModel.SetSimpleOrder(sortedT6, (Action<CloudPhoneModel, int>) ((p, o) => p.CreateTimeOrderDesc = o));
+    CloudPhoneModel[] byNameAsc = items.OrderBy<CloudPhoneModel, string>(x => x.diskName, VNaturalSortComparer.Instance).ToArray<CloudPhoneModel>();
+    CloudPhoneModel[] byNameDesc = items.OrderByDescending<CloudPhoneModel, string>(x => x.diskName, VNaturalSortComparer.Instance).ToArray<CloudPhoneModel>();
+    MultiWinMonitorViewModel.SetSimpleOrder(byNameAsc, (p, o) => p.DiskNameOrderAsc = o);
+    MultiWinMonitorViewModel.SetSimpleOrder(byNameDesc, (p, o) => p.DiskNameOrderDesc = o);
+    CloudPhoneModel[] byValidTimeAsc = items.OrderBy<CloudPhoneModel, int>(x => x.validTime).ToArray<CloudPhoneModel>();
+    CloudPhoneModel[] byValidTimeDesc = items.OrderByDescending<CloudPhoneModel, int>(x => x.validTime).ToArray<CloudPhoneModel>();
+    MultiWinMonitorViewModel.SetSimpleOrder(byValidTimeAsc, (p, o) => p.ValidTimeOrderAsc = o);
+    MultiWinMonitorViewModel.SetSimpleOrder(byValidTimeDesc, (p, o) => p.ValidTimeOrderDesc = o);
+    CloudPhoneModel[] byCreateTimeAsc = items.OrderBy<CloudPhoneModel, string>(x => x.ctime).ToArray<CloudPhoneModel>();
+    CloudPhoneModel[] byCreateTimeDesc = items.OrderByDescending<CloudPhoneModel, string>(x => x.ctime).ToArray<CloudPhoneModel>();
+    MultiWinMonitorViewModel.SetSimpleOrder(byCreateTimeAsc, (p, o) => p.CreateTimeOrderAsc = o);
+    MultiWinMonitorViewModel.SetSimpleOrder(byCreateTimeDesc, (p, o) => p.CreateTimeOrderDesc = o);
   }
 
   private static void ProcessSortingsOptimized(List<CloudPhoneModel> items)
   {
-    MultiWinMonitorViewModel.SetDualOrder(((IEnumerable<CloudPhoneModel>) items.OrderBy<CloudPhoneModel, string>((Func<CloudPhoneModel, string>) (x => x.diskName), (IComparer<string>) VNaturalSortComparer.Instance)).ToArray<CloudPhoneModel>(), (Action<CloudPhoneModel, int, int>) ((phone, asc, desc) =>
+    MultiWinMonitorViewModel.SetDualOrder(items.OrderBy<CloudPhoneModel, string>(x => x.diskName, VNaturalSortComparer.Instance).ToArray<CloudPhoneModel>(), (phone, asc, desc) =>
     {
       phone.DiskNameOrderAsc = asc;
       phone.DiskNameOrderDesc = desc;
-    }));
-    MultiWinMonitorViewModel.SetDualOrder(((IEnumerable<CloudPhoneModel>) items.OrderBy<CloudPhoneModel, int>((Func<CloudPhoneModel, int>) (x => x.validTime))).ToArray<CloudPhoneModel>(), (Action<CloudPhoneModel, int, int>) ((phone, asc, desc) =>
+    });
+    MultiWinMonitorViewModel.SetDualOrder(items.OrderBy<CloudPhoneModel, int>(x => x.validTime).ToArray<CloudPhoneModel>(), (phone, asc, desc) =>
     {
       phone.ValidTimeOrderAsc = asc;
       phone.ValidTimeOrderDesc = desc;
-    }));
-    MultiWinMonitorViewModel.SetDualOrder(((IEnumerable<CloudPhoneModel>) items.OrderBy<CloudPhoneModel, string>((Func<CloudPhoneModel, string>) (x => x.ctime))).ToArray<CloudPhoneModel>(), (Action<CloudPhoneModel, int, int>) ((phone, asc, desc) =>
+    });
+    MultiWinMonitorViewModel.SetDualOrder(items.OrderBy<CloudPhoneModel, string>(x => x.ctime).ToArray<CloudPhoneModel>(), (phone, asc, desc) =>
     {
       phone.CreateTimeOrderAsc = asc;
       phone.CreateTimeOrderDesc = desc;
-    }));
+    });
   }
 
   private static void ProcessSortingsParallel(List<CloudPhoneModel> items)
   {
-    Parallel.Invoke((Action) (() => MultiWinMonitorViewModel.SetDualOrder(((IEnumerable<CloudPhoneModel>) items.OrderBy<CloudPhoneModel, string>((Func<CloudPhoneModel, string>) (x => x.diskName), (IComparer<string>) VNaturalSortComparer.Instance)).ToArray<CloudPhoneModel>(), (Action<CloudPhoneModel, int, int>) ((phone, asc, desc) =>
+    Parallel.Invoke(() => MultiWinMonitorViewModel.SetDualOrder(items.OrderBy<CloudPhoneModel, string>(x => x.diskName, VNaturalSortComparer.Instance).ToArray<CloudPhoneModel>(), (phone, asc, desc) =>
     {
       phone.DiskNameOrderAsc = asc;
       phone.DiskNameOrderDesc = desc;
-    }))), (Action) (() => MultiWinMonitorViewModel.SetDualOrder(((IEnumerable<CloudPhoneModel>) items.OrderBy<CloudPhoneModel, int>((Func<CloudPhoneModel, int>) (x => x.validTime))).ToArray<CloudPhoneModel>(), (Action<CloudPhoneModel, int, int>) ((phone, asc, desc) =>
+    }), () => MultiWinMonitorViewModel.SetDualOrder(items.OrderBy<CloudPhoneModel, int>(x => x.validTime).ToArray<CloudPhoneModel>(), (phone, asc, desc) =>
     {
       phone.ValidTimeOrderAsc = asc;
       phone.ValidTimeOrderDesc = desc;
-    }))), (Action) (() => MultiWinMonitorViewModel.SetDualOrder(((IEnumerable<CloudPhoneModel>) items.OrderBy<CloudPhoneModel, string>((Func<CloudPhoneModel, string>) (x => x.ctime))).ToArray<CloudPhoneModel>(), (Action<CloudPhoneModel, int, int>) ((phone, asc, desc) =>
+    }), () => MultiWinMonitorViewModel.SetDualOrder(items.OrderBy<CloudPhoneModel, string>(x => x.ctime).ToArray<CloudPhoneModel>(), (phone, asc, desc) =>
     {
       phone.CreateTimeOrderAsc = asc;
       phone.CreateTimeOrderDesc = desc;
-    }))));
+    }));
   }
 
   private static void SetSimpleOrder(
@@ -302,11 +302,10 @@ public partial class MultiWinMonitorViewModel : ViewModelBase
     CloudPhoneModel[] sortedItems,
     Action<CloudPhoneModel, int, int> setOrders)
   {
-    int upperBound = sortedItems.Length;
-    for (int index = 0; index < upperBound; ++index)
+    int count = sortedItems.Length;
+    for (int index = 0; index < count; ++index)
     {
-      CloudPhoneModel sortedItem = sortedItems[index];
-      setOrders(sortedItem, index, upperBound - 1 - index);
+      setOrders(sortedItems[index], index, count - 1 - index);
     }
   }
 
@@ -316,22 +315,22 @@ public partial class MultiWinMonitorViewModel : ViewModelBase
     switch (this.phoneItemOrder)
     {
       case PhoneItemOrder.NameDesc:
-        source = this.PhoneSelectedList.Values.OrderBy<MachineMonitorItemViewModel, int>((Func<MachineMonitorItemViewModel, int>) (x => x.PhoneVM.Phone.DiskNameOrderDesc)).ToList<MachineMonitorItemViewModel>();
+        source = this.PhoneSelectedList.Values.OrderBy<MachineMonitorItemViewModel, int>(x => x.PhoneVM.Phone.DiskNameOrderDesc).ToList<MachineMonitorItemViewModel>();
         break;
       case PhoneItemOrder.TimeAsc:
-        source = this.PhoneSelectedList.Values.OrderBy<MachineMonitorItemViewModel, int>((Func<MachineMonitorItemViewModel, int>) (x => x.PhoneVM.Phone.ValidTimeOrderAsc)).ToList<MachineMonitorItemViewModel>();
+        source = this.PhoneSelectedList.Values.OrderBy<MachineMonitorItemViewModel, int>(x => x.PhoneVM.Phone.ValidTimeOrderAsc).ToList<MachineMonitorItemViewModel>();
         break;
       case PhoneItemOrder.TimeDesc:
-        source = this.PhoneSelectedList.Values.OrderBy<MachineMonitorItemViewModel, int>((Func<MachineMonitorItemViewModel, int>) (x => x.PhoneVM.Phone.ValidTimeOrderDesc)).ToList<MachineMonitorItemViewModel>();
+        source = this.PhoneSelectedList.Values.OrderBy<MachineMonitorItemViewModel, int>(x => x.PhoneVM.Phone.ValidTimeOrderDesc).ToList<MachineMonitorItemViewModel>();
         break;
       case PhoneItemOrder.CreateTimeAsc:
-        source = this.PhoneSelectedList.Values.OrderBy<MachineMonitorItemViewModel, int>((Func<MachineMonitorItemViewModel, int>) (x => x.PhoneVM.Phone.CreateTimeOrderAsc)).ToList<MachineMonitorItemViewModel>();
+        source = this.PhoneSelectedList.Values.OrderBy<MachineMonitorItemViewModel, int>(x => x.PhoneVM.Phone.CreateTimeOrderAsc).ToList<MachineMonitorItemViewModel>();
         break;
       case PhoneItemOrder.CreateTimeDesc:
-        source = this.PhoneSelectedList.Values.OrderBy<MachineMonitorItemViewModel, int>((Func<MachineMonitorItemViewModel, int>) (x => x.PhoneVM.Phone.CreateTimeOrderDesc)).ToList<MachineMonitorItemViewModel>();
+        source = this.PhoneSelectedList.Values.OrderBy<MachineMonitorItemViewModel, int>(x => x.PhoneVM.Phone.CreateTimeOrderDesc).ToList<MachineMonitorItemViewModel>();
         break;
       default:
-        source = this.PhoneSelectedList.Values.OrderBy<MachineMonitorItemViewModel, int>((Func<MachineMonitorItemViewModel, int>) (x => x.PhoneVM.Phone.DiskNameOrderAsc)).ToList<MachineMonitorItemViewModel>();
+        source = this.PhoneSelectedList.Values.OrderBy<MachineMonitorItemViewModel, int>(x => x.PhoneVM.Phone.DiskNameOrderAsc).ToList<MachineMonitorItemViewModel>();
         break;
     }
     return source;

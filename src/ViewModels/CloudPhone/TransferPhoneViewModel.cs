@@ -275,8 +275,8 @@ public partial class TransferPhoneViewModel : ViewModelBase
             }
             var proceed = VPartialSupport.ShowPartialFailedConfirmDialog(matchedCount, available.Count, api.status, failedMatched, "批量操作确认", win);
             if (proceed != true) return;
-            var api2 = await VLogic.TransferOperate(ToPhone, available.Select(x => x.Phone.id).ToList(), password, IsClear ? 1 : 0);
-            if (api2 != null && api2.IsSuccess)
+            var retryApi = await VLogic.TransferOperate(ToPhone, available.Select(x => x.Phone.id).ToList(), password, IsClear ? 1 : 0);
+            if (retryApi != null && retryApi.IsSuccess)
             {
                 VDialogPageView.ShowDialog(win, new TransferResultView());
                 LoadPhones();
@@ -287,7 +287,7 @@ public partial class TransferPhoneViewModel : ViewModelBase
             }
             else
             {
-                VToastBox.Show(win, api2?.msg ?? "操作失败", 60, 170, 2000, VToastState.Error);
+                VToastBox.Show(win, retryApi?.msg ?? "操作失败", 60, 170, 2000, VToastState.Error);
             }
         }
         else
