@@ -122,7 +122,7 @@ namespace ZalveLix
             return null;
         }
 
-        public static UserModel? GetFrist()
+        public static UserModel? GetFirst()
         {
             if (Native.Users != null && Native.Users.Count > 0)
             {

@@ -22,7 +22,7 @@ namespace ZalveLix
         /// <summary>
         /// 连接日志上报开关
         /// </summary>
-        public static bool CardLinkRodeSwitch { get; set; } = true;
+        public static bool CardLinkLogSwitch { get; set; } = true;
 
         /// <summary>
         /// 当前 UTC 毫秒时间戳（自 1970-01-01）
@@ -59,7 +59,7 @@ namespace ZalveLix
         /// <summary>
         /// 滚动条是否已到底部（内容可滚动时）
         /// </summary>
-        public static bool IsBootomScrollView(ScrollViewer sv)
+        public static bool IsBottomScrollView(ScrollViewer sv)
         {
             return sv.ScrollableHeight > 0 && sv.VerticalOffset >= sv.ScrollableHeight - 1;
         }

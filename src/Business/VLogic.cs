@@ -254,7 +254,7 @@ public static class VLogic
     /// <summary>
     /// 服务器时间（不可达时取本机时间）
     /// </summary>
-    public static async ValueTask<DateTime> GetServerSystemTime2()
+    public static async ValueTask<DateTime> GetServerSystemTime()
     {
         var api = await Get<ApiResult<string>>(ApiUri.ServerSystemTime);
         return DateTime.TryParse(api?.As(), out var time) ? time : DateTime.Now;

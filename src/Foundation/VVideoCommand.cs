@@ -11,7 +11,7 @@ public static class VVideoCommand
     /// 保存业务通道回传的截图帧：第 1 字节为标志，第 2 字节为类型（10 截图），其后为图片数据；
     /// 存到系统临时目录 cutscreen/{设备名}.png（重名自动改名）
     /// </summary>
-    public static void ShortCatTaskId(ArraySegment<byte> data, string diskName, string taskId)
+    public static void SaveScreenShot(ArraySegment<byte> data, string diskName, string taskId)
     {
         if (data.Count <= 2 || data[1] != 10)
         {

@@ -543,7 +543,7 @@ public partial class VMediaChannelViewModel
 
     private async void ReportCardLinkLog(string transferServerIp, DateTime linkTime, int linkWay, int plugFowStatus, string log)
     {
-        if (!V.CardLinkRodeSwitch) return;
+        if (!V.CardLinkLogSwitch) return;
         try
         {
             var now = DateTime.Now;
@@ -865,7 +865,7 @@ public partial class VMediaChannelViewModel
     /// <summary>
     /// 成为同步主控后：窗口可操作，剪贴板发送数改为同步设备数
     /// </summary>
-    public void Synchronized2()
+    public void Synchronized()
     {
         View.IsEnabled = true;
         if (ClipboardViewModel != null)

@@ -33,12 +33,12 @@ public class FoundationTests
         Assert.True("11010519491231002X".IsIDCard());
         Assert.False("11010519491231002X99".IsIDCard());
 
-        Assert.True("127.0.0.1:8080".IsAdderss());
-        Assert.False("127.0.0.1".IsAdderss());
-        Assert.True("127.0.0.255".IsAdderss(1));
-        Assert.False("127.0.0.256".IsAdderss(1));
-        Assert.True(":65535".IsAdderss(2));
-        Assert.False(":65536".IsAdderss(2));
+        Assert.True("127.0.0.1:8080".IsAddress());
+        Assert.False("127.0.0.1".IsAddress());
+        Assert.True("127.0.0.255".IsAddress(1));
+        Assert.False("127.0.0.256".IsAddress(1));
+        Assert.True(":65535".IsAddress(2));
+        Assert.False(":65536".IsAddress(2));
 
         Assert.Equal("139****5678", "13912345678".GetStarPhone());
         Assert.Equal("ab****yz", "abcdefwxyz".GetStarString(2, 2));

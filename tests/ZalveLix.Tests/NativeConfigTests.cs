@@ -26,7 +26,7 @@ public class NativeConfigTests
 
         Assert.Equal("ta", NativeConfig.Get(a)?.token);
         Assert.Null(NativeConfig.Get(c));
-        Assert.Equal(b, NativeConfig.GetFrist()?.phoneNumber);
+        Assert.Equal(b, NativeConfig.GetFirst()?.phoneNumber);
         Assert.Equal("tb", NativeConfig.GetUser()?.token);
         NativeConfig.SetUser(user!);
     }
@@ -41,8 +41,8 @@ public class NativeConfigTests
         Assert.Equal(phones[1], NativeConfig.GetLast()?.phoneNumber);
 
         NativeConfig.Add(new UserModel { phoneNumber = phones[5], token = "new" });
-        Assert.Equal(phones[5], NativeConfig.GetFrist()?.phoneNumber);
-        Assert.Equal("new", NativeConfig.GetFrist()?.token);
+        Assert.Equal(phones[5], NativeConfig.GetFirst()?.phoneNumber);
+        Assert.Equal("new", NativeConfig.GetFirst()?.token);
         Assert.Single(NativeConfig.Enumerables(), x => x.phoneNumber == phones[5]);
         Assert.Equal(10, NativeConfig.Enumerables().Count());
 

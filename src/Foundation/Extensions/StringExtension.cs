@@ -137,7 +137,7 @@ public static class StringExtension
     /// 校验是否为IP地址
     /// </summary>
     /// <param name="mode">0 IP+端口，1 IP，2 端口</param>
-    public static bool IsAdderss(this string address, int mode = 0)
+    public static bool IsAddress(this string address, int mode = 0)
     {
         if (string.IsNullOrWhiteSpace(address))
             return false;

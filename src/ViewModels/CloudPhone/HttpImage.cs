@@ -82,7 +82,7 @@ public static class HttpImage
     private static async Task FetchAsync(MachineMonitorItemViewModel vm)
     {
         // 上一张还在取或还没画完：跳过这一轮
-        if (vm.IsGetScreenPicMs || vm.IsRendering || !vm.IsLoaded || vm.PhoneVM.IsWaiting) return;
+        if (vm.IsGettingScreenPic || vm.IsRendering || !vm.IsLoaded || vm.PhoneVM.IsWaiting) return;
         var name = vm.PhoneVM.DiskName;
         if (vm.MountState != 0)
         {
@@ -97,7 +97,7 @@ public static class HttpImage
             return;
         }
 
-        vm.IsGetScreenPicMs = true;
+        vm.IsGettingScreenPic = true;
         SKBitmap? bitmap = null;
         try
         {
@@ -151,7 +151,7 @@ public static class HttpImage
         finally
         {
             bitmap?.Dispose();
-            vm.IsGetScreenPicMs = false;
+            vm.IsGettingScreenPic = false;
         }
     }
 

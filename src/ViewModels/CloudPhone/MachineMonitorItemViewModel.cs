@@ -168,7 +168,7 @@ public partial class MachineMonitorItemViewModel : ViewModelBase
 
     public bool IsRendering { get; set; }
 
-    public bool IsGetScreenPicMs { get; set; }
+    public bool IsGettingScreenPic { get; set; }
 
     public PaaSMediaStream MediaStreamClient { get; set; }
 
@@ -904,7 +904,7 @@ public partial class MachineMonitorItemViewModel : ViewModelBase
         return wsResult == wsTcs.Task ? await wsTcs.Task : null;
     }
 
-    public Task ShortCat()
+    public Task ScreenShot()
     {
         var name = $"213212";
         var query = new
@@ -921,10 +921,10 @@ public partial class MachineMonitorItemViewModel : ViewModelBase
             if (e.MessageType == WebSocketMessageType.Binary)
             {
                 if (e.Data[1] == 10)
-                    VVideoCommand.ShortCatTaskId(e.Data, PhoneVM.DiskName, name);
+                    VVideoCommand.SaveScreenShot(e.Data, PhoneVM.DiskName, name);
             }
         },
-        query.ToJson(), nameof(ShortCat));
+        query.ToJson(), nameof(ScreenShot));
     }
 
     /// <summary>
@@ -1531,7 +1531,7 @@ public partial class MachineMonitorItemViewModel : ViewModelBase
 
     public async void ReportCardLinkLog(DateTime linkTime, int linkStatus, int plugFowStatus, string log)
     {
-        if (!V.CardLinkRodeSwitch) return;
+        if (!V.CardLinkLogSwitch) return;
 
         try
         {

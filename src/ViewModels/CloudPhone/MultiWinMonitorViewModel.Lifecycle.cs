@@ -342,7 +342,7 @@ public partial class MultiWinMonitorViewModel : ViewModelBase
         {
             GetPhoneStatusCount();
             await Task.Delay(_5min);
-            V.ServerTime = await VLogic.GetServerSystemTime2();
+            V.ServerTime = await VLogic.GetServerSystemTime();
             foreach (var item in PhoneItemList)
             {
                 if (DateTime.TryParse(item.PhoneVM.Phone.exceptTime, out var exceptDate))

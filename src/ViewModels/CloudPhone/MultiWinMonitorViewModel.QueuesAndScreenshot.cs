@@ -44,9 +44,9 @@ public partial class MultiWinMonitorViewModel : ViewModelBase
     #endregion Search
 
     /// <summary>
-    /// 获取云机声卡挂载状态
+    /// 批量截图（先取未挂载云机的挂载信息），存到系统临时目录 cutscreen 并打开该目录
     /// </summary>
-    public async void GetPhoneVolumeState()
+    public async void BatchScreenShot()
     {
         BatchOpPopup = false;
         if (!SelectTipsAndBatch()) return;
@@ -54,7 +54,7 @@ public partial class MultiWinMonitorViewModel : ViewModelBase
             await item.GetCloudPhoneMount();
 
         await PhoneSelectedList.Values.Where(x => x.MediaStreamClient != null).ToList()
-            .ForEachAsync(async (item, token) => { await item.ShortCat(); });
+            .ForEachAsync(async (item, token) => { await item.ScreenShot(); });
 
         //循环云机id,然后截图每张保存到电脑硬盘上
         foreach (var item in PhoneSelectedList.Values.Where(x => x.MediaStreamClient != null))

@@ -117,7 +117,7 @@ namespace ZalveLix.ViewModels.CloudPhone
             lastSelectionConfig = (BatchModeChecked, SyncOperateAllEnabled);
         }
 
-        public void NChecked()
+        public void InvertSelection()
         {
             AllItemSelectedChange = true;
             foreach (var model in PhoneItemList)

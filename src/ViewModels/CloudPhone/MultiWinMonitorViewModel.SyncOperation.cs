@@ -56,7 +56,7 @@ namespace ZalveLix.ViewModels.CloudPhone
                     {
                         mediaView.ViewModel.IsSynchronize = true;
                         mediaView.ViewModel.IsMainSynchronize = true;
-                        mediaView.ViewModel.Synchronized2();
+                        mediaView.ViewModel.Synchronized();
                         MainMediaSyncVM = mediaView.ViewModel;
 
                         // 这里很恶心以前所有的功能也要适应paas效果，这里必须要备注一下是媒体控件是以磁盘盘符为唯一id，切换paas并不会改变id

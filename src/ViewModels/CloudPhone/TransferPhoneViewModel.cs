@@ -147,7 +147,7 @@ public partial class TransferPhoneViewModel : ViewModelBase
 
     public async void ScrollChanged(ScrollViewer sv)
     {
-        if (!V.IsBootomScrollView(sv)) return;
+        if (!V.IsBottomScrollView(sv)) return;
         pageIndex += 1;
         var result = await VLogic.GetTransferRecodeByClient(pageIndex, 500);
         var list = result?.As()?.list ?? [];

@@ -113,7 +113,7 @@ public partial class MultiWinMonitorView
 
     private void SelectAll_Click(object sender, RoutedEventArgs e) => ViewModel?.AllItemSelectedState();
 
-    private void NChecked_Click(object sender, RoutedEventArgs e) => ViewModel?.NChecked();
+    private void NChecked_Click(object sender, RoutedEventArgs e) => ViewModel?.InvertSelection();
 
     private void OpenMulti_Click(object sender, RoutedEventArgs e) => ViewModel?.OpenMulti();
 
@@ -151,7 +151,7 @@ public partial class MultiWinMonitorView
 
     private void BatchCopyId_Click(object sender, RoutedEventArgs e) => ViewModel?.BatchCopyId();
 
-    private void ScreenShot_Click(object sender, RoutedEventArgs e) => ViewModel?.GetPhoneVolumeState();
+    private void ScreenShot_Click(object sender, RoutedEventArgs e) => ViewModel?.BatchScreenShot();
 
     private void BatchStop_Click(object sender, RoutedEventArgs e) => ViewModel?.BatchStop();
 
