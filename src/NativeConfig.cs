@@ -9,7 +9,7 @@ namespace ZalveLix
 {
     public class NativeConfig
     {
-        private static readonly string jsonPath = $"NativeConfig.json";
+        private static readonly string jsonPath = "NativeConfig.json";
         private static readonly string configPath = Path.Combine(V.AppDataDir, jsonPath);
         private static readonly string Key = $"ewetHDZRMKFVKn8BsAS3EquZPy9jqGwWFroHdzqEfKw=";
         private static readonly string Iv = $"bKZWAFCkwI6r03S44QwHZg==";

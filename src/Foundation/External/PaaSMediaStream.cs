@@ -300,7 +300,7 @@ namespace ZalveLix.Foundation.External
                 }
                 catch (Exception ex)
                 {
-                    Log.Error(ex, $"OnGetAllAppListResponse");
+                    Log.Error(ex, "OnGetAllAppListResponse");
                     Log.Error("OnGetAllAppListResponse -> {appList}", appList);
                 }
             }

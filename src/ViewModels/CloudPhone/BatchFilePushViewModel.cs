@@ -121,7 +121,7 @@ public partial class BatchFilePushViewModel : ViewModelBase
 	private async void FindData(int fileType)
 	{
 		var res = await VLogic.GetPhoneFileRecords(fileType, page: 1, limit: 500);
-		if (res.IsSuccess == false)
+		if (!res.IsSuccess)
 		{
 			return;
 		}
@@ -225,14 +225,14 @@ public partial class BatchFilePushViewModel : ViewModelBase
 				// 续传：仅对可用设备重推（pushCardIds 用于下方 FilePushView 进度窗口）
 				pushCardIds = availableCardIds;
 				res = await VLogic.CardPushFile(fileIds, pushCardIds);
-				if (res == null || res.IsSuccess == false)
+				if (res == null || !res.IsSuccess)
 				{
 					VToastViewModel.Show(res?.msg ?? BtnText + "失败");
 					return;
 				}
 			}
 
-			if (res.IsSuccess == false)
+			if (!res.IsSuccess)
 			{
 				VToastViewModel.Show(res.msg ?? BtnText + "失败");
 				return;

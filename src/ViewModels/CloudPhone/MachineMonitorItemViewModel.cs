@@ -906,7 +906,7 @@ public partial class MachineMonitorItemViewModel : ViewModelBase
 
     public Task ScreenShot()
     {
-        var name = $"213212";
+        var name = "213212";
         var query = new
         {
             type = "shortCat",
@@ -1205,7 +1205,7 @@ public partial class MachineMonitorItemViewModel : ViewModelBase
             }
             LastRenderOkTick = Environment.TickCount64;
             if (PreviewDiag.Enabled) PreviewDiag.Change(Id, "render", "渲染", PhoneVM.DiskName, $"正常渲染 {ImageWidth}x{ImageHeight} isPaaS={isPaaS}");
-            RenderCore(bitmap.GetPixels().ToPointer(), (int)bitmap.ByteCount, isPaaS);
+            RenderCore(bitmap.GetPixels().ToPointer(), bitmap.ByteCount, isPaaS);
         }
         catch (Exception ex)
         {

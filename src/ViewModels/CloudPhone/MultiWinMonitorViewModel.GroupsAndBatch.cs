@@ -52,7 +52,7 @@ public partial class MultiWinMonitorViewModel : ViewModelBase
             return;
         }
 
-        var r = VMessageDialogViewModel.ShowDialog("恢复出厂", $"即将对你选择的1台云手机进行恢复出厂设置，将会\n清空云手机的所有数据，是否开始恢复");
+        var r = VMessageDialogViewModel.ShowDialog("恢复出厂", "即将对你选择的1台云手机进行恢复出厂设置，将会\n清空云手机的所有数据，是否开始恢复");
         if (r != true)
         {
             return;

@@ -261,7 +261,7 @@ namespace ZalveLix.ViewModels.CloudPhone
                     if (x.PhoneVM.Phone.businessStatus == 0 && !x.PhoneVM.IsWaiting)
                     {
                         PreviewDiag.Info("恢复出厂", x.PhoneVM.DiskName,
-                            $"60 秒到点：期间已被服务端推送复位过，跳过本次刷新");
+                            "60 秒到点：期间已被服务端推送复位过，跳过本次刷新");
                         return;
                     }
                     PreviewDiag.Info("恢复出厂", x.PhoneVM.DiskName, "60 秒到点：保留等待态，先试挂一次");
@@ -305,7 +305,7 @@ namespace ZalveLix.ViewModels.CloudPhone
                 return; // 等待中途已被服务端推送清掉
             }
             PreviewDiag.Info("恢复出厂", vm.DiskName,
-                $"下发后 {600}s 仍未收到“操作完成”推送 → 兜底清掉等待态并强制刷新");
+                $"下发后 {RecoveryWaitFallbackMs / 1000}s 仍未收到“操作完成”推送 → 兜底清掉等待态并强制刷新");
             vm.Phone.businessStatus = 0;
             vm.IsWaiting = false;
             await vm.Refresh(isForceRefresh: true);
