@@ -167,7 +167,7 @@ public partial class BatchUpdateDiskNameViewModel : ViewModelBase
 
 	public void NumberUp()
 	{
-		if (int.TryParse(StartNumber, out int currentNumber) && currentNumber < 10000)
+		if (int.TryParse(StartNumber, out int currentNumber) && currentNumber < 9999)
 		{
 			StartNumber = (currentNumber + 1).ToString();
 		}

@@ -825,9 +825,14 @@ public partial class MachineMonitorItemViewModel : ViewModelBase
                 await command.StartAsync();
                 await Task.Delay(50);
                 if (command.Connected) break;
+                command.Dispose();
                 if (count > 3) return false;
                 count++;
+                this.MountState = 1;
                 await this.StartMountAsync(true, true);
+                http_url = PhoneVM.Phone.internetHttp;
+                localIp = PhoneVM.Phone.localIp;
+                cardToken = PhoneVM.Phone.cardToken;
             }
 
             await command.SendAsync(commandJson);
@@ -1074,6 +1079,7 @@ public partial class MachineMonitorItemViewModel : ViewModelBase
     {
         if (Interlocked.CompareExchange(ref _paasPreviewBusy, 1, 0) != 0)
             return;
+        var gen = _previewLoopGeneration;
 
         // 用 ArrayPool 租复用 byte[]：预览帧高频，原本每帧 new byte[len] 在大内存机上 GC 压力大
         byte[] pooled = null;
@@ -1098,6 +1104,7 @@ public partial class MachineMonitorItemViewModel : ViewModelBase
                     var h = decoded.Height;
                     Application.Current.Dispatcher.BeginInvoke(() =>
                     {
+                        if (gen != _previewLoopGeneration) return;
                         ImageBytes = bytes;
                         ImageOrientation = orientation;
                         ImageWidth = w;

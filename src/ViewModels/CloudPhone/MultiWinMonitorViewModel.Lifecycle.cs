@@ -195,8 +195,10 @@ public partial class MultiWinMonitorViewModel : ViewModelBase
                         Log.Information("Main - MultiControlStop legacy {sessionid} {msg}", sessionId, result?.msg ?? "");
                     }
                 }
-                catch
+                catch (Exception ex)
                 {
+                    Log.Error(ex, "Main - MultiControlStop legacy");
+                    try { File.Move(claim, multiSessionFile); } catch { }
                 }
                 finally
                 {
@@ -232,6 +234,11 @@ public partial class MultiWinMonitorViewModel : ViewModelBase
                         continue;
                     var result = await VLogic.MultiControlStop(sessionId);
                     Log.Information("Main - MultiControlStop {sessionid} {msg}", sessionId, result?.msg ?? "");
+                }
+                catch
+                {
+                    try { File.Move(claim, file); } catch { }
+                    throw;
                 }
                 finally
                 {

@@ -57,10 +57,12 @@ public partial class MultiWinMonitorViewModel : ViewModelBase
             .ForEachAsync(async (item, token) => { await item.ScreenShot(); });
 
         //循环云机id,然后截图每张保存到电脑硬盘上
+        var received = 0;
         foreach (var item in PhoneSelectedList.Values.Where(x => x.MediaStreamClient != null))
             item.MediaStreamClient!.ScreenShotStatus = (code, imageData) =>
             {
                 if (code != 0 || string.IsNullOrWhiteSpace(imageData)) return;
+                Interlocked.Increment(ref received);
                 item.MediaStreamClient?.DownloadFile(imageData, item.PhoneVM.Phone.diskName);
             };
         foreach (var item in PhoneSelectedList.Values.Where(x => x.MediaStreamClient != null))
@@ -68,8 +70,13 @@ public partial class MultiWinMonitorViewModel : ViewModelBase
             item.MediaStreamClient?.ScreenShot();
         }
 
-        VToastBox.ShowSuccess("截图成功");
         await Task.Delay(1000);
+        if (Volatile.Read(ref received) == 0)
+        {
+            VToastBox.ShowError("截图失败");
+            return;
+        }
+        VToastBox.ShowSuccess("截图成功");
         var path = Path.Combine(Path.GetTempPath(), "cutscreen");
         if (!Directory.Exists(path))
         {

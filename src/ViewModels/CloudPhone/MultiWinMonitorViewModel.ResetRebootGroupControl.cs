@@ -152,7 +152,7 @@ namespace ZalveLix.ViewModels.CloudPhone
 
         public void OpenViewModePopup()
         {
-            ViewSizePopup = true;
+            ViewModePopup = true;
         }
         public void OpenViewSizePopup()
         {
@@ -414,6 +414,7 @@ namespace ZalveLix.ViewModels.CloudPhone
         public async ValueTask<bool> OneGroupControl(IList<long> userCardIds, long masterId, string command)
         {
             List<WatsonWebsocket.WatsonWsClient>? clients = null;
+            MultiControlModel? model = null;
             try
             {
                 var ret = await VLogic.MultiControlStart(userCardIds, masterId);
@@ -424,7 +425,7 @@ namespace ZalveLix.ViewModels.CloudPhone
                     return false;
                 }
 
-                MultiControlModel model = ret.As<MultiControlModel>();
+                model = ret.As<MultiControlModel>();
                 if (string.IsNullOrWhiteSpace(model?.sessionId))
                 {
                     return false;
@@ -436,6 +437,7 @@ namespace ZalveLix.ViewModels.CloudPhone
                 {
                     WatsonWebsocket.WatsonWsClient client = new WatsonWebsocket.WatsonWsClient(
                      new Uri(link), Guid.Empty);
+                    clients.Add(client);
                     client.EnableStatistics = false;
                     client.ConfigureOptions(options =>
                     {
@@ -450,7 +452,6 @@ namespace ZalveLix.ViewModels.CloudPhone
                     await Task.Delay(500);
                     if (client.Connected)
                     {
-                        clients.Add(client);
                         Serilog.Log.Information("OneGroupControl WebSocket发送：{0}", command);
                         await client.SendAsync("{\r\n    \"type\":\"fd\",\r\n    \"data\":" + command + "\r\n}");
                     }
@@ -470,6 +471,8 @@ namespace ZalveLix.ViewModels.CloudPhone
             catch (Exception e)
             {
                 Serilog.Log.Error(e, nameof(OneGroupControl));
+                if (!string.IsNullOrWhiteSpace(model?.sessionId))
+                    await VLogic.MultiControlStop(model.sessionId);
                 return false;
             }
             finally
@@ -477,6 +480,7 @@ namespace ZalveLix.ViewModels.CloudPhone
                 clients?.ForEach(client =>
                 {
                     client.Stop();
+                    client.Dispose();
                 });
                 clients?.Clear();
                 clients = null;

@@ -228,8 +228,8 @@ public partial class MultiWinMonitorViewModel
                 options.Proxy = null;
                 options.KeepAliveInterval = TimeSpan.FromSeconds(2);
             });
-            await client.StartAsync();
             state.Client = client;
+            await client.StartAsync();
             state.IsConnected = client.Connected;
             state.RetryCount = state.IsConnected ? 0 : state.RetryCount + 1;
             if (!state.IsConnected)

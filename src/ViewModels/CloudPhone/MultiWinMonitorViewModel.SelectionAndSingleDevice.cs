@@ -644,10 +644,6 @@ namespace ZalveLix.ViewModels.CloudPhone
                         await item.Refresh(false);
                     }
                 }
-                else
-                {
-                    VToastBox.ShowError(api?.msg ?? "更换失败");
-                }
             }
             else
             {

@@ -100,13 +100,13 @@ public partial class TransferPhoneViewModel : ViewModelBase
 
     private async void LoadPhones()
     {
-        rawPhoneList.Clear();
         SelectedCount = 0;
         IsAllSelected = false;
         var userCardApi = await VLogic.GetCommonUserCard();
         if (userCardApi == null || !userCardApi.IsSuccess) return;
         var groupApi = await VLogic.GetMultiWindowMonitorGroupList();
         phoneGroupModels = groupApi?.As<List<PhoneGroupModel>>("data") ?? [];
+        rawPhoneList.Clear();
         var count = 0;
         userCardApi.As()?.ForEach(x =>
         {
@@ -134,14 +134,15 @@ public partial class TransferPhoneViewModel : ViewModelBase
             group.CheckedState();
         }
         SelectedCount = count;
+        Verify();
     }
 
     private async void LoadRecord()
     {
         pageIndex = 1;
-        RecordList.Clear();
         var result = await VLogic.GetTransferRecodeByClient(pageIndex, 500);
         var list = result?.As()?.list ?? [];
+        RecordList.Clear();
         foreach (var item in list) RecordList.Add(item);
     }
 
@@ -312,6 +313,7 @@ public partial class TransferPhoneViewModel : ViewModelBase
         }
         SelectedCount = 0;
         IsAllSelected = false;
+        Verify();
     }
 
     partial void OnIsRecordChanged(bool value)
