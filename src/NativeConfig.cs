@@ -56,6 +56,7 @@ namespace ZalveLix
             }
             catch (UnauthorizedAccessException)
             {
+                File.SetAttributes(configPath, FileAttributes.Normal);
                 string json = Native.ToJson();
                 var encrypted = VAES.AesEncrypt(json, Convert.FromBase64String(Key), Convert.FromBase64String(Iv), CipherMode.ECB, PaddingMode.PKCS7);
                 File.WriteAllText(configPath, encrypted);

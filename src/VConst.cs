@@ -7,7 +7,7 @@ namespace ZalveLix
     public static class SR<T> where T : class
     {
         // 使用普通字段而不是属性，避免自动属性初始化的问题
-        private static readonly Lazy<T> _instance = new(CreateInstance);
+        private static Lazy<T> _instance = new(CreateInstance);
 
         private static Func<T>? _instanceFactory = null;
 
@@ -20,6 +20,9 @@ namespace ZalveLix
         // 支持带参数的构造
         public static T GetInstance(params object[] args)
         {
+            if (_instance.IsValueCreated)
+                throw new InvalidOperationException("无法按参数创建，因为实例已经被创建");
+
             _instanceFactory = () => (T)Activator.CreateInstance(typeof(T), args)!;
             return Instance;
         }
@@ -71,12 +74,8 @@ namespace ZalveLix
         // 重置实例（主要用于测试）
         public static void Reset()
         {
-            // 使用反射重置内部字段
-            var fieldInfo = typeof(Lazy<T>).GetField("_threadSafeObj",
-                System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
-
-            // 重置标记位
-            fieldInfo?.SetValue(_instance, new object());
+            // 换一个新的 Lazy，下次访问时重新创建实例
+            _instance = new(CreateInstance);
         }
     }
 

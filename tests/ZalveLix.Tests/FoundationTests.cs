@@ -79,4 +79,18 @@ public class FoundationTests
 
         Assert.Equal("00:1A:FF", new byte[] { 0x00, 0x1A, 0xFF }.ToMacAddress());
     }
+
+    public class Named(string name)
+    {
+        public string Name { get; } = name;
+    }
+
+    [Fact]
+    public void SingletonRefusesArgumentsOnceCreatedAndResetRecreates()
+    {
+        Assert.Equal("a", SR<Named>.GetInstance("a").Name);
+        Assert.Throws<InvalidOperationException>(() => SR<Named>.GetInstance("b"));
+        SR<Named>.Reset();
+        Assert.Equal("b", SR<Named>.GetInstance("b").Name);
+    }
 }

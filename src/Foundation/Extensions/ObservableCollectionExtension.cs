@@ -39,7 +39,7 @@ public static class ObservableCollectionExtension
     {
         try
         {
-            object sync = new();
+            object sync = collection;
             BindingOperations.EnableCollectionSynchronization(collection, sync);
             // 将项添加到内部集合中
             lock (sync)

@@ -67,6 +67,7 @@ public static class WebView2Extension
                 catch (Exception ex)
                 {
                     Log.Error(ex, "删除旧 WebView2 用户数据失败（可能被残留浏览器进程占用）");
+                    return;
                 }
             }
 
